@@ -1,0 +1,16 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Themes.Fluent;
+
+[assembly: AvaloniaTestApplication(typeof(Garvora.Kds.Tests.TestApp))]
+
+namespace Garvora.Kds.Tests;
+
+/// <summary>Headless Avalonia application the view tests run in.</summary>
+public sealed class TestApp : Application
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    public override void Initialize() => Styles.Add(new FluentTheme());
+}
