@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -12,6 +13,7 @@ using Garvora.UI.Controls;
 using Garvora.UI.Theme;
 using Garvora.Voice.Windows.Strings;
 using Garvora.Voice.Linux.Speech;
+using Spinner = Garvora.UI.Controls.Spinner;
 
 namespace Garvora.Voice.Linux.Ui;
 
