@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Headless;
-using Avalonia.Themes.Fluent;
+using Garvora.UI.Preferences;
+using Garvora.UI.Theme;
 
 [assembly: AvaloniaTestApplication(typeof(Garvora.Kds.Tests.TestApp))]
 
@@ -12,5 +13,5 @@ public sealed class TestApp : Application
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
-    public override void Initialize() => Styles.Add(new FluentTheme());
+    public override void Initialize() => GarvoraTheme.Install(this, UiPreferences.Default, GarvoraPalette.Dark);
 }
