@@ -13,6 +13,7 @@ public class LinuxSpeakerTests
     }
 
     [Fact]
+    [System.Runtime.Versioning.SupportedOSPlatform("linux")]
     public async Task SpeakRunsSpdSayWithThemAndNothingWhenTurnedOff()
     {
         var dir = Directory.CreateTempSubdirectory("garvora-spd");
