@@ -7,13 +7,16 @@ namespace Garvora.Kds.Ui;
 /// These are the callbacks a card surface uses to hand ticket actions to its host. Members with
 /// bodies are defaults, so a host must implement only the rest.
 /// </summary>
-public interface ITicketHost
+public partial interface ITicketHost
 {
     void ItemTap(Ticket ticket, TicketItem item);
     /// <summary>Open the serving-view overlay for <paramref name="item"/> (ticket detail + rail cells).</summary>
     void ItemServing(TicketItem item) { }
     void StartAll(Ticket ticket);
     void Bump(Ticket ticket);
+    /// <summary>
+    /// Same parameter list as ConfirmFn; keep the two in step.
+    /// </summary>
     void Confirm(string title, string message, string confirmLabel, Color confirmColor,
         string? testId, Action onConfirm);
 

@@ -21,7 +21,7 @@ namespace Garvora.Kds.Ui;
 /// <see cref="KdsBoard"/> actions; confirms ask through
 /// <see cref="KdsShell.Confirm"/>.
 /// </summary>
-public sealed class KitchenView : Grid, ITicketHost
+public sealed partial class KitchenView : Grid, ITicketHost
 {
     // Persistent slots: each change swaps in a fresh child rather than
     // mutating one in place.
@@ -56,6 +56,10 @@ public sealed class KitchenView : Grid, ITicketHost
 
     private readonly RailPanel _rail;
     private readonly ScrollViewer _railScroll;
+    /// <summary>
+    /// Cards are keyed by OrderId and reused across renders, so a ticket keeps the same card object
+    /// while it stays on the board; RenderRail drops entries whose ticket has left.
+    /// </summary>
     private readonly Dictionary<string, TicketCardView> _cards = new();
     private PanelKind? _panel;
     private string _upcomingSig = "";
@@ -119,15 +123,23 @@ public sealed class KitchenView : Grid, ITicketHost
         // scrim (the overlay's own background) closes the panel, a click on
         // the panel keeps it.
         Grid.SetRow(_overlay, 1);
+        // Rows 1–2 cover the banner and the rail but not the toolbar, so the toolbar buttons stay
+        // tappable while a panel is open.
         Grid.SetRowSpan(_overlay, 2);
+        // A transparent fill makes the empty scrim area receive pointer presses; with no
+        // background, Avalonia would let those taps fall through and the scrim could not close the
+        // panel.
         _overlay.Background = Avalonia.Media.Brushes.Transparent;
         _overlay.PointerPressed += (_, e) =>
         {
+            // Only a press on the scrim itself counts; presses inside the panel carry the panel or
+            // a child as Source.
             if (e.Source == _overlay)
             {
                 ClosePanel();
             }
         };
+        // Added last so the overlay draws above the banner and rail.
         Children.Add(_overlay);
         Grid.SetRowSpan(_serving, 3);
         Children.Add(_serving);
@@ -329,6 +341,8 @@ public sealed class KitchenView : Grid, ITicketHost
         _upcomingSig = UpcomingSig(ui, nowMs);
         _toolbar.Content = Toolbar(ui);
         RenderBanner(ui, nowMs);
+        // Tickets already on screen take priority: the spinner shows only when there is nothing to
+        // show yet, and the error view only when the board is empty and not loading.
         if (ui.Loading && ui.Tickets.Count == 0)
         {
             _content.Content = Chrome.Loading(palette, "kds-loading");
@@ -346,6 +360,7 @@ public sealed class KitchenView : Grid, ITicketHost
         {
             _content.Content = Chrome.Empty(palette, "👨‍🍳", KdsStrings.EmptyRail, KdsStrings.EmptyRailHint, "kds-empty");
         }
+        // Runs after the content so the panel is built from the same ui snapshot.
         RenderPanel(ui, nowMs);
         RenderServing(ui);
         // Load/structure changes settle after layout: refresh the chip then.
@@ -361,6 +376,7 @@ public sealed class KitchenView : Grid, ITicketHost
         {
             _pinHint.Content = null;
         }
+        // Cards update their timers in place; the rail is not rebuilt on the tick.
         foreach (var card in _cards.Values)
         {
             card.Tick(nowMs);
@@ -375,6 +391,7 @@ public sealed class KitchenView : Grid, ITicketHost
             if (UpcomingSig(ui, nowMs) != _upcomingSig) Render(ui, _c, nowMs);
             else
             {
+                // The banner is rebuilt each tick because its text depends on nowMs.
                 RenderBoardBanner(ui, nowMs);
                 if (_panel == PanelKind.Recall) RenderPanel(ui, nowMs); // relative stamps refresh
             }
@@ -415,6 +432,8 @@ public sealed class KitchenView : Grid, ITicketHost
                 "🛑 " + KdsStrings.StopList + (ui.StopOutCount > 0 ? $" · {ui.StopOutCount}" : ""),
                 _panel == PanelKind.StopList, "kds-stop-list-button", onClick: () => TogglePanel(PanelKind.StopList)));
         }
+        // The location picker is hidden when only one location exists or a station preset is
+        // locked.
         if (ui.Locations.Count > 1 && ui.LockedPresetId is null)
         {
             controls.Add(Chrome.LocationSelect(c, ui, _board.SetLocationFilter));
@@ -422,6 +441,7 @@ public sealed class KitchenView : Grid, ITicketHost
         var stationsLabel = ui.LockedPresetId is not null
             ? "🔒 " + (ui.LockedPresetName ?? KdsStrings.Stations)
             : ui.StationIds.Count > 0 ? $"{KdsStrings.Stations} · {ui.StationIds.Count}" : KdsStrings.Stations;
+        // Stations reads as active while a station filter is applied, even with its panel closed.
         controls.Add(Kit.Toolbar(c, stationsLabel, ui.StationIds.Count > 0 || _panel == PanelKind.Stations, "kds-stations-toggle", onClick: () => TogglePanel(PanelKind.Stations)));
         controls.Add(Kit.Toolbar(c, KdsStrings.AllDay, _panel == PanelKind.AllDay, "kds-allday-toggle", onClick: () => TogglePanel(PanelKind.AllDay)));
         var futureCount = Upcoming.Entries(ui.Tickets, _lastNowMs).Count;
@@ -452,6 +472,8 @@ public sealed class KitchenView : Grid, ITicketHost
     {
         var shown = Upcoming.Rail(KitchenLogic.SortTicketsForDisplay(ui.Tickets, ui.Appearance.SortOrder), nowMs);
         var keep = shown.Select(t => t.OrderId).ToHashSet();
+        // Stale cards are pruned before rebuilding, so a ticket that returns later gets a fresh
+        // card.
         foreach (var orderId in _cards.Keys.Where(k => !keep.Contains(k)).ToList())
         {
             _cards.Remove(orderId);
@@ -465,6 +487,8 @@ public sealed class KitchenView : Grid, ITicketHost
         }
         _rail.Columns = ui.Appearance.Columns;
         _rail.MinColumnWidth = 300;
+        // The rail's children are re-added in sorted order, so the child order always matches the
+        // display sort that HandleKey walks.
         _rail.Children.Clear();
         var hotkeyNo = 0;
         foreach (var ticket in shown)
@@ -477,6 +501,7 @@ public sealed class KitchenView : Grid, ITicketHost
             view.Bind(ticket, ui.Settings, ui.Appearance, _c,
                 ui.FlashIds.Contains(ticket.OrderId),
                 ui.UnconfirmedOrderIds.Contains(ticket.OrderId), nowMs);
+            // Selection is reapplied on every bind because cards are reused across renders.
             view.Selected = ticket.OrderId == _selected;
             view.HotkeyNo = TicketCardView.HotkeyNoFor(hotkeyNo++, _keyboardSeen);
             _rail.Children.Add(view);
@@ -488,6 +513,8 @@ public sealed class KitchenView : Grid, ITicketHost
     /// stop list clears its search.
     private void TogglePanel(PanelKind kind)
     {
+        // Pressing the open panel's button closes it; any other button switches to that panel, so
+        // at most one panel is open.
         _panel = _panel == kind ? null : kind;
         if (_panel == PanelKind.StopList)
         {
@@ -504,6 +531,7 @@ public sealed class KitchenView : Grid, ITicketHost
     /// Closes the open panel, if any.
     private void ClosePanel()
     {
+        // Nothing is open, so the re-render is skipped.
         if (_panel is null)
         {
             return;
@@ -519,6 +547,9 @@ public sealed class KitchenView : Grid, ITicketHost
     {
         // The settings and stop-list panels keep their in-progress input:
         // they rebuild only when the panel, settings, appearance or mode change.
+        // Rebuild the settings panel ONLY when its inputs change — never on the 1 Hz tick, which
+        // would re-create the settings page's TextBoxes under the cook mid-typing and throw away
+        // its scroll position.
         var sig = (_panel, ui.Settings, ui.Appearance, ui.Mode);
         if (_panel == PanelKind.Settings && _panelSig == sig && _overlay.Children.Count > 0)
         {
@@ -531,6 +562,8 @@ public sealed class KitchenView : Grid, ITicketHost
             _stopRows.Content = Panels.StopRows(_c, ui, _stopSearch.Text ?? "", _board);
             return;
         }
+        // The signature is stored for every panel, so returning to settings from another panel
+        // always rebuilds it.
         _panelSig = sig;
         _overlay.Children.Clear();
         if (_panel is not { } kind)
@@ -546,6 +579,8 @@ public sealed class KitchenView : Grid, ITicketHost
                 (e, key) => _board.RecallLine(e, key, FutureRecallLabels.Current.RecallNothing)),
             PanelKind.Upcoming => Panels.UpcomingPanel(_c, Upcoming.Entries(ui.Tickets, nowMs), _board.FireNow),
             PanelKind.StopList => StopListPanel(ui),
+            // The panel is cleared before SetMode so that no settings panel is recreated while
+            // the mode changes.
             _ => Panels.Settings(_c, ui, _board,
                 mode => { _panel = null; _board.SetMode(mode); }),
         };
@@ -553,6 +588,7 @@ public sealed class KitchenView : Grid, ITicketHost
         panel.VerticalAlignment = VerticalAlignment.Top;
         // The panel hangs below the toolbar; a click on it stays with it.
         panel.Margin = new Avalonia.Thickness(0, 12, 0, 0);
+        // The panel body swallows its own taps so they don't reach the scrim's click-to-close.
         panel.PointerPressed += (_, e) => e.Handled = true;
         _overlay.Children.Add(panel);
         _overlay.IsVisible = true;
@@ -622,14 +658,93 @@ public sealed class KitchenView : Grid, ITicketHost
     public void Confirm(string title, string message, string confirmLabel, Avalonia.Media.Color confirmColor, string testId, Action onConfirm) =>
         _shell.Confirm(title, message, confirmLabel, confirmColor, testId, onConfirm);
 
+    // ---- Keyboard shortcuts ------------------------------------------------------
+
+    /// <summary>Walks the rail: 1–9 jump, arrows step, B bump, S start. Screen-root key routing,
+    /// so a card's Bump/Start Button's Enter doesn't re-fire. True when the key was consumed.</summary>
+    public bool HandleKey(Key key)
+    {
+        // Escape closes a panel before anything else; with no panel open it falls through and is
+        // not consumed.
+        if (key == Key.Escape && _panel != null)
+        {
+            ClosePanel();
+            return true;
+        }
+        if (key == Key.Escape && ServingOpen)
+        {
+            _board.CloseServing();
+            return true;
+        }
+        // Keys typed into the stop-list search are text, not shortcuts.
+        if (_stopSearch.IsFocused) return false;
+        // The first key shows the hotkey numbers on the first nine cards at once.
+        if (!_keyboardSeen)
+        {
+            _keyboardSeen = true;
+            var i = 0;
+            foreach (var tagged in _rail.Children.OfType<TicketCardView>())
+                tagged.HotkeyNo = TicketCardView.HotkeyNoFor(i++, true);
+        }
+        // Screen-level panel toggles: R = Recall, A = All-Day.
+        if (key == Key.R) { TogglePanel(PanelKind.Recall); return true; }
+        if (key == Key.A) { TogglePanel(PanelKind.AllDay); return true; }
+        var ordered = _rail.Children.OfType<TicketCardView>().ToList();
+        if (ordered.Count == 0)
+            return false;
+        // -1 means either no selection or a selection that is no longer on the rail.
+        var current = _selected == null ? -1 : ordered.FindIndex(c => c.Ticket?.OrderId == _selected);
+        // Up/Down step a whole row of the rail's columns.
+        var columns = RailPanel.ColumnsFor(_rail.Bounds.Width, _rail.Columns, _rail.MinColumnWidth);
+        int? next = key switch
+        {
+            >= Key.D1 and <= Key.D9 => Math.Min(key - Key.D1, ordered.Count - 1),
+            >= Key.NumPad1 and <= Key.NumPad9 => Math.Min(key - Key.NumPad1, ordered.Count - 1),
+            Key.Tab or Key.Right => current < 0 ? 0 : Math.Min(current + 1, ordered.Count - 1),
+            Key.Left => current < 0 ? 0 : Math.Max(current - 1, 0),
+            Key.Down => current < 0 ? 0 : Math.Min(current + columns, ordered.Count - 1),
+            Key.Up => current < 0 ? 0 : Math.Max(current - columns, 0),
+            Key.Home => 0,
+            Key.End => ordered.Count - 1,
+            _ => null,
+        };
+        if (next is { } n)
+        {
+            Select(ordered, n);
+            return true;
+        }
+        // The action keys need a selected card; without one the key is left unconsumed.
+        if (current < 0)
+            return false;
+        var card = ordered[current];
+        switch (key)
+        {
+            case Key.B or Key.Enter or Key.Space:
+                // The card after the bumped one (the one before it at the end) takes the
+                // selection once the bumped ticket leaves the rail.
+                var neighbour = current + 1 < ordered.Count ? current + 1 : current - 1;
+                _bumpNeighbour = neighbour >= 0 ? ordered[neighbour].Ticket?.OrderId : null;
+                card.RequestBump(); // = the Bump tap, modals and all
+                return true;
+            // S is consumed only when the card is bound to a ticket.
+            case Key.S when card.Ticket is { } t:
+                _board.StartAll(t);
+                return true;
+        }
+        return false;
+    }
+
     internal bool KeyboardSeen => _keyboardSeen;
     internal string? Selected => _selected;
 
     private void Select(List<TicketCardView> ordered, int n)
     {
+        // Every card is cleared first so that only one ever shows as selected.
         foreach (var other in ordered) other.Selected = false;
         var card = ordered[n];
         card.Selected = true;
+        // The selection is stored by OrderId rather than by index, so it follows the ticket
+        // through a re-sort.
         _selected = card.Ticket?.OrderId;
         _bumpNeighbour = null;
         card.BringIntoView();
