@@ -18,8 +18,10 @@ namespace Garvora.Kds.Ui;
 
 /// <summary>
 /// Thin helpers that avoid repeating Avalonia ceremony at every call-site.
+/// Small factories for the KDS surface: brushes from a <see cref="Color"/>, flat
+/// controls with the correct testid/automation name, and layout gaps.
 /// </summary>
-public static class Kit
+public static partial class Kit
 {
     /// <summary>
     /// Used as the minimum width and height for nav-rail toolbar buttons; Flat's own defaults are
@@ -33,7 +35,7 @@ public static class Kit
     public static IBrush Brush(Color c) => new ImmutableSolidColorBrush(c);
 
     public static TextBlock Text(string text, Color color, double size,
-        FontWeight? weight = null, bool wrap = false, bool ellipsis = false)
+        FontWeight? weight = null, bool wrap = false, bool ellipsis = false, bool italic = false)
     {
         var t = new TextBlock
         {
@@ -45,6 +47,7 @@ public static class Kit
         };
         if (wrap) t.TextWrapping = TextWrapping.Wrap;
         if (ellipsis) t.TextTrimming = TextTrimming.CharacterEllipsis;
+        if (italic) t.FontStyle = FontStyle.Italic;
         return t;
     }
 
@@ -97,11 +100,21 @@ public static class Kit
     /// A tappable tablet-button look: flat fill, optional border.
     /// Keyboard focus draws a light ring.
     /// </summary>
-    public static Button Flat(Control content, Color bg, Color? border, double radius,
-        string? testId, Action onClick, Thickness? padding = null,
+    /// <remarks>Callers name some arguments differently (<c>cornerRadius</c>, <c>action</c>, <c>pad</c>,
+    /// <c>minW</c>/<c>minH</c>, <c>accessibilityName</c>/<c>automationName</c>/<c>name</c>); each alias,
+    /// when given, wins over its plain parameter.</remarks>
+    public static Button Flat(Control content, Color bg, Color? border = null, double radius = 0,
+        string? testId = null, Action? onClick = null, Thickness? padding = null,
         double minWidth = 48, double minHeight = 48, string? a11y = null,
-        double borderWidth = 1)
+        double borderWidth = 1, double? cornerRadius = null, Action? action = null, Thickness? pad = null,
+        double? minW = null, double? minH = null, string? accessibilityName = null, string? automationName = null,
+        string? name = null)
     {
+        radius = cornerRadius ?? radius;
+        onClick = action ?? onClick;
+        padding = pad ?? padding;
+        (minWidth, minHeight) = (minW ?? minWidth, minH ?? minHeight);
+        a11y = accessibilityName ?? automationName ?? name ?? a11y;
         // These two values are captured once. LostFocus restores exactly them, so a border brush
         // or thickness set on the button later is overwritten on blur.
         var borderBrush = border is { } b ? Brush(b) : (IBrush)Brushes.Transparent;
@@ -146,14 +159,15 @@ public static class Kit
             btn.BorderThickness = thickness;
         };
 
-        btn.Click += (_, _) => onClick();
+        btn.Click += (_, _) => onClick?.Invoke();
         return btn;
     }
 
     /// <summary>Nav-rail toolbar button.</summary>
     public static Button Toolbar(KdsPalette c, string label, bool active, string testId,
-        Action onClick, string? a11y = null)
+        Action onClick, string? a11y = null, string? accessibilityName = null)
     {
+        a11y = accessibilityName ?? a11y;
         var fg = active ? c.Sky : c.TextPrimary;
         var content = Text(label, fg, 14, FontWeight.Medium);
         return Flat(content,
@@ -164,8 +178,9 @@ public static class Kit
 
     /// <summary>Bordered filter chip.</summary>
     public static Button Chip(KdsPalette c, string label, bool selected,
-        string testId, Action onClick, bool enabled = true)
+        string? testId = null, Action? onClick = null, bool enabled = true, Action? on = null)
     {
+        onClick = on ?? onClick;
         // Setting IsEnabled to false triggers the theme's :disabled style, which shows the chip at
         // 0.45 opacity.
         var b = Flat(Text(label, c.TextPrimary, 13), selected ? KdsPalette.Alpha(c.Sky, 0.35) : c.SurfaceAlt,
@@ -228,9 +243,13 @@ public static class Kit
     }
 
     /// <summary>Simple padded rounded rect around a child.</summary>
+    /// <remarks><c>Thickness</c> is another name for the padding, <c>cornerRadius</c> for the radius and
+    /// <c>color</c> for the border colour, as some callers write them.</remarks>
     public static Border Box(Control? child, Color bg, double radius = 0,
-        Color? border = null, double borderWidth = 1, Thickness? padding = null)
+        Color? border = null, double borderWidth = 1, Thickness? padding = null,
+        Thickness? Thickness = null, double? cornerRadius = null, Color? color = null)
     {
+        (padding, radius, border) = (Thickness ?? padding, cornerRadius ?? radius, color ?? border);
         var r = new UiaBorder
         {
             Child = child,
@@ -281,10 +300,11 @@ public static class Kit
     /// <summary>
     /// Returns the element so the call can be chained inside an expression.
     /// </summary>
-    public static T Margin<T>(this T el, double l, double t, double r, double b)
+    public static T Margin<T>(this T el, double l = 0, double t = 0, double r = 0, double b = 0,
+        double? left = null, double? top = null)
         where T : Control
     {
-        el.Margin = new Thickness(l, t, r, b);
+        el.Margin = new Thickness(left ?? l, top ?? t, r, b);
         return el;
     }
 }

@@ -10,7 +10,13 @@ namespace Garvora.Kds.Ui;
 // rule as <see cref="RailMath"/>. Plain StackPanel+WrapPanel probes the
 // bands with unbounded width, so column resolution collapsed to 1 and
 // the rail lay out as one tall column (PHX-384).
-public sealed class RailPanel : Panel
+/// <summary>
+/// Fixed-column grid with UNIFORM cell width and per-row-height
+/// cells: each row is exactly as tall as that row's tallest cell, so
+/// different-height cards coexist, and the only blank space is the
+/// unavoidable bottom of a row that has a short card next to a tall one.
+/// </summary>
+public sealed partial class RailPanel : Panel
 {
     public int Columns { get; set; }
     public double MinColumnWidth { get; set; } = 300;
