@@ -29,6 +29,7 @@ public static class KdsGuestAllergy
         ["gluten"] = ("gluten", "глютен"),
         ["crustaceans"] = ("crustaceans", "ракообразные"),
         ["eggs"] = ("eggs", "яйца"),
+        ["egg"] = ("eggs", "яйца"),
         ["fish"] = ("fish", "рыба"),
         ["peanuts"] = ("peanuts", "арахис"),
         ["soy"] = ("soy", "соя"),
