@@ -14,7 +14,8 @@ public sealed class FileSecretStore : ISecretStore
     public FileSecretStore(string dir)
     {
         _dir = dir;
-        Directory.CreateDirectory(dir, UserOnly | UnixFileMode.UserExecute);
+        if (OperatingSystem.IsWindows()) Directory.CreateDirectory(dir);
+        else Directory.CreateDirectory(dir, UserOnly | UnixFileMode.UserExecute);
     }
 
     public string? Read(string name)
@@ -28,10 +29,9 @@ public sealed class FileSecretStore : ISecretStore
         var path = PathOf(name);
         var tmp = path + ".tmp";
         // The mode is given at creation, so the value is never readable by others, not even briefly.
-        using (var f = new FileStream(tmp, new FileStreamOptions
-               {
-                   Mode = FileMode.Create, Access = FileAccess.Write, UnixCreateMode = UserOnly,
-               }))
+        var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
+        if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UserOnly;
+        using (var f = new FileStream(tmp, options))
         using (var w = new StreamWriter(f))
             w.Write(value);
         File.Move(tmp, path, true);
