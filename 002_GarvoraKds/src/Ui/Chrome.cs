@@ -3,10 +3,12 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Garvora.Core.Net;
+using Garvora.Core.Staff;
 using Garvora.Kds.Board;
 using Garvora.Kds.Data;
 using Garvora.Kds.Kitchen;
@@ -19,7 +21,7 @@ namespace Garvora.Kds.Ui;
 
 /// <summary>Shared frame — connection dot, location dropdown, the kitchen-header pill chip,
 /// loading / error / empty views, brief toast.</summary>
-public static class Chrome
+public static partial class Chrome
 {
     /// <summary>Kitchen-header connection pill — dot + label, one chip, every kitchen surface.</summary>
     public static Control ConnectionChip(KdsPalette c, WsState state)
@@ -41,36 +43,49 @@ public static class Chrome
         return chip.TestId("kds-connection");
     }
 
-    /// <summary>Location dropdown — all locations or a single one.</summary>
+    /// <summary>Location picker in the chrome. It opens a menu below the trigger with all
+    /// locations first, then each location.</summary>
     public static Control LocationSelect(KdsPalette c, KdsUi ui, Action<string> onPick)
     {
-        // Falls back to the All label when the filter is null or matches no loaded location.
-        var name = ui.Locations.FirstOrDefault(l => l.Id == ui.LocationFilter)?.DisplayName
-                   ?? KdsStrings.AllLocations;
-        // Declared before assignment so the click lambda can capture it and pass it to ShowAt; the
-        // lambda only runs on click, after the assignment.
-        Button anchor = null!;
-        anchor = Kit.Flat(Kit.Text(name + " ▾", c.TextPrimary, 14), c.Surface, c.Border, 10,
-            "kds-location-select", () =>
-            {
-                // The flyout is rebuilt on every click, so the radio checks and the location list
-                // match the current filter and locations.
-                var flyout = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedLeft };
-                MenuItem Item(string label, string? id, string testId)
+        // A filter that is null or matches no known location shows the all-locations label.
+        var current =
+            ui.Locations.FirstOrDefault(l => l.Id == ui.LocationFilter)?.DisplayName
+            ?? KdsStrings.AllLocations;
+        // Declared first so the click handler can anchor the menu to the trigger itself.
+        Button? trigger = null;
+        trigger = Kit.Flat(
+                Kit.Text(current + " ▾", c.TextPrimary, 14),
+                c.Surface, c.Border, radius: 10, testId: "kds-location-select",
+                onClick: () =>
                 {
-                    // The All entry has a null id, so it is checked exactly when no filter is set.
-                    var mi = new MenuItem { Header = label, MinHeight = 48, ToggleType = MenuItemToggleType.Radio, IsChecked = ui.LocationFilter == id };
-                    mi.TestId(testId);
-                    // The All entry passes a null id to onPick.
-                    mi.Click += (_, _) => onPick(id!);
-                    return mi;
-                }
-                flyout.Items.Add(Item(KdsStrings.AllLocations, null, "kds-location-all"));
-                foreach (var loc in ui.Locations)
-                    flyout.Items.Add(Item(loc.DisplayName, loc.Id, "kds-location-" + loc.Id));
-                flyout.ShowAt(anchor);
-            }, minHeight: 48, minWidth: 48);
-        return anchor;
+                    // The menu is rebuilt on every click, so it always reflects the current
+                    // location list and filter.
+                    var flyout = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedLeft };
+                    // The all-locations entry carries a null id.
+                    flyout.Items.Add(Entry(KdsStrings.AllLocations, null, "kds-location-all"));
+                    foreach (var l in ui.Locations)
+                        flyout.Items.Add(Entry(l.DisplayName, l.Id, "kds-location-" + l.Id));
+                    flyout.ShowAt(trigger!);
+                },
+                minWidth: 48,
+                minHeight: 48);
+        return trigger;
+
+        // An entry is checked when its id equals the filter, so a null filter checks the
+        // all-locations entry.
+        MenuItem Entry(string label, string? id, string testId)
+        {
+            var item = new MenuItem
+            {
+                Header = label,
+                MinHeight = 48,
+                ToggleType = MenuItemToggleType.Radio,
+                IsChecked = ui.LocationFilter == id,
+            }.TestId(testId);
+            // For the all-locations entry, onPick receives null.
+            item.Click += (_, _) => onPick(id!);
+            return item;
+        }
     }
 
     /// <summary>Warning banner — the app is live but something needs attention (data stale, feed down).
@@ -82,6 +97,7 @@ public static class Chrome
             Kit.Text(icon, c.TextPrimary, 18),
             Kit.Gap(10),
             Kit.Text(title, color, 16, FontWeight.Bold),
+            // With a null hint the row ends at the title.
             hint == null ? null : Kit.Margin(Kit.Text(hint, c.TextMuted, 13, null, false, true), l: 10),
             onRetry == null ? null : Kit.Gap(12),
             onRetry == null ? null : Kit.Flat(Kit.Text(KdsStrings.Retry, c.TextPrimary, 14, FontWeight.Bold),
@@ -121,6 +137,7 @@ public static class Chrome
         if (ui.Source == KdsFeedSource.Snapshot && ui.Error == null)
             return BridgeBanner(c, ui, nowMs);
         // Live feed, errorless, but the data has grown stale since the last frame.
+        // The stale threshold depends on whether the live feed is on.
         if (LineFlags.IsDataStale(nowMs, ui.LastSyncAt, LineFlags.StaleAfterFor(ui.LiveFeed)) && ui.Error == null)
             return Banner(c, "🕑", KdsStrings.StaleData(KitchenLogic.FormatDuration(LineFlags.DataAgeMs(nowMs, ui.LastSyncAt) ?? 0)),
                 null, c.Warn, "kds-stale-banner", onRetry);
@@ -128,59 +145,82 @@ public static class Chrome
         return null;
     }
 
-    /// <summary>Snapshot-source banner — bridge name and last sync time; warns when the data is stale.</summary>
+    /// <summary>Bridge source banner with the bridge name and the last sync time. It warns
+    /// when the data has gone stale.</summary>
     private static Control BridgeBanner(KdsPalette c, KdsUi ui, long nowMs)
     {
-        // LastSyncAt is Unix milliseconds, shown as local HH:mm. A dash is shown when no sync has
-        // happened.
-        var time = ui.LastSyncAt is { } t ? DateTimeOffset.FromUnixTimeMilliseconds(t).ToLocalTime().ToString("HH:mm") : "—";
-        var meta = (ui.BridgeName ?? "—") + " · " + time;
-        // The snapshot threshold also depends on whether the bridge can reach the cloud, so it can
-        // differ from the live-feed threshold. The age falls back to 0 when DataAgeMs gives null.
-        if (LineFlags.IsDataStale(nowMs, ui.LastSyncAt, LineFlags.StaleAfterFor(ui.LiveFeed, true, ui.BridgeCloudReachable)))
-            return Banner(c, "🖧", KdsStrings.StaleData(KitchenLogic.FormatDuration(LineFlags.DataAgeMs(nowMs, ui.LastSyncAt) ?? 0)), meta, c.Warn, "kds-source-bridge");
-        // Fresh snapshot data shows the bridge name and time as the title in the calm sky colour.
-        // Neither bridge banner has a Retry button.
-        return Banner(c, "🖧", meta, null, c.Sky, "kds-source-bridge");
+        // Shows local wall-clock time, or a dash when there has never been a sync.
+        var t = ui.LastSyncAt is { } s
+            ? DateTimeOffset.FromUnixTimeMilliseconds(s).ToLocalTime().ToString("HH:mm")
+            : "—";
+        var hint = (ui.BridgeName ?? "—") + " · " + t;
+        // The bridge threshold also weighs whether the bridge can reach the cloud.
+        if (LineFlags.IsDataStale(
+                nowMs, ui.LastSyncAt,
+                LineFlags.StaleAfterFor(ui.LiveFeed, true, ui.BridgeCloudReachable)))
+            return Banner(
+                c,
+                "🖧",
+                KdsStrings.StaleData(
+                    KitchenLogic.FormatDuration(LineFlags.DataAgeMs(nowMs, ui.LastSyncAt) ?? 0)),
+                hint,
+                c.Warn,
+                "kds-source-bridge");
+        // When the data is fresh, the bridge name and sync time become the title in the sky
+        // colour.
+        return Banner(c, "🖧", hint, null, c.Sky, "kds-source-bridge");
     }
 
-    /// <summary>Full-height centered content.</summary>
+    /// <summary>The board's transient states share one layout: a stack centered in a transparent grid.</summary>
     public static Control Centered(string testId, params Control[] children)
     {
-        var col = Kit.Column(children);
-        col.HorizontalAlignment = FaLo.HorizontalAlignment.Center;
-        col.VerticalAlignment = FaLo.VerticalAlignment.Center;
-        // Each child is centred on its own, since a column otherwise stretches children across its
-        // width.
-        foreach (var ch in col.Children) ch.HorizontalAlignment = FaLo.HorizontalAlignment.Center;
-        // A transparent background, unlike none, makes the whole grid area hit-testable.
-        var grid = new UiaGrid { Background = Brushes.Transparent }.TestId(testId);
-        grid.Children.Add(col);
-        return grid;
+        var stack = Kit.Column(children);
+        stack.HorizontalAlignment = HorizontalAlignment.Center;
+        stack.VerticalAlignment = VerticalAlignment.Center;
+        // Each child is centred on its own line so narrow items are not stretched to the widest
+        // one.
+        foreach (Control child in stack.Children)
+            child.HorizontalAlignment = HorizontalAlignment.Center;
+        // A transparent background, unlike none, makes the whole grid hit-testable.
+        var placed = new UiaGrid { Background = Brushes.Transparent }.TestId(testId);
+        placed.Children.Add(stack);
+        return placed;
     }
 
+    /// <summary>Loading state: a spinner and a caption.</summary>
     public static Control Loading(KdsPalette c, string testId) =>
-        Centered(testId, new Spinner { Width = 40, Height = 40, Stroke = Kit.Brush(c.Sky) },
-            Kit.Gap(0, 16), Kit.Text(KdsStrings.Loading, c.TextMuted, 18, FontWeight.Medium));
-
-    /// <summary>The board's state-aware error: locations notice vs. genuine load error.</summary>
-    public static Control Error(KdsPalette c, KdsUi ui, string error, string testId, string retryId, Action onRetry) =>
-        ui.LocationsNotice != Garvora.Core.Staff.StaffLocationsEmpty.None
-            ? LocationsNotice(c, error, testId, retryId, onRetry)
-            : Error(c, error, testId, retryId, onRetry);
-
-    /// <summary>A valid "nothing assigned to you" state — still carries Retry since staff assignments
-    /// may have just changed.</summary>
-    public static Control LocationsNotice(KdsPalette c, string notice, string testId, string retryId, Action onRetry)
-    {
-        var noticeText = Kit.Text(notice, c.TextPrimary, 20, FontWeight.Bold, wrap: true);
-        noticeText.TextAlignment = TextAlignment.Center;
-        noticeText.MaxWidth = 560;
-        return Centered(testId,
-            Kit.Text("📍", c.TextPrimary, 48), Kit.Gap(0, 12), noticeText,
+        Centered(testId,
+            new Spinner { Width = 40, Height = 40, Stroke = Kit.Brush(c.Sky) },
             Kit.Gap(0, 16),
-            Kit.Flat(Kit.Text(KdsStrings.Retry, c.TextPrimary, 16, FontWeight.Bold), c.SurfaceAlt, c.Border, 12,
-                retryId, onRetry, new Thickness(28, 8), minWidth: 160, minHeight: 48));
+            Kit.Text(KdsStrings.Loading, c.TextMuted, 18, weight: FontWeight.Medium));
+
+    /// <summary>Offline or unreadable: retry in place.</summary>
+    public static Control Error(KdsPalette c, KdsUi ui, string error, string testId, string retryId, Action onRetry)
+    {
+        // With a locations notice, the error text is shown as the notice message rather than as a
+        // load error.
+        if (ui.LocationsNotice != StaffLocationsEmpty.None)
+            return LocationsNotice(c, error, testId, retryId, onRetry);
+        return Error(c, error, testId, retryId, onRetry);
+    }
+
+    /// <summary>Locations notice: the message and a retry button.</summary>
+    public static Control LocationsNotice(
+        KdsPalette c, string notice, string testId, string retryId, Action onRetry)
+    {
+        var message = Kit.Text(notice, c.TextPrimary, 20, weight: FontWeight.Bold, wrap: true);
+        message.TextAlignment = TextAlignment.Center;
+        message.MaxWidth = 560;
+        return Centered(
+            testId,
+            Kit.Text("📍", c.TextPrimary, 48),
+            Kit.Gap(0, 12),
+            message,
+            Kit.Gap(0, 16),
+            Kit.Flat(
+                Kit.Text(KdsStrings.Retry, c.TextPrimary, 16, weight: FontWeight.Bold),
+                c.SurfaceAlt, c.Border, radius: 12, retryId, onRetry,
+                new Thickness(28, 8), minWidth: 160, minHeight: 48));
     }
 
     public static Control Error(KdsPalette c, string error, string testId, string retryId, Action onRetry)
@@ -188,17 +228,25 @@ public static class Chrome
         var hint = Kit.Text(KdsStrings.LoadErrorHint, c.TextMuted, 14, wrap: true);
         hint.TextAlignment = TextAlignment.Center;
         hint.MaxWidth = 520;
-        // The raw error text sits under the generic hint in the faintest colour.
+
         var detail = Kit.Text(error, c.TextFaint, 12, wrap: true);
         detail.TextAlignment = TextAlignment.Center;
         detail.MaxWidth = 520;
-        return Centered(testId,
-            Kit.Text("⚠️", c.TextPrimary, 48), Kit.Gap(0, 12),
-            Kit.Text(KdsStrings.LoadError, c.Red, 22, FontWeight.Bold),
-            Kit.Gap(0, 4), hint, Kit.Gap(0, 4), detail,
+
+        return Centered(
+            testId,
+            Kit.Text("⚠️", c.TextPrimary, 48),
+            Kit.Gap(0, 12),
+            Kit.Text(KdsStrings.LoadError, c.Red, 22, weight: FontWeight.Bold),
+            Kit.Gap(0, 4),
+            hint,
+            Kit.Gap(0, 4),
+            detail,
             Kit.Gap(0, 16),
-            Kit.Flat(Kit.Text(KdsStrings.Retry, c.TextPrimary, 16, FontWeight.Bold), c.SurfaceAlt, c.Border, 12,
-                retryId, onRetry, new Thickness(28, 8), minWidth: 160, minHeight: 48));
+            Kit.Flat(
+                Kit.Text(KdsStrings.Retry, c.TextPrimary, 16, weight: FontWeight.Bold),
+                c.SurfaceAlt, c.Border, radius: 12, retryId, onRetry,
+                new Thickness(28, 8), minWidth: 160, minHeight: 48));
     }
 
     /// <summary>A calm "nothing to show" state that still carries context.</summary>
@@ -214,51 +262,77 @@ public static class Chrome
     }
 
     /// <summary>Modal confirmation overlaid on the grid (clicking the scrim cancels).</summary>
-    public static Control ConfirmOverlay(KdsPalette c, string title, string? message, string confirmLabel,
-        Color confirmColor, string testId, Action onConfirm, Action onDismiss)
+    public static Control ConfirmOverlay(
+        KdsPalette c,
+        string title,
+        string? message,
+        string confirmLabel,
+        Color confirmColor,
+        string testId,
+        Action onConfirm,
+        Action onDismiss)
     {
-        var msgCol = new StackPanel();
-        msgCol.Children.Add(Kit.Text(title, c.TextPrimary, 20, FontWeight.Bold, wrap: true));
-        if (message != null) msgCol.Children.Add(Kit.Margin(Kit.Text(message, c.TextMuted, 14, wrap: true), t: 8));
+        var contentStack = new StackPanel();
+        contentStack.Children.Add(Kit.Text(title, c.TextPrimary, 20, weight: FontWeight.Bold, wrap: true));
+        if (message is not null)
+        {
+            contentStack.Children.Add(Kit.Margin(Kit.Text(message, c.TextMuted, 14, wrap: true), top: 8));
+        }
 
-        // Two equal star columns with a 12 px gutter. Cancel stays in column 0 by default and
-        // Confirm goes to column 2.
+        // Two equal star columns split by a 12 px gutter. Cancel takes column 0 by default.
         var actions = new Grid { Margin = new Thickness(0, 20, 0, 0) };
-        actions.ColumnDefinitions.Add(new ColumnDefinition(1, GridUnitType.Star));
-        actions.ColumnDefinitions.Add(new ColumnDefinition(12, GridUnitType.Pixel));
-        actions.ColumnDefinitions.Add(new ColumnDefinition(1, GridUnitType.Star));
-        var cancel = Kit.Flat(Kit.Text(KdsStrings.Cancel, c.TextPrimary, 16, FontWeight.Bold), c.SurfaceAlt, null, 12,
-            testId + "-cancel", onDismiss);
-        cancel.IsCancel = true;
-        cancel.HorizontalAlignment = FaLo.HorizontalAlignment.Stretch;
-        var confirm = Kit.Flat(Kit.Text(confirmLabel, Colors.White, 16, FontWeight.Bold), confirmColor, null, 12,
-            testId + "-confirm", onConfirm);
-        confirm.HorizontalAlignment = FaLo.HorizontalAlignment.Stretch;
-        Grid.SetColumn(confirm, 2);
-        actions.Children.Add(cancel);
-        actions.Children.Add(confirm);
-        msgCol.Children.Add(actions);
+        actions.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(1, GridUnitType.Star)));
+        actions.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(12, GridUnitType.Pixel)));
+        actions.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(1, GridUnitType.Star)));
 
-        var card = Kit.Box(msgCol, c.Surface, 16, c.Border, 1, new Thickness(20));
-        card.TestId(testId);
-        card.MinWidth = 320;
-        card.MaxWidth = 460;
-        card.HorizontalAlignment = FaLo.HorizontalAlignment.Center;
-        card.VerticalAlignment = FaLo.VerticalAlignment.Center;
-        // Stops card presses from bubbling to the scrim, which would dismiss.
-        card.PointerPressed += (_, e) => e.Handled = true; // don't dismiss on the card
+        var cancelBtn = Kit.Flat(
+            Kit.Text(KdsStrings.Cancel, c.TextPrimary, 16, weight: FontWeight.Bold),
+            c.SurfaceAlt, null, radius: 12, testId: testId + "-cancel", onClick: onDismiss, minWidth: 48, minHeight: 48);
+        // Marks this as the dialog's cancel button.
+        cancelBtn.IsCancel = true;
+        cancelBtn.HorizontalAlignment = HorizontalAlignment.Stretch;
 
-        // Alpha 0x99 is 153 of 255, about 60% black.
-        var scrim = new Grid { Background = Kit.Brush(Color.FromArgb(0x99, 0, 0, 0)) };
-        scrim.Children.Add(card);
-        // Only presses that land on the bare scrim dismiss; presses inside the card are stopped by
-        // the card's handler and fail this check.
-        scrim.PointerPressed += (_, e) => { if (ReferenceEquals(e.Source, scrim)) onDismiss(); };
-        // Marked handled so Escape is not processed again further up the tree.
-        scrim.KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Escape) { e.Handled = true; onDismiss(); } };
-        // Focusing Cancel on load routes key events into the scrim, so its Escape handler fires
-        // without a click first.
-        scrim.Loaded += (_, _) => cancel.Focus();
+        var confirmBtn = Kit.Flat(
+            Kit.Text(confirmLabel, Colors.White, 16, weight: FontWeight.Bold),
+            confirmColor, null, radius: 12, testId: testId + "-confirm", onClick: onConfirm, minWidth: 48, minHeight: 48);
+        confirmBtn.HorizontalAlignment = HorizontalAlignment.Stretch;
+        Grid.SetColumn(confirmBtn, 2);
+
+        actions.Children.Add(cancelBtn);
+        actions.Children.Add(confirmBtn);
+        contentStack.Children.Add(actions);
+
+        var panel = Kit.Box(contentStack, c.Surface, radius: 16, color: c.Border, padding: new Thickness(20)).TestId(testId);
+        panel.MinWidth = 320;
+        panel.MaxWidth = 460;
+        panel.HorizontalAlignment = HorizontalAlignment.Center;
+        panel.VerticalAlignment = VerticalAlignment.Center;
+        // Presses inside the panel are marked handled so they never reach the scrim and dismiss
+        // it.
+        panel.PointerPressed += (_, e) => e.Handled = true;
+
+        var scrim = new Grid
+        {
+            Background = Kit.Brush(Color.FromArgb(0x99, 0x00, 0x00, 0x00)),
+        };
+        scrim.Children.Add(panel);
+        scrim.PointerPressed += (_, e) =>
+        {
+            // Only a press on the scrim itself, outside the panel, dismisses.
+            if (e.Source == scrim) onDismiss();
+        };
+        scrim.KeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Escape)
+            {
+                // Handled so Escape does not bubble further once the dialog has closed.
+                e.Handled = true;
+                onDismiss();
+            }
+        };
+        // Focus starts on Cancel, so keyboard input lands inside the overlay and a stray Enter
+        // does not confirm.
+        scrim.Loaded += (_, _) => cancelBtn.Focus();
         return scrim;
     }
 

@@ -1,7 +1,9 @@
 using Avalonia;
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Garvora.Kds.Board;
@@ -17,16 +19,20 @@ namespace Garvora.Kds.Ui;
 /// The KDS side panels: station focus, the board settings, the recall strip,
 /// the upcoming rail, and the 86 stop list.
 /// </summary>
-public static class Panels
+public static partial class Panels
 {
     /// <summary>
-    /// Shared frame for the side panels. Content taller than 356 px scrolls inside the box instead
-    /// of stretching the panel.
+    /// Caps the panel at 356 high and scrolls past that, so a long station, recall or settings list
+    /// cannot push the board off screen.
     /// </summary>
-    static Control PanelBox(KdsPalette c, Control content) =>
-        Kit.Box(new ScrollViewer { Content = content,
-            VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, MaxHeight = 356 },
-            c.Surface, 12, c.Border, Thickness: new Thickness(12));
+    private static Control PanelBox(KdsPalette c, Control content) =>
+        Kit.Box(
+            new ScrollViewer { Content = content, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, MaxHeight = 356 },
+            c.Surface,
+            12,
+            c.Border,
+            1,
+            new Thickness(12));
 
     /* === station focus === */
     public static Control Stations(KdsPalette c, KdsUi ui, KdsBoard board)
@@ -66,6 +72,8 @@ public static class Panels
 
         // An empty StationIds set means every station, so "All stations" is selected exactly when
         // nothing is picked. It is not an empty screen.
+        // While a preset is locked the station chips are feedback
+        // only — unlock first to narrow further.
         var chips = new List<Control>
         {
             Kit.Chip(c, KdsStrings.AllStations, ui.StationIds.Count == 0,
@@ -79,19 +87,26 @@ public static class Panels
     }
 
     /* === all-day totals === */
-    public static Control AllDay(KdsPalette c, KdsUi ui)
-    {
-        var body = ui.AllDay.Count == 0
-            ? (Control)Kit.Text(KdsStrings.AllDayEmpty, c.TextMuted, 13)
-            : Kit.Flow(ui.AllDay.Select(e => (Control)Kit.Box(Kit.Row(
+    public static Control AllDay(KdsPalette c, KdsUi ui) => PanelBox(
+        c,
+        ui.AllDay.Count == 0
+            ? Kit.Text(KdsStrings.AllDayEmpty, c.TextMuted, 13)
+            : Kit.Flow(ui.AllDay.Select(e => Kit.Box(
+                Kit.Row(
                     Kit.Text(LineFlags.FormatLineQtySuffixed(e.Qty, e.SoldByWeight), c.Warn, 14, FontWeight.Bold),
-                    Kit.Gap(6, 8),
+                    Kit.Gap(6),
                     Kit.Text(e.Name, c.TextPrimary, 13)),
-                c.SurfaceAlt, 8, c.Border, Thickness: new Thickness(12, 7))));
-        return PanelBox(c, body);
-    }
+                c.SurfaceAlt,
+                8,
+                c.Border,
+                1,
+                new Thickness(12, 7)))));
 
     /* === recall of bumped orders === */
+    /// <summary>
+    /// Elapsed time is nowMs minus BumpedAt, taken from one caller-supplied clock so every row in a
+    /// render agrees.
+    /// </summary>
     public static Control Recall(
         KdsPalette c,
         KdsUi ui,
@@ -426,6 +441,8 @@ public static class Panels
             Kit.Text(KdsStrings.AppearanceFromAdmin, c.TextFaint, 11, italic: true), 0, 10, 0, 8));
 
         var row = new WrapPanel();
+        // The right and bottom margins keep items apart both across and between wrapped lines of
+        // the WrapPanel.
         Control El(Control el) { el.Margin = new Thickness(0, 0, 20, 8); row.Children.Add(el); return el; }
         // Warn is limited to 1–120 minutes and late to 1–240. The callbacks read board.Ui.Settings
         // at click time, not the captured s, so other settings changed since this render are not
@@ -443,7 +460,11 @@ public static class Panels
             .TestId("kds-hidedone-toggle");
         AutomationNameOf(hide, KdsStrings.HideDoneItems);
         // An indeterminate IsChecked is written as false.
+        // Click fires only on user input, so setting IsChecked above stores nothing. Any click
+        // stores an explicit override, even one equal to the account value.
         hide.Click += (_, _) => board.UpdateSettings(board.Ui.Settings with { HideDoneOverride = hide.IsChecked == true });
+        // The chip is selected while no override exists; tapping it clears the override so the
+        // account value applies again.
         El(Kit.Row(
             hide,
             Kit.Gap(8, 8),
@@ -452,6 +473,9 @@ public static class Panels
 
         // Kiosk mode — this device shows the customer display instead of the
         // kitchen board.
+        // Kiosk lockdown sits next to the hide-done toggle. The hint
+        // stays visible after enabling so the admin isn't flipping
+        // this blind.
         var kiosk = new CheckBox { IsChecked = s.KioskMode,
             Content = Kit.Column(
                 Kit.Text(KdsStrings.KioskMode, c.TextPrimary, 13),
@@ -468,65 +492,95 @@ public static class Panels
         return PanelBox(c, wrap);
     }
 
-    static void AutomationNameOf(Control c, string name)
-        => Avalonia.Automation.AutomationProperties.SetName(c, name);
+    /// <summary>
+    /// Sets the accessible name that screen readers announce for the control.
+    /// </summary>
+    private static void AutomationNameOf(Control c, string name) =>
+        AutomationProperties.SetName(c, name);
 
     /* === display brightness: 0.05–1.0, or -1 to follow the system === */
-    static Control BrightnessRow(KdsPalette c, KdsSettings s, KdsBoard board)
+    private static Control BrightnessRow(KdsPalette c, KdsSettings s, KdsBoard board)
     {
-        // A negative brightness means follow the system. The slider then rests at 1 and the label
-        // shows a dash.
-        var on = s.Brightness >= 0;
-        // The cast truncates, so 0.35 shows "35%" and 0.999 shows "99%".
-        var value = Kit.Text(on ? $"{(int)(s.Brightness * 100)}%" : "—", c.TextPrimary, 13);
+        // A negative Brightness means follow the system; the label then shows a dash and the
+        // slider sits at full.
+        var inherited = s.Brightness < 0;
+        var value = Kit.Text(
+            inherited ? "—" : ((int)(s.Brightness * 100)) + "%",
+            c.TextPrimary,
+            13);
         value.MinWidth = 40;
-        Slider slider = new()
+        // The 0.05 minimum, repeated in both clamps below, keeps a stored brightness at 5% or
+        // more.
+        var slider = new Slider
         {
             Minimum = 0.05,
             Maximum = 1,
-            Value = on ? s.Brightness : 1,
+            Value = inherited ? 1 : s.Brightness,
             MinWidth = 220,
             VerticalAlignment = VerticalAlignment.Center,
-        };
-        slider.TestId("kds-brightness-slider");
+        }.TestId("kds-brightness-slider");
         AutomationNameOf(slider, KdsStrings.Brightness);
-
-        // Don't fire per-pixel while dragging — commit on release, but still
-        // follow the live value for the percentage label.
+        // A drag streams values, which would mean one full settings
+        // write per frame. Coalesce: the label shows every value; the
+        // board gets the final value on DragCompleted.
         var dragging = false;
-        // Commit clamps the value to 0.05–1 and stores it as a float.
-        void Commit() => board.UpdateSettings(
-            board.Ui.Settings with { Brightness = (float)(Math.Clamp(slider.Value, .05, 1)) });
-        // Thumb drag events are raised on the thumb inside the slider, so the handlers listen for
-        // Direct and Bubble routing.
-        slider.AddHandler(Thumb.DragStartedEvent, (_, _) => dragging = true,
-            Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble, false);
-        slider.AddHandler(Thumb.DragCompletedEvent, (_, _) => { dragging = false; Commit(); },
-            Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble, false);
-        // This handler is attached after the initial Value is set, so building the row never
-        // commits. Changes made outside a drag commit at once, and any such move leaves
-        // system-brightness mode.
+        // Clamps again in case the slider reports a value outside its range, and rebuilds from the
+        // board's current settings.
+        void Commit() => board.UpdateSettings(board.Ui.Settings with
+        {
+            Brightness = (float)Math.Clamp(slider.Value, 0.05, 1.0),
+        });
+        // The thumb's drag events come from inside the slider's template, so bubbling routes must
+        // be included to reach this handler.
+        slider.AddHandler(
+            Thumb.DragStartedEvent,
+            (_, _) => dragging = true,
+            RoutingStrategies.Direct | RoutingStrategies.Bubble,
+            false);
+        slider.AddHandler(
+            Thumb.DragCompletedEvent,
+            (_, _) =>
+            {
+                dragging = false;
+                Commit();
+            },
+            RoutingStrategies.Direct | RoutingStrategies.Bubble,
+            false);
+        // Attached after Value is set, so building the panel does not write settings. Keyboard or
+        // track-click changes commit at once; drag changes wait for DragCompleted.
         slider.ValueChanged += (_, e) =>
         {
-            value.Text = $"{(int)(Math.Clamp(e.NewValue, .05, 1) * 100)}%";
-            if (!dragging) Commit();
+            value.Text = ((int)(Math.Clamp(e.NewValue, 0.05, 1.0) * 100)) + "%";
+            if (!dragging)
+            {
+                Commit();
+            }
         };
 
-        // Docking order matters here: the label goes left, the value goes right, and the slider is
-        // added last so it fills the middle.
-        var dock = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
-        var labelRow = Kit.Row(
+        var row = new DockPanel
+        {
+            Margin = new Thickness(0, 8, 0, 0),
+        };
+        var left = Kit.Row(
             Kit.Text(KdsStrings.Brightness, c.TextMuted, 13),
-            Kit.Gap(8, 8),
-            Kit.Chip(c, KdsStrings.BrightnessSystem, !on, "kds-brightness-system", () => board.UpdateSettings(board.Ui.Settings with { Brightness = -1 })),
-            Kit.Gap(12, 8));
-        DockPanel.SetDock(labelRow, Dock.Left);
+            Kit.Gap(8),
+            Kit.Chip(
+                c,
+                KdsStrings.BrightnessSystem,
+                inherited,
+                "kds-brightness-system",
+                () => board.UpdateSettings(board.Ui.Settings with { Brightness = -1f }),
+                enabled: true),
+            Kit.Gap(12));
+        DockPanel.SetDock(left, Dock.Left);
         DockPanel.SetDock(value, Dock.Right);
         value.Margin = new Thickness(8, 0, 0, 0);
-        dock.Children.Add(labelRow);
-        dock.Children.Add(value);
-        dock.Children.Add(slider);
-        return dock;
+        // Order matters: the DockPanel's last child fills the remaining width, so the slider must
+        // be added after the docked label and value.
+        row.Children.Add(left);
+        row.Children.Add(value);
+        row.Children.Add(slider);
+        return row;
     }
 
     /// <summary>
@@ -539,7 +593,10 @@ public static class Panels
     {
         // The stepper starts from the override when one exists, otherwise from the inherited
         // value.
+        // Steps start from whatever is shown. With no override and an account value of 10, "–"
+        // stores an override of 9.
         var value = over ?? inherited;
+        // 48px touch targets, each with its own accessible name.
         Button Btn(string l, Action a) => Kit.Flat(
             Kit.Text(l, c.TextPrimary, 18, FontWeight.Bold),
             c.SurfaceAlt, null, 8, onClick: a, padding: new Thickness(0),

@@ -46,6 +46,11 @@ public sealed partial class TicketCardView : UiaBorder
     private Border? _etaBox;
     private long _etaDeadline;
     private Urgency? _level;
+    /// <summary>
+    /// What is currently pulsing (late header / whole card while
+    /// <c>PulseLate</c> is on) — set only after its transition is attached,
+    /// so stopping clears exactly what was started.
+    /// </summary>
     private Control? _pulseTarget;
     private bool _pulseDim;
     /// <summary>
@@ -136,6 +141,7 @@ public sealed partial class TicketCardView : UiaBorder
         _headerTexts.Clear();
         TestIdExtensions.TestId(this, "kds-ticket-" + ticket.OrderId);
 
+        // Card face radius per the station style.
         CornerRadius = new CornerRadius(RadiusOf(ap.CardRadius));
         // Clip the header fill to the card's own rounded shape: square header corners painting
         // outside the radius would otherwise show once the fill meets the border.
@@ -143,6 +149,8 @@ public sealed partial class TicketCardView : UiaBorder
 
         // Start and cooking counts use every item, including lines hidden by hide-done. The
         // actions row and the pending badge therefore do not change with that setting.
+        // Held items are not counted, so Start all appears only when something can actually be
+        // started.
         var startable = ticket.Items.Count(i => i.State == KitchenState.Queued && !i.Held);
         var cooking = ticket.Items.Count(KitchenLogic.IsCookingNow);
         // With hide-done in effect, ready and done lines are dropped from the rendered list only.
@@ -193,6 +201,7 @@ public sealed partial class TicketCardView : UiaBorder
             _headerTexts.Add(_timer);
             rightChips.Children.Add(_timer);
         }
+        // Cleared so Tick never writes into a timer left over from an earlier binding.
         else _timer = null;
         DockPanel.SetDock(rightChips, Dock.Right);
         headerLine1.Children.Add(rightChips);
@@ -361,6 +370,9 @@ public sealed partial class TicketCardView : UiaBorder
         {
             var actions = new Grid { Margin = new Thickness(8) };
             // Two columns: Start 1fr | Bump 2fr, with an 8px gap when Start shows.
+            // With Start all the grid is 1* | 8 px | 2*; without it, one column. Example: a 300 px
+            // card minus the 8 px margins gives 284. Minus the gap that leaves 276, so Start all
+            // gets 92 and Bump gets 184.
             if (startable > 0)
             {
                 actions.ColumnDefinitions.Add(new ColumnDefinition(1, GridUnitType.Star));
@@ -699,6 +711,8 @@ public sealed partial class TicketCardView : UiaBorder
         // A pinned ticket is never bumped from here. The host is told instead, and no confirmation
         // is shown.
         if (t.Pinned) { _host.PinnedBumpBlocked(t); return; }
+        // The callbacks capture t, so a confirmed bump applies to the ticket seen at request time
+        // even if the card has been rebound since.
         if (_ap.BumpRequiresConfirm)
             _host.Confirm(Strings.KdsStrings.BumpConfirm(t.HeaderNo), Strings.KdsStrings.BumpConfirmHint,
                 Strings.KdsStrings.BumpTicket, _c.Accent,
@@ -732,16 +746,24 @@ public sealed partial class TicketCardView : UiaBorder
         }
     }
 
+    /// <param name="force">
+    /// true ⇒ rebuild the face even at the same level (tint/pulse style may
+    /// have changed). The Tick path passes <see langword="false"/> so the
+    /// late pulse is not torn down while the urgency level stays the same.
+    /// </param>
     private void ApplyUrgency(bool force, long? nowMs = null)
     {
         var t = _ticket;
         if (t is null || _header is null) return;
         var c = _c;
+        // The Selected setter passes no time, so the current UTC clock is used.
         var now = nowMs ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var level = KitchenLogic.TicketUrgency(now, t, KitchenLogic.EffectiveWarnMin(_settings, _ap),
             KitchenLogic.EffectiveLateMin(_settings, _ap));
         // Paint only on level change — regular ticks must not cancel the pulse's 900ms opacity
         // transition by re-setting the same colors.
+        // Any colour or flag change has to come through a forced call
+        // (Bind or Selected).
         if (!force && level == _level) return;
         _level = level;
 
@@ -767,6 +789,7 @@ public sealed partial class TicketCardView : UiaBorder
         foreach (var tb in _headerTexts) tb.Foreground = Kit.Brush(headerText);
         // Late tickets pulse with a ~0.9s opacity oscillation; reduce motion keeps the steady
         // late colour as the cue. With a header tint only the header pulses, else the whole card.
+        // ReduceMotion is static, so it applies to every card.
         var pulse = level == Urgency.Late && _ap.PulseLate && !ReduceMotion;
         // Under a header tint only the header pulses, so the item rows stay steady. Under any
         // other tint the whole card pulses.
@@ -940,6 +963,7 @@ public sealed partial class TicketCardView : UiaBorder
                 enote.Removal ? c.Late : c.NoteText, c.Sp(14), FontWeight.Bold, wrap: true), "kds-item-note-" + ticket.OrderId + "-" + item.Key));
 
         // Cooking-time annotation under the line
+        // The "is > 0" test skips null, zero and negative cooking times.
         if (appearance.ShowCookingTime && item.CookingTime is > 0)
             info.Children.Add(Kit.Text($"⏱ {item.CookingTime} {Strings.KdsStrings.MinutesSuffix}", c.TextMuted, c.Sp(10)));
 
@@ -984,6 +1008,8 @@ public sealed partial class TicketCardView : UiaBorder
             row.Children.Add(stateLabel);
         }
 
+        // LastChildFill fills with the last child added. The body must be added after the badge
+        // and the state label so it takes the remaining width.
         row.Children.Add(info);
         var rowFill = item.State == KitchenState.Cooking ? c.Prep : Colors.Transparent;
         // Tappable rows are a 48px-high button stretched across the card; others are a plain box.
@@ -997,6 +1023,8 @@ public sealed partial class TicketCardView : UiaBorder
             button.HorizontalContentAlignment = HorizontalAlignment.Stretch;
             line = button;
         }
+        // Non-tappable rows keep the same padding and test id as tappable ones, so the layout and
+        // test lookups match.
         else
         {
             line = TestIdExtensions.TestId(Kit.Box(row, rowFill, 0, padding: new Thickness(padX, padY, padX, padY)),
