@@ -26,6 +26,7 @@ public static class CloudServer
         MapSignIn(app, state);
         MapData(app, state);
         MapLive(app, state);
+        app.MapStations(state);
         app.MapPost("/v1/telemetry/errors", async (HttpRequest req) =>
             await JsonNode.ParseAsync(req.Body) is JsonObject report
                 ? Results.Json(state.AddError(report), statusCode: 202)

@@ -19,6 +19,7 @@
 //   GET  /v1/kds/live          * WebSocket: {"type":"hello","version":n}, then {"type":"changed","version":n,"topic":t}
 //   POST /v1/telemetry/errors    stores one JSON error report -> 202 {id}
 //   GET  /v1/telemetry/errors    {reports:[{id, receivedAtMs, report}]}
+//   station registration, revoke, signed station feed, commands and cook PINs: see StationRoutes.cs
 
 using Garvora.Cloud.StandIn;
 

@@ -1,20 +1,22 @@
 using Garvora.Auth.Session;
+using Garvora.Sync.Autonomy;
 
 namespace Garvora.Kds.Repo;
 
 /// <summary>
 /// Whose data the board reads: the signed-in person's account, or, while the board runs as a station
-/// with no person signed in, the station's. The station half (its owner from the station binding)
-/// comes with the station itself; until then a station-mode board has no account to read as.
+/// with no person signed in, the station's: the owner it was registered for.
 /// </summary>
 public sealed class KdsStationAccount
 {
     private readonly SessionManager _sessions;
+    private readonly Func<KdsStation?> _station;
     private readonly Func<bool> _stationMode;
 
-    public KdsStationAccount(SessionManager sessions, Func<bool> stationMode)
+    public KdsStationAccount(SessionManager sessions, Func<KdsStation?> station, Func<bool> stationMode)
     {
         _sessions = sessions;
+        _station = station;
         _stationMode = stationMode;
     }
 
@@ -23,5 +25,5 @@ public sealed class KdsStationAccount
 
     /// <summary>The account id the reads are for; null when there is none (they then fail as 401).</summary>
     public Task<string?> AccountIdAsync(CancellationToken ct = default) =>
-        StationMode ? Task.FromResult<string?>(null) : _sessions.CurrentUserSubAsync(ct);
+        StationMode ? Task.FromResult(_station()?.Binding?.OwnerId) : _sessions.CurrentUserSubAsync(ct);
 }

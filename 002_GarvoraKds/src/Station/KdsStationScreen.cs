@@ -35,7 +35,7 @@ public sealed class KdsStationScreen : UiaGrid
         };
 
         var body = new StackPanel();
-        body.Children.Add(Margin(Text("🖥  " + labels.Title, c.TextPrimary, size: 22,
+        body.Children.Add(Kit.Margin(Text("🖥  " + labels.Title, c.TextPrimary, size: 22,
             weight: Avalonia.Media.FontWeight.Bold), 0, 0, 0, 10));
         foreach (var line in KdsStationLines.Of(view, labels))
         {
@@ -46,12 +46,12 @@ public sealed class KdsStationScreen : UiaGrid
                 KdsStationLines.Tone.Late => c.Late,
                 _ => c.TextMuted
             };
-            var block = Margin(Text(line.Text, color, size: 15, wrap: true), 0, 0, 0, 10);
+            var block = Kit.Margin(Text(line.Text, color, size: 15, wrap: true), 0, 0, 0, 10);
             body.Children.Add(Box(block, Avalonia.Media.Colors.Transparent).TestId(line.Tag));
         }
         if (view.Error is { } error)
         {
-            var block = Margin(Text(KdsStationLines.ErrorText(error, labels), c.Late,
+            var block = Kit.Margin(Text(KdsStationLines.ErrorText(error, labels), c.Late,
                 size: 14, wrap: true), 0, 0, 0, 10);
             body.Children.Add(Box(block, Avalonia.Media.Colors.Transparent).TestId("kds-station-error"));
         }
@@ -93,7 +93,7 @@ public sealed class KdsStationScreen : UiaGrid
         var b = Flat(Text(text, primary ? c.Bg : c.TextPrimary, size: 15, weight: Avalonia.Media.FontWeight.SemiBold),
             primary ? c.Accent : c.SurfaceAlt, c.Border, 10, testId, onClick,
             new Thickness(16, 10, 16, 10), minHeight: 48, minWidth: 48);
-        return Margin(b, 0, 0, 10, 0);
+        return Kit.Margin(b, 0, 0, 10, 0);
     }
 
     /// <summary>Кнопка станции для шапки. Красная, когда станция отозвана или отклонена.</summary>
