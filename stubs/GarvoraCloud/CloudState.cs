@@ -106,7 +106,12 @@ public sealed class CloudState
         {
             var stop = new JsonObject();
             foreach (var (loc, ids) in _stop) stop[loc] = new JsonArray(ids.Select(i => (JsonNode)i).ToArray());
-            return new JsonObject { ["items"] = _seed["menu"]?.DeepClone() ?? new JsonArray(), ["stopList"] = stop };
+            return new JsonObject
+            {
+                ["items"] = _seed["menu"]?.DeepClone() ?? new JsonArray(),
+                ["categories"] = _seed["categories"]?.DeepClone() ?? new JsonArray(),
+                ["stopList"] = stop,
+            };
         }
     }
 

@@ -12,7 +12,7 @@
 //                                -> {id_token, refresh_token, expires_in, user}
 //   GET  /v1/locations         * {locations:[{id,name,address,timeZone,stations:[{id,name}]}]}
 //   GET  /v1/kds/orders        * {version, orders:[...]} with an ETag; If-None-Match -> 304
-//   GET  /v1/kds/menu          * {items:[...], stopList:{locationId:[menuItemId]}}
+//   GET  /v1/kds/menu          * {items:[...], categories:[{id,name}], stopList:{locationId:[menuItemId]}}
 //   GET  /v1/kds/settings      * the KDS settings document
 //   POST /v1/kds/commands      * {installationId, commands:[{id,kind,orderId?,itemId?,locationId?,set}]}
 //                                kinds: order.set, item.set, stop.set, settings.set -> {applied, rejected, version}

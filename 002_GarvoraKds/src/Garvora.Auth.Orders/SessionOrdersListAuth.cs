@@ -9,9 +9,6 @@ public interface IOrdersListAuth
 
     /// <summary>The token for the next request; null when there is no one to fetch as.</summary>
     Task<string?> TokenAsync(CancellationToken ct);
-
-    /// <summary>Names the account the list belongs to, so cached lists of two accounts never mix.</summary>
-    Task<string?> AccountAsync(CancellationToken ct);
 }
 
 /// <summary>The orders list fetched as the signed-in person.</summary>
@@ -20,6 +17,4 @@ public sealed class SessionOrdersListAuth(SessionManager sessions) : IOrdersList
     public string ApiBase => sessions.Brand.ApiBase;
 
     public Task<string?> TokenAsync(CancellationToken ct) => sessions.CurrentIdTokenAsync(ct);
-
-    public Task<string?> AccountAsync(CancellationToken ct) => sessions.CurrentUserSubAsync(ct);
 }

@@ -1,6 +1,7 @@
 using Garvora.Auth.Session;
 using Garvora.Core.Platform;
 using Garvora.Core.Support;
+using Garvora.Platform.Linux;
 
 namespace Garvora.Auth.UI;
 
@@ -11,7 +12,7 @@ public sealed record SocialSignIn(string Scheme, string ClientId)
     public string RedirectUri => Scheme + "://auth";
 }
 
-/// <summary>Builds an app's sign-in services over its directories: the secret store under the state
+/// <summary>Builds an app's sign-in services over its layout: the secret store under the state
 /// directory, the cache under the cache directory.</summary>
 public static class GarvoraAuthApp
 {
@@ -20,12 +21,12 @@ public static class GarvoraAuthApp
     /// <paramref name="openBrowser"/> null opens the sign-in page with xdg-open.
     /// </summary>
     public static (AuthServices Services, AuthGateway Gateway) Create(
-        string stateDir, string cacheDir, SocialSignIn social, ICoreLog log, Action<string>? openBrowser)
+        LinuxAppLayout layout, SocialSignIn social, ICoreLog log, Action<string>? openBrowser)
     {
-        var secrets = new FileSecretStore(Path.Combine(stateDir, "secrets"));
+        var secrets = new FileSecretStore(Path.Combine(layout.State, "secrets"));
         var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
         var sessions = new SessionManager(secrets, http, log);
-        var cache = new AuthCache(Path.Combine(cacheDir, "auth"));
+        var cache = new AuthCache(Path.Combine(layout.Cache, "auth"));
         var gateway = new AuthGateway(sessions, secrets, cache, http, social, log, openBrowser);
         var services = new AuthServices
         {

@@ -1,6 +1,7 @@
 using Garvora.Auth;
 using Garvora.Auth.Session;
 using Garvora.Core.Support;
+using Garvora.Platform.Linux;
 
 namespace Garvora.Sync;
 
@@ -42,9 +43,9 @@ public sealed class SyncRuntime : IDisposable
     private readonly SessionManager _sessions;
 
     /// <param name="app">The app's name: the journal's file and the backend route (<c>/v1/{app}/commands</c>).</param>
-    /// <param name="dataDir">The app's data directory: installation id and journal live under it.</param>
+    /// <param name="data">The app's data directory: installation id and journal live under it.</param>
     /// <param name="installationId">A fixed id; null keeps the one stored in the data directory (made once).</param>
-    /// <param name="journalDir">Where the journal goes; null: <c>{dataDir}/sync</c>.</param>
+    /// <param name="journalDir">Where the journal goes; null: <c>{data}/sync</c>.</param>
     /// <param name="batchSize">Commands per delivery; null: 50.</param>
     /// <param name="delivered">Told the ids the backend applied.</param>
     /// <param name="refused">Told a command the backend refused for good, and why.</param>
@@ -53,7 +54,7 @@ public sealed class SyncRuntime : IDisposable
     /// <param name="transport">Builds the delivering transport around the person's; null: the person's alone.</param>
     public SyncRuntime(
         string app,
-        string dataDir,
+        LinuxDataDir data,
         ICloudStorage storage,
         SessionManager sessions,
         string appVersion,
@@ -69,12 +70,12 @@ public sealed class SyncRuntime : IDisposable
     {
         log ??= NullCoreLog.Instance;
         _sessions = sessions;
-        InstallationId = installationId ?? StoredInstallationId(dataDir);
+        InstallationId = installationId ?? StoredInstallationId(data.Root);
         var signals = new SignalsTransport(storage, app, appVersion, () => InstallationId);
         Transport = transport?.Invoke(signals) ?? signals;
         try
         {
-            Journal = new SyncJournal(Path.Combine(journalDir ?? Path.Combine(dataDir, "sync"), app + "-journal.jsonl"));
+            Journal = new SyncJournal(Path.Combine(journalDir ?? Path.Combine(data.Root, "sync"), app + "-journal.jsonl"));
             Engine = new SyncEngine(Journal, Transport, retryMs, batchSize ?? 50, log);
             if (delivered != null) Engine.Delivered += delivered;
             if (refused != null) Engine.Refused += refused;

@@ -4,6 +4,7 @@ using Garvora.Auth;
 using Garvora.Auth.UI;
 using Garvora.Cloud.StandIn;
 using Garvora.Core.Support;
+using Garvora.Platform.Linux;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -66,10 +67,12 @@ public sealed class CloudEnv : IAsyncDisposable
         _app = null;
     }
 
+    /// <summary>The app's directories in this world, from the XDG variables as the app finds them.</summary>
+    public LinuxAppLayout Layout => LinuxAppLayout.FromEnvironment("garvora-kds");
+
     /// <summary>The app's sign-in services over this world's directories (a fresh start each call).</summary>
     public (AuthServices Services, AuthGateway Gateway) Auth() =>
-        GarvoraAuthApp.Create(State, Path.Combine(Root, "cache", "garvora-kds"), new SocialSignIn("garvora-kds", "kds"),
-            NullCoreLog.Instance, _ => { });
+        GarvoraAuthApp.Create(Layout, new SocialSignIn("garvora-kds", "kds"), NullCoreLog.Instance, _ => { });
 
     /// <summary>Does what the person does in the browser: submits the sign-in page; answers the link it redirects to.</summary>
     public async Task<Uri> SignInLinkAsync(AuthGateway gateway, string password = "garvora")

@@ -10,7 +10,7 @@ namespace Garvora.Kds.Tests.Cloud;
 public sealed class SyncTests
 {
     private static SyncRuntime Runtime(CloudEnv env, AuthServices auth, Action<SyncCommand, string>? refused = null) =>
-        new("kds", env.Data, auth.Storage, auth.Sessions, "1.0.0", null, null, null, null, null, refused, null, 100, null);
+        new("kds", env.Layout.Data, auth.Storage, auth.Sessions, "1.0.0", null, null, null, null, null, refused, null, 100, null);
 
     private static JsonNode? Item(CloudEnv env, string orderId, string itemId) =>
         env.Backend.Orders()["orders"]!.AsArray().First(o => (string)o!["id"]! == orderId)!["items"]!.AsArray()
