@@ -10,7 +10,6 @@ using Garvora.Kds.Kitchen;
 using Garvora.Kds.Precision;
 using Garvora.Kds.Repo;
 using Garvora.Kds.Strings;
-using Garvora.UI.Avalonia.Theme;
 using Garvora.UI.Controls;
 using System.Text.Json;
 

@@ -10,7 +10,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Garvora.Kds;
-using Garvora.Core.Net;
 using Garvora.Kds.Board;
 using Garvora.Kds.Data;
 using Garvora.Kds.Kitchen;
@@ -210,6 +209,16 @@ public sealed class KdsShell : Grid
 
     public void ConfirmSignOut() => Confirm(KdsStrings.SignOutConfirm, KdsStrings.SignOutConfirmHint, KdsStrings.SignOut,
         _palette.Red, "kds-signout-confirm", () => _signOut());
+
+    /// <summary>The station-set sheet from the toolbar chip: a pick runs the station on that set
+    /// (null: all stations); Cancel, the scrim or Escape just close it.</summary>
+    public void OpenStationSetSheet(KdsSetSwitch sw) =>
+        _dialog.Content = Chrome.StationSetSheet(_palette, sw, setId =>
+        {
+            // Closed before the switch, as in Confirm, so keys reach the views again at once.
+            CloseDialog();
+            _board.SwitchStationSet(setId);
+        }, CloseDialog);
 
     // ─── keys ───────────────────────────────────────────────────────────────
 
