@@ -241,7 +241,7 @@ public sealed partial class KdsBoard
         {
             _servingItem = item;
             _serving = ServingOf(item);
-            load = _menuDoc == null;
+            load = _menu == null;
         }
         if (load) Request(Topics.Menu);
         Rebuild();

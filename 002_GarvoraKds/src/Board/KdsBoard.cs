@@ -12,13 +12,6 @@ using static Garvora.Kds.Board.KdsOrderDocs;
 
 namespace Garvora.Kds.Board;
 
-/// <summary>Where the board reads each document; built from the repositories it is handed.</summary>
-internal sealed record KdsBoardSources(
-    Func<CancellationToken, Task<JsonObject>> Orders,
-    Func<CancellationToken, Task<IReadOnlyList<KdsLocation>>> Locations,
-    Func<CancellationToken, Task<JsonObject>> Menu,
-    Func<CancellationToken, Task<JsonObject>> Settings);
-
 /// <summary>
 /// The board both views draw: it loads the orders (as the person, or as the station with its kept
 /// snapshot), the locations, the menu and the account's KDS settings, reloads on the live socket's
@@ -37,13 +30,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
     internal const int ReceiveConfirmMs = 10_000;
     internal const int RecallMax = 30;
 
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
-    {
-        Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase) },
-    };
-
     private readonly KdsBoardDeps _deps;
-    private readonly KdsBoardSources _sources;
     private readonly object _gate = new();
     private readonly Timer _timer;
     private readonly CancellationTokenSource _life = new();
@@ -52,9 +39,11 @@ public sealed partial class KdsBoard : IAsyncDisposable
 
     // ── loaded documents (under _gate) ──
     private JsonObject? _ordersDoc;
-    private JsonObject? _menuDoc;
+    private KitchenMenu? _menu;
     private JsonObject? _settingsDoc;
+    private KdsAppearance _appearance = KdsAppearance.Default;
     private IReadOnlyList<KdsLocation> _locations = [];
+    private IReadOnlyList<KdsKitchenStation> _stations = [];
     private readonly List<PendingWrite> _pending = new();
     private long _epoch;
     private int _generation;
@@ -122,14 +111,9 @@ public sealed partial class KdsBoard : IAsyncDisposable
         public long? DeliveredEpoch { get; set; }
     }
 
-    public KdsBoard(KdsBoardDeps deps) : this(deps, SourcesOf(deps))
-    {
-    }
-
-    internal KdsBoard(KdsBoardDeps deps, KdsBoardSources sources)
+    public KdsBoard(KdsBoardDeps deps)
     {
         _deps = deps;
-        _sources = sources;
         var prefs = deps.Prefs;
         _settings = prefs.Get<KdsSettings>("board.settings") ?? new KdsSettings();
         _sound = prefs.Get<KdsSoundPrefs>("board.sound") ?? new KdsSoundPrefs();
@@ -163,15 +147,6 @@ public sealed partial class KdsBoard : IAsyncDisposable
     public event Action<KdsUi>? Changed;
 
     public event Action<WsState>? SocketStateChanged;
-
-    /// <summary>The repositories have not been written yet (issue 5); until they are, a board built from
-    /// the host's deps reads nothing and says so.</summary>
-    private static KdsBoardSources SourcesOf(KdsBoardDeps deps)
-    {
-        static Task<T> Missing<T>() => Task.FromException<T>(new InvalidOperationException("no repositories to read from"));
-        return new KdsBoardSources(_ => Missing<JsonObject>(), _ => Missing<IReadOnlyList<KdsLocation>>(),
-            _ => Missing<JsonObject>(), _ => Missing<JsonObject>());
-    }
 
     private static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
@@ -250,8 +225,9 @@ public sealed partial class KdsBoard : IAsyncDisposable
         catch (Exception e) { _deps.Log.Warn("board", "who is signed in", e); }
         var station = sub == null && _deps.StationFeed != null && _deps.StationActive();
 
-        JsonObject? orders = null, menu = null, settings = null;
-        IReadOnlyList<KdsLocation>? locations = null;
+        JsonObject? orders = null, settings = null;
+        KitchenMenu? menu = null;
+        KdsLocationList? locations = null;
         string? error = null, locationsError = null;
         long? syncAt = null;
         if (station)
@@ -272,14 +248,20 @@ public sealed partial class KdsBoard : IAsyncDisposable
         }
         else
         {
-            var ordersTask = topics.HasFlag(Topics.Orders) ? _sources.Orders(ct) : null;
-            var locationsTask = topics.HasFlag(Topics.Locations) ? _sources.Locations(ct) : null;
-            var menuTask = topics.HasFlag(Topics.Menu) ? _sources.Menu(ct) : null;
-            var settingsTask = topics.HasFlag(Topics.Settings) ? _sources.Settings(ct) : null;
+            var ordersTask = topics.HasFlag(Topics.Orders) ? _deps.Orders.LoadAsync(ct) : null;
+            var locationsTask = topics.HasFlag(Topics.Locations) ? _deps.Locations.LoadAsync(ct) : null;
+            var menuTask = topics.HasFlag(Topics.Menu) ? _deps.Menu.LoadAsync(ct) : null;
+            var settingsTask = topics.HasFlag(Topics.Settings) ? _deps.Settings.LoadAsync(ct) : null;
             try
             {
-                if (ordersTask != null) orders = await ordersTask.ConfigureAwait(false);
-                syncAt = Now();
+                if (ordersTask != null)
+                {
+                    var read = await ordersTask.ConfigureAwait(false);
+                    orders = read.Doc;
+                    // A copy kept on this screen stands in for the backend: shown, with the age of the last live read.
+                    if (read.Live) syncAt = Now();
+                    else error = _deps.Texts.ErrorNetwork;
+                }
             }
             catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
             {
@@ -296,7 +278,14 @@ public sealed partial class KdsBoard : IAsyncDisposable
             {
                 _deps.Log.Warn("board", "menu", e);
             }
-            try { if (settingsTask != null) settings = await settingsTask.ConfigureAwait(false); }
+            try
+            {
+                if (settingsTask != null && await settingsTask.ConfigureAwait(false) is { } read)
+                {
+                    settings = read.Doc;
+                    _appearance = read.Appearance;
+                }
+            }
             catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 _deps.Log.Warn("board", "settings", e);
@@ -314,13 +303,14 @@ public sealed partial class KdsBoard : IAsyncDisposable
             _loading = false;
             if (locations != null)
             {
-                _locations = locations;
-                _notice = locations.Count == 0 ? StaffLocationsEmpty.NotAssigned : StaffLocationsEmpty.None;
+                _locations = locations.Locations.Select(l => new KdsLocation(l.Id, l.Name)).ToList();
+                _stations = locations.Stations;
+                _notice = locations.Notice;
             }
-            _error = error ?? (_notice != StaffLocationsEmpty.None ? _deps.Texts.StaffNoLocations : locationsError);
+            _error = error ?? (locations is { Locations.Count: 0 } ? _deps.Texts.StaffNoLocations : locationsError);
             if (menu != null)
             {
-                _menuDoc = menu;
+                _menu = menu;
                 if (_servingItem is { } item) _serving = ServingOf(item);
             }
             if (settings != null) ApplySettings(settings);
@@ -329,7 +319,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
                 // Writes the backend had applied before this load began are in it now.
                 _pending.RemoveAll(p => p.DeliveredEpoch is { } at && at <= epoch);
                 _ordersDoc = orders;
-                if (syncAt != null && error == null || _lastSync == null) _lastSync = syncAt;
+                if (syncAt != null) _lastSync = syncAt;
                 beep = TakeArrivals(Now());
             }
             if (station || topics.HasFlag(Topics.Orders)) SettleReceives(orders != null);
@@ -408,18 +398,17 @@ public sealed partial class KdsBoard : IAsyncDisposable
         return doc;
     }
 
-    private JsonObject? MenuItem(string id) =>
-        (_menuDoc?["items"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(i => Str(i, "id") == id);
+    private JsonObject? MenuItem(string id) => _menu?.Items.GetValueOrDefault(id);
 
     private KitchenCard? CardOf(string productId)
     {
         if (MenuItem(productId)?["card"] is not JsonObject card) return null;
-        try { return card.Deserialize<KitchenCard>(Json); }
+        try { return card.Deserialize<KitchenCard>(KdsSettingsRepository.Json); }
         catch (JsonException) { return null; }
     }
 
     private KdsServingView ServingOf(TicketItem item) =>
-        new(item.Name, item.Quantity, item.ProductId == null ? null : CardOf(item.ProductId), _menuDoc == null);
+        new(item.Name, item.Quantity, item.ProductId == null ? null : CardOf(item.ProductId), _menu == null);
 
     private static IReadOnlyList<KdsStationPreset> PresetsOf(JsonObject? settings) =>
         (settings?["presets"] as JsonArray)?.OfType<JsonObject>().Where(p => Str(p, "id") != null)
@@ -439,13 +428,6 @@ public sealed partial class KdsBoard : IAsyncDisposable
     private static int Minutes(string? hhmm) =>
         TimeOnly.TryParse(hhmm, System.Globalization.CultureInfo.InvariantCulture, out var t) ? t.Hour * 60 + t.Minute : 0;
 
-    private KdsAppearance Appearance()
-    {
-        if (_settingsDoc == null) return KdsAppearance.Default;
-        try { return _settingsDoc.Deserialize<KdsAppearance>(Json) ?? KdsAppearance.Default; }
-        catch (JsonException) { return KdsAppearance.Default; }
-    }
-
     private KdsUi Compute(long now)
     {
         var orders = Orders(Merged());
@@ -453,7 +435,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
         // A remembered location that isn't loaded (yet, or any more) shows every location.
         var filter = _locationFilter != null && locs.Any(l => l.Id == _locationFilter) ? _locationFilter : null;
         bool Here(JsonObject o) => filter == null || Str(o, "locationId") == filter;
-        var stations = locs.Where(l => filter == null || l.Id == filter).SelectMany(l => l.Stations).ToList();
+        var stations = _stations.Where(s => filter == null || s.LocationId == filter).ToList();
         var presets = PresetsOf(_settingsDoc);
         var locked = presets.FirstOrDefault(p => p.Id == _lockedPresetId);
         var sets = _stationMode ? SetsOf(_settingsDoc) : [];
@@ -482,7 +464,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
         var stopRows = stopLocation == null ? [] : StopRows(stopLocation);
         var lead = StrList(_settingsDoc?["leadStations"]);
         var leads = stationIds.Count == 0 || lead.Count == 0 || lead.Any(stationIds.Contains);
-        var leadNames = lead.Select(id => locs.SelectMany(l => l.Stations).FirstOrDefault(s => s.Id == id)?.Name ?? id).ToList();
+        var leadNames = lead.Select(id => _stations.FirstOrDefault(s => s.Id == id)?.Name ?? id).ToList();
         var scheme = _settingsDoc == null ? null : Str(_settingsDoc, "schemeVersion");
 
         return new KdsUi
@@ -525,7 +507,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
             Serving = _serving,
             KitchenMsgPending = _msgPending.Values.ToHashSet(),
             Settings = _settings,
-            Appearance = Appearance(),
+            Appearance = _appearance,
             Mode = _mode,
             Sound = _sound,
             SoundOn = _soundOn,
@@ -542,21 +524,12 @@ public sealed partial class KdsBoard : IAsyncDisposable
     /// <summary>The location whose stop list the panel edits: the chosen one, or the only one.</summary>
     private string? StopLocation(string? filter) => filter ?? (_locations.Count == 1 ? _locations[0].Id : null);
 
-    /// <summary>The menu with the stop list of <paramref name="location"/>, unconfirmed stops laid over.</summary>
+    /// <summary>The stop list of <paramref name="location"/> with this screen's unconfirmed stops laid over.</summary>
     private IReadOnlyList<KdsStopRow> StopRows(string location)
     {
-        var entries = (_menuDoc?["stopList"] as JsonObject)?[location] as JsonArray;
-        var outIds = entries?.Select(e => e is JsonObject o ? Str(o, "id") : e?.GetValue<string>()).OfType<string>().ToHashSet() ?? [];
-        var managerOnly = entries?.OfType<JsonObject>().Where(o => Bool(o, "managerOnly")).Select(o => Str(o, "id")).OfType<string>().ToHashSet() ?? [];
-        foreach (var p in _pending.Where(p => p.Command.Kind == SyncKinds.StopSet && p.Command.LocationId == location))
-        {
-            if (Bool(p.Command.Set, "out")) outIds.Add(p.Command.ItemId!);
-            else outIds.Remove(p.Command.ItemId!);
-        }
-        return (_menuDoc?["items"] as JsonArray)?.OfType<JsonObject>().Where(i => Str(i, "id") != null)
-            .Select(i => new KdsStopRow(Str(i, "id")!, Str(i, "name") ?? _deps.Texts.DeletedItem,
-                Str(i, "categoryName") ?? Str(i, "categoryId") ?? "", outIds.Contains(Str(i, "id")!), managerOnly.Contains(Str(i, "id")!)))
-            .OrderBy(r => r.Name, StringComparer.CurrentCulture).ToList() ?? [];
+        var stops = _pending.Where(p => p.Command.Kind == SyncKinds.StopSet && p.Command.LocationId == location)
+            .GroupBy(p => p.Command.ItemId!).ToDictionary(g => g.Key, g => Bool(g.Last().Command.Set, "out"));
+        return _menu?.StopRows(location).Select(r => stops.TryGetValue(r.Id, out var o) ? r with { Out = o } : r).ToList() ?? [];
     }
 
     /// <summary>Orders still being typed at the waiters' terminals, when the feed carries them.</summary>
@@ -672,8 +645,11 @@ public sealed partial class KdsBoard : IAsyncDisposable
         lock (_gate)
         {
             _generation++;
-            _ordersDoc = _menuDoc = _settingsDoc = null;
+            _ordersDoc = _settingsDoc = null;
+            _menu = null;
+            _appearance = KdsAppearance.Default;
             _locations = [];
+            _stations = [];
             _pending.Clear();
             _known = null;
             _kitchenSeen = new();

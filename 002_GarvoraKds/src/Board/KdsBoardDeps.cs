@@ -12,6 +12,14 @@ namespace Garvora.Kds.Board;
 /// </summary>
 public sealed class KdsBoardDeps
 {
+    public required OrdersRepository Orders { get; init; }
+
+    public required LocationsRepository Locations { get; init; }
+
+    public required KitchenMenuRepository Menu { get; init; }
+
+    public required KdsSettingsRepository Settings { get; init; }
+
     /// <summary>Takes the board's writes into the journal the sync engine delivers.</summary>
     public required SyncSignals Sink { get; init; }
 

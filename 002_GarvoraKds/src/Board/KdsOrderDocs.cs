@@ -149,9 +149,9 @@ public static class KdsOrderDocs
     public static GuestAllergy? Allergy(JsonNode? node) => node switch
     {
         JsonValue v when v.TryGetValue<string>(out var s) && !string.IsNullOrWhiteSpace(s) =>
-            s.Trim().Contains(' ')
+            s.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) is var parts && parts.Any(p => p.Contains(' '))
                 ? new GuestAllergy(null, s.Trim())
-                : new GuestAllergy(s.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), null),
+                : new GuestAllergy(parts, null),
         JsonArray a => StrList(a) is { Count: > 0 } codes ? new GuestAllergy(codes, null) : null,
         JsonObject o => new GuestAllergy(StrList(o["codes"]), Str(o, "note")) is { } g && (g.Codes!.Count > 0 || g.Note != null) ? g : null,
         _ => null,

@@ -26,11 +26,8 @@ public enum StationOffReason
     Closed,
 }
 
-/// <summary>A location of the account as the location picker shows it, with its kitchen stations.</summary>
-public sealed record KdsLocation(string Id, string DisplayName, IReadOnlyList<KdsBoardStation> Stations);
-
-/// <summary>A kitchen station a screen can filter its tickets by.</summary>
-public sealed record KdsBoardStation(string Id, string Name, string LocationId);
+/// <summary>A location of the account as the location picker names it.</summary>
+public sealed record KdsLocation(string Id, string DisplayName);
 
 /// <summary>A named group of stations set in the admin; a screen can be locked to it.</summary>
 public sealed record KdsStationPreset(string Id, string Name, IReadOnlyList<string> StationIds);
@@ -96,7 +93,7 @@ public sealed record KdsUi
     /// <summary>The chosen location; null shows every location.</summary>
     public string? LocationFilter { get; init; }
     /// <summary>The stations of the shown locations.</summary>
-    public IReadOnlyList<KdsBoardStation> Stations { get; init; } = [];
+    public IReadOnlyList<KdsKitchenStation> Stations { get; init; } = [];
     /// <summary>The picked stations; empty shows every station.</summary>
     public IReadOnlySet<string> StationIds { get; init; } = new HashSet<string>();
     public IReadOnlyList<KdsStationPreset> Presets { get; init; } = [];
