@@ -637,8 +637,8 @@ public sealed partial class KdsBoard : IAsyncDisposable
 
     /// <summary>
     /// The person left: what was loaded for them goes, the live socket drops their connection, and a
-    /// load still running for them is ignored when it lands. The board goes on (as the station, or
-    /// for the next person once the socket connects as them).
+    /// load still running for them is ignored when it lands. The board goes on as the station, or
+    /// for the next person once the socket connects as them.
     /// </summary>
     public async Task OnSignedOutAsync()
     {
@@ -673,6 +673,8 @@ public sealed partial class KdsBoard : IAsyncDisposable
         }
         await _deps.Socket.StopAsync().ConfigureAwait(false);
         Rebuild();
+        // A registered station takes over at once rather than at the next tick.
+        Request(Topics.All);
     }
 
     public async ValueTask DisposeAsync()

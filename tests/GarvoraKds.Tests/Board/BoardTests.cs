@@ -42,6 +42,44 @@ public sealed class BoardTests
         await Until(() => env.Board.Ui.LiveFeed);
         Apply(cloud, "o-201", new JsonObject { ["rush"] = true });
         await Until(() => env.Ticket("o-201").Rush);
+
+        // Signed out: what was loaded for the person goes, and the board reads nothing without them.
+        await env.Auth.Gateway.SignOutAsync(CancellationToken.None);
+        await env.Board.OnSignedOutAsync();
+        Assert.Empty(env.Board.Ui.Tickets);
+        await Until(() => env.Board.Ui.Error != null);
+        Assert.Empty(env.Board.Ui.Tickets);
+    }
+
+    [Fact]
+    public async Task APresetLocksTheStationsUntilUnlockedOrGone()
+    {
+        await using var cloud = await CloudEnv.StartAsync();
+        await using var env = await StartAsync(cloud);
+        var board = env.Board;
+        await Until(() => board.Ui.LiveFeed);
+        void Presets(JsonArray presets) =>
+            cloud.Backend.Apply([SyncCommand.New(SyncKinds.SettingsSet, new JsonObject { ["presets"] = presets }).ToJson()]);
+        Presets([new JsonObject { ["id"] = "p-cold", ["name"] = "Cold line", ["stationIds"] = new JsonArray("st-cold") }]);
+        await Until(() => board.Ui.Presets.Count == 1);
+
+        board.LockToPreset(board.Ui.Presets[0]);
+        board.ToggleStation("st-grill");
+        Assert.Equal(("p-cold", "Cold line"), (board.Ui.LockedPresetId, board.Ui.LockedPresetName));
+        Assert.Equal(["st-cold"], board.Ui.StationIds);
+        // Only tickets with cold lines still to make, and only those lines.
+        Assert.Equal(["o-101", "o-103"], board.Ui.Tickets.Select(t => t.OrderId).Order());
+        Assert.Equal(["o-103-1"], board.Ui.Tickets.Single(t => t.OrderId == "o-103").Items.Select(i => i.Key));
+
+        board.UnlockPreset();
+        board.ToggleStation("st-grill");
+        Assert.Equal(["o-101", "o-102", "o-103"], board.Ui.Tickets.Select(t => t.OrderId).Order());
+        board.ClearStations();
+        board.LockToPreset(board.Ui.Presets[0]);
+        Presets([]);
+        await Until(() => board.Ui.LockedPresetId == null);
+        Assert.Equal(new KdsTexts().UnknownStationPreset, board.Ui.Toast);
+        Assert.Equal(4, board.Ui.Tickets.Count);
     }
 
     [Fact]
