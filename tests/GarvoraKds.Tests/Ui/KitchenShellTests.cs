@@ -3,69 +3,65 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Garvora.Kds.Board;
 using Garvora.Kds.Kitchen;
+using Garvora.Kds.Repo;
 using static Garvora.Kds.Tests.Ui.ShellHost;
 
 namespace Garvora.Kds.Tests.Ui;
 
+[Collection("cloud")]
 public class KitchenShellTests
 {
-    private static KitchenState StateOf(ShellHost h, string orderId, string key) =>
-        h.Board.Ui.Tickets.Single(t => t.OrderId == orderId).Items.Single(i => i.Key == key).State;
-
     [AvaloniaFact]
-    public async Task TicketsRenderOldestFirstAndTheirButtonsReachTheBoard()
+    public async Task TicketsRenderRushThenOldestAndTheirButtonsReachTheBoard()
     {
-        await using var h = new ShellHost(Doc(
-            Order("o2", "102", 2, Item("a", "Soup"), Item("b", "Bread")),
-            Order("o1", "101", 5, Item("c", "Steak"))));
+        await using var h = await StartAsync();
+        Assert.Equal(["o-102", "o-201", "o-101", "o-103"], h.CardIds);
+        Assert.Contains("4", h.Find<TextBlock>("kds-ticket-id-o-101")!.Text);
+        Assert.NotNull(h.Find<Control>("kds-rush-o-102"));
 
-        Assert.Equal(["o1", "o2"], h.Cards.Select(c => c.Ticket!.OrderId));
-        Assert.Equal("#101", h.Find<TextBlock>("kds-ticket-id-o1")!.Text);
+        h.Click("kds-item-o-102-o-102-1");
+        Until(() => h.StateOf("o-102", "o-102-1") == KitchenState.Cooking);
+        // Start all leaves the held course alone.
+        h.Click("kds-start-o-103");
+        Until(() => h.StateOf("o-103", "o-103-1") == KitchenState.Cooking);
+        Assert.Equal(KitchenState.Queued, h.StateOf("o-103", "o-103-2"));
 
-        h.Click("kds-item-o1-c");
-        Until(() => StateOf(h, "o1", "c") == KitchenState.Cooking);
-        h.Click("kds-start-o2");
-        Until(() => StateOf(h, "o2", "a") == KitchenState.Cooking && StateOf(h, "o2", "b") == KitchenState.Cooking);
-
-        h.Click("kds-bump-o1");
-        Until(() => h.Cards.Count == 1 && h.Find<Button>("kds-bump-undo-button") != null);
+        h.Click("kds-bump-o-101");
+        Until(() => !h.CardIds.Contains("o-101") && h.Find<Button>("kds-bump-undo-button") != null);
         h.Click("kds-bump-undo-button");
-        Until(() => h.Cards.Count == 2);
+        Until(() => h.CardIds.Contains("o-101"));
     }
 
     [AvaloniaFact]
-    public async Task KeysSelectShowHotkeysBumpToTheNeighbourStartAndOpenPanels()
+    public async Task KeysSelectShowHotkeysStartBumpToTheNeighbourAndOpenPanels()
     {
-        await using var h = new ShellHost(Doc(
-            Order("o1", "101", 9, Item("a", "Soup", "cooking")),
-            Order("o2", "102", 6, Item("b", "Steak")),
-            Order("o3", "103", 3, Item("c", "Salad", "cooking"))));
+        await using var h = await StartAsync();
+        // With its held course fired, a bump takes o-103 off the rail too.
+        h.Board.FireCourse(h.Board.Ui.Tickets.Single(t => t.OrderId == "o-103"), 2);
         Assert.All(h.Cards, c => Assert.Equal(0, c.HotkeyNo));
 
         h.Key(Key.D2);
-        Assert.Equal("o2", h.Kitchen.Selected);
-        Assert.Equal([1, 2, 3], h.Cards.Select(c => c.HotkeyNo));
+        Assert.Equal("o-201", h.Kitchen.Selected);
+        Assert.Equal([1, 2, 3, 4], h.Cards.Select(c => c.HotkeyNo));
+        h.Key(Key.Right);
         h.Key(Key.S);
-        Until(() => StateOf(h, "o2", "b") == KitchenState.Cooking);
+        Until(() => h.StateOf("o-101", "o-101-3") == KitchenState.Cooking);
 
-        h.Key(Key.End);
-        h.Key(Key.Left);
-        Assert.Equal("o2", h.Kitchen.Selected);
-        // Bumping the middle card hands the selection to the one after it.
+        // Bumping a card hands the selection to the one after it…
         h.Key(Key.B);
-        Until(() => h.Cards.Count == 2);
-        Assert.Equal("o3", h.Kitchen.Selected);
-        Assert.True(h.Cards.Single(c => c.Ticket!.OrderId == "o3").Selected);
-        // The last card's neighbour is the one before it.
+        Until(() => !h.CardIds.Contains("o-101"));
+        Assert.Equal("o-103", h.Kitchen.Selected);
+        Assert.True(h.Cards.Single(c => c.Ticket!.OrderId == "o-103").Selected);
+        // …and the last card's to the one before it.
         h.Key(Key.Enter);
-        Until(() => h.Cards.Count == 1);
-        Assert.Equal("o1", h.Kitchen.Selected);
+        Until(() => !h.CardIds.Contains("o-103"));
+        Assert.Equal("o-201", h.Kitchen.Selected);
 
         h.Key(Key.A);
         Assert.Equal("allday", h.Kitchen.OpenPanel);
         h.Key(Key.R);
         Assert.Equal("recall", h.Kitchen.OpenPanel);
-        Assert.NotNull(h.Find<Control>("kds-recall-o2"));
+        Assert.NotNull(h.Find<Control>("kds-recall-o-101"));
         h.Key(Key.Escape);
         Assert.Null(h.Kitchen.OpenPanel);
     }
@@ -73,7 +69,9 @@ public class KitchenShellTests
     [AvaloniaFact]
     public async Task LettersTypedIntoTheStopListSearchAreNotShortcuts()
     {
-        await using var h = new ShellHost(Doc(Order("o1", "101", 1, Item("a", "Soup"))));
+        await using var h = await StartAsync();
+        h.Board.SetLocationFilter("loc-center");
+        Until(() => h.CardIds.Count() == 3);
         h.Click("kds-stop-list-button");
         var search = h.Find<TextBox>("kds-stop-list-search")!;
         Until(() => search.IsFocused);
@@ -89,23 +87,40 @@ public class KitchenShellTests
     [AvaloniaFact]
     public async Task TheStationSetSheetSwitchesTheSetOrJustCloses()
     {
-        await using var h = new ShellHost(Doc());
-        var sw = new KdsSetSwitch([new KdsStationSet("hot", "Hot line", ["grill"], null, false),
-            new KdsStationSet("cold", "Cold line", [], null, true)], "hot", ["Cold line"], false);
+        await using var h = await StartAsync();
+        var sw = new KdsSetSwitch([new KdsStationSet("hot", "Hot line", ["st-grill"], null, false),
+            new KdsStationSet("cold", "Cold line", ["st-cold"], null, true)], "hot", ["Cold line"], false);
 
         h.Shell.OpenStationSetSheet(sw);
         Assert.True(h.Shell.DialogOpen);
         Assert.NotNull(h.Find<Control>("kds-station-set-closed"));
         h.Click("kds-station-set-option-hot");
         Assert.False(h.Shell.DialogOpen);
-        Assert.Null(h.Prefs.Get<string>("board.stationSet"));
+        Assert.Null(h.SavedPrefs.Get<string>("board.stationSet"));
 
         h.Shell.OpenStationSetSheet(sw);
-        h.Click("kds-station-set-option-none");
-        Assert.False(h.Shell.DialogOpen);
-        h.Shell.OpenStationSetSheet(sw);
         h.Click("kds-station-set-option-cold");
-        Assert.Equal("cold", h.Prefs.Get<string>("board.stationSet"));
         Assert.Null(h.Find<Control>("kds-station-set-sheet"));
+        Assert.Equal("cold", h.SavedPrefs.Get<string>("board.stationSet"));
+    }
+
+    [AvaloniaFact]
+    public async Task ExpoHandsOffAnOrderAndSendsOneBackAfterItsConfirm()
+    {
+        await using var h = await StartAsync();
+        h.Board.BumpTicket(h.Board.Ui.Tickets.Single(t => t.OrderId == "o-101"));
+        h.Board.BumpTicket(h.Board.Ui.Tickets.Single(t => t.OrderId == "o-201"));
+        h.Board.SetMode(KdsMode.Expo);
+        Until(() => h.Find<Control>("expo-card-o-101") != null && h.Find<Control>("expo-card-o-201") != null);
+
+        h.Click("expo-handoff-o-101");
+        Until(() => h.Find<Control>("expo-card-o-101") == null);
+
+        Until(() => h.Find<Button>("expo-return-o-201") != null);
+        h.Click("expo-return-o-201");
+        Assert.True(h.Shell.DialogOpen);
+        h.Click("expo-return-confirm-confirm");
+        Until(() => h.Find<Control>("expo-card-o-201") == null);
+        Assert.Contains(h.Board.Ui.Tickets, t => t.OrderId == "o-201");
     }
 }

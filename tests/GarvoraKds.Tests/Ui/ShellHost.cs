@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -6,51 +5,41 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
-using Garvora.Auth.Session;
-using Garvora.Core.Platform;
-using Garvora.Core.Support;
 using Garvora.Kds.Board;
+using Garvora.Kds.Kitchen;
 using Garvora.Kds.Repo;
+using Garvora.Kds.Tests.Board;
+using Garvora.Kds.Tests.Cloud;
 using Garvora.Kds.Ui;
-using Garvora.Sync;
 
 namespace Garvora.Kds.Tests.Ui;
 
 /// <summary>
-/// A <see cref="KdsShell"/> in a headless window over a real <see cref="KdsBoard"/> that reads the
-/// given orders document from memory and journals its writes to a temporary folder.
+/// A <see cref="KdsShell"/> in a headless window over a signed-in board on the backend stand-in
+/// (its seed: o-102 rush, then o-201, o-101, o-103 oldest first).
 /// </summary>
 internal sealed class ShellHost : IAsyncDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("garvora-views-").FullName;
+    private readonly CloudEnv _cloud;
+    private readonly BoardEnv _env;
 
-    public ShellHost(JsonObject orders, KdsMode mode = KdsMode.Kitchen)
+    private ShellHost(CloudEnv cloud, BoardEnv env)
     {
-        Prefs = new KdsPrefs(Path.Combine(_dir, "kds-prefs.json")) { Mode = mode };
-        var sessions = new SessionManager(new FileSecretStore(Path.Combine(_dir, "secrets")), new HttpClient(), NullCoreLog.Instance);
-        var deps = new KdsBoardDeps
-        {
-            Sink = new SyncSignals(new SyncJournal(Path.Combine(_dir, "journal")), sessions, () => DateTimeOffset.UtcNow),
-            Prefs = Prefs,
-            Socket = new KdsLiveSocket(() => "http://127.0.0.1:9", _ => Task.FromResult<string?>(null), 60_000, NullCoreLog.Instance),
-            MySub = () => Task.FromResult<string?>("cook-1"),
-            CloudWsEnabled = () => false,
-        };
-        var location = new KdsLocation("loc-1", "Main hall", [new KdsBoardStation("grill", "Grill", "loc-1")]);
-        Board = new KdsBoard(deps, new KdsBoardSources(
-            _ => Task.FromResult(orders),
-            _ => Task.FromResult<IReadOnlyList<KdsLocation>>([location]),
-            _ => Task.FromResult(new JsonObject { ["items"] = new JsonArray() }),
-            _ => Task.FromResult(new JsonObject())));
+        _cloud = cloud;
+        _env = env;
         Shell = new KdsShell(Board, () => Task.CompletedTask);
         Window = new Window { Width = 1280, Height = 900, Content = Shell };
         Window.Show();
-        Until(() => !Board.Ui.Loading && Find<Control>("kds-loading") == null && Find<Control>("expo-loading") == null);
+        Until(() => Find<Control>("kds-loading") == null && Cards.Count > 0);
     }
 
-    public KdsPrefs Prefs { get; }
+    public static async Task<ShellHost> StartAsync()
+    {
+        var cloud = await CloudEnv.StartAsync();
+        return new ShellHost(cloud, await BoardEnv.StartAsync(cloud));
+    }
 
-    public KdsBoard Board { get; }
+    public KdsBoard Board => _env.Board;
 
     public KdsShell Shell { get; }
 
@@ -58,24 +47,14 @@ internal sealed class ShellHost : IAsyncDisposable
 
     public KitchenView Kitchen => (KitchenView)Shell.Screen!;
 
-    /// <summary>An order document line: <c>{id, name, state}</c>.</summary>
-    public static JsonObject Item(string id, string name, string state = "queued") =>
-        new() { ["id"] = id, ["name"] = name, ["state"] = state };
+    /// <summary>The prefs file as the next start reads it.</summary>
+    public KdsPrefs SavedPrefs => new(Path.Combine(_cloud.Layout.Data.Root, "kds-prefs.json"));
 
-    /// <summary>An open order in the kitchen, created <paramref name="agoMin"/> minutes ago.</summary>
-    public static JsonObject Order(string id, string number, int agoMin, params JsonObject[] items) => new()
-    {
-        ["id"] = id,
-        ["number"] = number,
-        ["locationId"] = "loc-1",
-        ["createdAtMs"] = DateTimeOffset.UtcNow.AddMinutes(-agoMin).ToUnixTimeMilliseconds(),
-        ["items"] = new JsonArray(items),
-    };
+    public KitchenState StateOf(string orderId, string key) =>
+        Board.Ui.Tickets.Single(t => t.OrderId == orderId).Items.Single(i => i.Key == key).State;
 
-    public static JsonObject Doc(params JsonObject[] orders) => new() { ["version"] = 1, ["orders"] = new JsonArray(orders) };
-
-    /// <summary>Runs the dispatcher until <paramref name="done"/> holds (the board loads on the pool).</summary>
-    public static void Until(Func<bool> done, int timeoutMs = 5000)
+    /// <summary>Runs the dispatcher until <paramref name="done"/> holds (the board works on the pool).</summary>
+    public static void Until(Func<bool> done, int timeoutMs = 10_000)
     {
         var end = Environment.TickCount64 + timeoutMs;
         while (true)
@@ -104,14 +83,16 @@ internal sealed class ShellHost : IAsyncDisposable
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>The cards on the rail, in display order.</summary>
+    /// <summary>The order ids of the cards on the rail, in display order.</summary>
     public IReadOnlyList<TicketCardView> Cards =>
         Window.GetLogicalDescendants().OfType<RailPanel>().SingleOrDefault()?.Children.OfType<TicketCardView>().ToList() ?? [];
+
+    public IEnumerable<string> CardIds => Cards.Select(c => c.Ticket!.OrderId);
 
     public async ValueTask DisposeAsync()
     {
         Window.Close();
-        await Board.DisposeAsync();
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
+        await _env.DisposeAsync();
+        await _cloud.DisposeAsync();
     }
 }
