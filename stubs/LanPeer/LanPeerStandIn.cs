@@ -20,9 +20,6 @@ public sealed class LanPeerStandIn(
     private Task _announce = Task.CompletedTask;
     private Task _serve = Task.CompletedTask;
 
-    /// <summary>Snapshot requests answered so far.</summary>
-    public int Served { get; private set; }
-
     public void Start()
     {
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/lan/");
@@ -77,7 +74,6 @@ public sealed class LanPeerStandIn(
             res.ContentType = "application/json";
             var bytes = Encoding.UTF8.GetBytes(body);
             await res.OutputStream.WriteAsync(bytes);
-            Served++;
         }
     }
 

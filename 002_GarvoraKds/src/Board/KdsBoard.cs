@@ -68,6 +68,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
     private long? _lastSync;
     private long _lastAttempt;
     private KdsFeedSource _source;
+    private LanSnapshot? _bridge;
     private bool _stationMode;
     private string? _mySub;
 
@@ -254,6 +255,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
         IReadOnlyList<KdsLocation>? locations = null;
         string? error = null, locationsError = null;
         long? syncAt = null;
+        LanSnapshot? bridge = null;
         if (station)
         {
             try
@@ -285,6 +287,15 @@ public sealed partial class KdsBoard : IAsyncDisposable
             {
                 error = ErrorText(e);
             }
+            // Cut off from the backend: the local copy's save time is the orders' age, and a LAN peer's
+            // snapshot, when one answers with newer orders, stands in for them (the bridge banner).
+            if (orders != null && CopyingStorage.CopySavedAtMs(orders) is { } savedAt) syncAt = savedAt;
+            var cutOff = error != null || orders?[CopyingStorage.MarkField] != null;
+            if (ordersTask != null && cutOff && _deps.Lan != null
+                && await _deps.Lan.TakeSnapshotAsync(ct).ConfigureAwait(false) is { } snap && (orders == null || snap.SyncedAtMs > syncAt))
+            {
+                (bridge, orders, syncAt, error) = (snap, JsonNode.Parse(snap.OrdersJson)!.AsObject(), snap.SyncedAtMs, null);
+            }
             try { if (locationsTask != null) locations = await locationsTask.ConfigureAwait(false); }
             catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
             {
@@ -310,7 +321,8 @@ public sealed partial class KdsBoard : IAsyncDisposable
             if (generation != _generation) return;
             _mySub = sub;
             _stationMode = station;
-            _source = station ? KdsFeedSource.Station : KdsFeedSource.Cloud;
+            if (station || topics.HasFlag(Topics.Orders)) _bridge = bridge;
+            _source = station ? KdsFeedSource.Station : _bridge != null ? KdsFeedSource.Snapshot : KdsFeedSource.Cloud;
             _loading = false;
             if (locations != null)
             {
@@ -496,6 +508,8 @@ public sealed partial class KdsBoard : IAsyncDisposable
             LastSyncAt = _lastSync,
             LiveFeed = !_stationMode && _deps.Socket.State == WsState.Open,
             Source = _source,
+            BridgeName = _bridge?.BridgeName,
+            BridgeCloudReachable = _bridge?.BridgeCloudReachable ?? true,
             Locations = locs,
             LocationFilter = filter,
             Stations = stations,
@@ -692,6 +706,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
             _error = null;
             _notice = StaffLocationsEmpty.None;
             _lastSync = null;
+            _bridge = null;
             _mySub = null;
             _loading = false;
         }

@@ -21,8 +21,8 @@ public sealed class KdsBoardDeps
     /// journal didn't open (writes then fail at once).</summary>
     public SyncEngine? Engine { get; init; }
 
-    /// <summary>The LAN replication (issue 8 takes its peers' snapshot); typed loosely until it exists.</summary>
-    public object? Lan { get; init; }
+    /// <summary>The LAN: a peer's snapshot stands in while the backend can't be reached; null without LAN.</summary>
+    public LanRuntime? Lan { get; init; }
 
     public required KdsLiveSocket Socket { get; init; }
 

@@ -210,6 +210,12 @@ public sealed class CopyingStorage(ICloudStorage inner, SessionLocalCopy copy) :
 
     public Task<string> PostAsync(string path, string json, CancellationToken ct = default) => inner.PostAsync(path, json, ct);
 
+    /// <summary>Keeps a document that was read past this storage (the orders list, fetched by ETag) as if read through it.</summary>
+    public async Task KeepAsync(string path, string body, CancellationToken ct = default)
+    {
+        if (await copy.AccountAsync(ct).ConfigureAwait(false) is { } account) copy.Save(account, path, body);
+    }
+
     /// <summary>No answer (refused, timed out) or the backend failing; a refusal such as 401 or 404 is no reason to serve old data.</summary>
     private static bool Unreachable(Exception e, CancellationToken ct) => e switch
     {

@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using Garvora.Auth;
 using Garvora.Auth.Orders;
 using Garvora.Core.Support;
+using Garvora.Sync;
 
 namespace Garvora.Kds.Repo;
 
@@ -55,7 +56,10 @@ public sealed class OrdersRepository(ICloudStorage storage, KdsStationAccount ac
     {
         try
         {
-            return new KdsOrdersRead(await live.FetchAsync(ct).ConfigureAwait(false), true);
+            var doc = await live.FetchAsync(ct).ConfigureAwait(false);
+            // The live list reads past the storage (by ETag); a storage keeping a local copy keeps this answer too.
+            if (storage is CopyingStorage copying) await copying.KeepAsync(KdsRoutes.Orders, doc.ToJsonString(), ct).ConfigureAwait(false);
+            return new KdsOrdersRead(doc, true);
         }
         catch (HttpRequestException e) when (e.StatusCode == null)
         {

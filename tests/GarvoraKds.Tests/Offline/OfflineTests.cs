@@ -3,7 +3,10 @@ using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Garvora.Auth;
+using Garvora.Auth.Orders;
 using Garvora.Core.Support;
+using Garvora.Kds.Board;
+using Garvora.Kds.Repo;
 using Garvora.Kds.Tests.Cloud;
 using Garvora.LanPeer.StandIn;
 using Garvora.Platform.Linux;
@@ -18,6 +21,13 @@ public sealed class OfflineTests
 
     private static SessionLocalCopy Copy(CloudEnv env, AuthServices auth) =>
         LocalCopyRuntime.Port(LocalCopyRuntime.Open(new LinuxDataDir(env.Data), null, Log), auth.Sessions, Log);
+
+    private static OrdersRepository Orders(AuthServices auth, ICloudStorage storage)
+    {
+        var account = new KdsStationAccount(auth.Sessions, () => null, () => false);
+        return new OrdersRepository(storage, account,
+            OrdersRepository.CreateLiveList(storage, account, new SessionOrdersListAuth(auth.Sessions), auth.Cache, auth.Http, Log));
+    }
 
     private static async Task Until(Func<Task<bool>> done)
     {
@@ -52,17 +62,26 @@ public sealed class OfflineTests
     }
 
     /// <summary>Another terminal of the account: its own grant from the backend, announcing to this one's port.</summary>
-    private static async Task<LanPeerStandIn> PeerAsync(CloudEnv env, AuthServices auth, int lanPort, long syncedAtMs)
+    private static async Task<LanPeerStandIn> PeerAsync(CloudEnv env, AuthServices auth, int lanPort, long syncedAtMs, string orders)
     {
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await auth.Sessions.CurrentIdTokenAsync());
         using var res = await http.PostAsync(env.BaseUrl + "/v1/offline-grants", new StringContent("""{"installationId":"peer-1"}""", null, "application/json"));
         var grant = JsonNode.Parse(await res.Content.ReadAsStringAsync())!;
         var peer = new LanPeerStandIn("kds", (string)grant["accountId"]!, Convert.FromBase64String((string)grant["lanKey"]!), "peer-1",
-            "Bar terminal", true, syncedAtMs, """{"version":7,"orders":[{"id":"o-lan-1"}]}""", FreePort(), new IPEndPoint(IPAddress.Loopback, lanPort), 50);
+            "Bar terminal", true, syncedAtMs, orders, FreePort(), new IPEndPoint(IPAddress.Loopback, lanPort), 50);
         peer.Start();
         return peer;
     }
+
+    /// <summary>The board as KdsHost hands it its deps, reading from <paramref name="orders"/> (no live socket).</summary>
+    private static KdsBoard Board(CloudEnv env, SyncRuntime sync, KdsLiveSocket socket, Func<CancellationToken, Task<JsonObject>> orders, LanRuntime? lan) =>
+        new(new KdsBoardDeps
+        {
+            Sink = sync.Signals, Prefs = new KdsPrefs(Path.Combine(env.Root, "prefs.json")), Socket = socket,
+            MySub = () => Task.FromResult<string?>("owner-1"), CloudWsEnabled = () => false, Lan = lan,
+        }, new KdsBoardSources(orders, _ => Task.FromResult<IReadOnlyList<KdsLocation>>([new KdsLocation("loc-center", "Center", [])]),
+            _ => Task.FromResult(new JsonObject()), _ => Task.FromResult(new JsonObject())));
 
     [Fact]
     public async Task LocalCopyServesLastOrdersWhileBackendIsDownAndQueuedWritesGoOutWhenBack()
@@ -70,47 +89,65 @@ public sealed class OfflineTests
         await using var env = await CloudEnv.StartAsync();
         var auth = await env.SignedInAsync();
         var before = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        var online = JsonNode.Parse(await new CopyingStorage(auth.Storage, Copy(env, auth)).GetAsync("/v1/kds/orders"))!;
-        Assert.Null(CopyingStorage.CopySavedAtMs(online));
+        var online = await Orders(auth, new CopyingStorage(auth.Storage, Copy(env, auth))).LoadAsync();
+        Assert.Null(CopyingStorage.CopySavedAtMs(online.Doc));
         await env.DownAsync();
 
         // The app starts again while the backend is down: the session restored binds the copy on its first read.
         var (again, _) = env.Auth();
         var storage = new CopyingStorage(again.Storage, Copy(env, again));
-        var offline = JsonNode.Parse(await storage.GetAsync("/v1/kds/orders"))!;
-        Assert.InRange(CopyingStorage.CopySavedAtMs(offline)!.Value, before, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-        Assert.Equal(online["orders"]!.ToJsonString(), offline["orders"]!.ToJsonString());
+        var orders = Orders(again, storage);
+        var offline = await orders.LoadAsync();
+        Assert.False(offline.Live);
+        Assert.InRange(CopyingStorage.CopySavedAtMs(offline.Doc)!.Value, before, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        Assert.Equal(online.Doc["orders"]!.ToJsonString(), offline.Doc["orders"]!.ToJsonString());
         // Nothing was kept of a document never read: its failure stands.
-        await Assert.ThrowsAsync<HttpRequestException>(() => storage.GetAsync("/v1/kds/menu"));
+        await Assert.ThrowsAsync<HttpRequestException>(() => storage.GetAsync(KdsRoutes.Menu));
 
-        using var sync = new SyncRuntime("kds", env.Data, again.Storage, again.Sessions, "1.0.0", null, null, null, null, null, null, null, 100, null);
+        // The board comes up with those orders, aged by when they were saved (the stale banner's clock).
+        using var sync = new SyncRuntime("kds", new LinuxDataDir(env.Data), again.Storage, again.Sessions, "1.0.0", null, null, null, null, null, null, null, 100, null);
+        await using (var socket = KdsLiveSocket.ForSession(again.Sessions, null, Log))
+        await using (var board = Board(env, sync, socket, async ct => (await orders.LoadAsync(ct)).Doc, null))
+        {
+            await Until(() => Task.FromResult(board.Ui.LastSyncAt != null));
+            Assert.Equal((CopyingStorage.CopySavedAtMs(offline.Doc), null, KdsFeedSource.Cloud), (board.Ui.LastSyncAt, board.Ui.Error, board.Ui.Source));
+            Assert.NotEmpty(board.Ui.Tickets);
+        }
+
         sync.Signals.Send(SyncCommand.New(SyncKinds.ItemSet, new JsonObject { ["state"] = "ready" }, "o-201", "o-201-1"));
         Assert.False(await sync.Engine!.FlushAsync());
         await env.UpAsync();
         await Until(() => Task.FromResult(sync.Journal!.Pending().Count == 0));
-        var fresh = JsonNode.Parse(await storage.GetAsync("/v1/kds/orders"))!;
-        Assert.Null(CopyingStorage.CopySavedAtMs(fresh));
-        Assert.Contains("\"ready\"", fresh["orders"]!.AsArray().First(o => (string)o!["id"]! == "o-201")!.ToJsonString());
+        var fresh = await orders.LoadAsync();
+        Assert.True(fresh.Live);
+        Assert.Null(CopyingStorage.CopySavedAtMs(fresh.Doc));
+        Assert.Contains("\"ready\"", fresh.Doc["orders"]!.AsArray().First(o => (string)o!["id"]! == "o-201")!.ToJsonString());
     }
 
     [Fact]
-    public async Task PeerSnapshotReachesReaderWithBridgeInfoAndSignOutLeavesNoCopy()
+    public async Task PeerSnapshotReachesBoardWithBridgeInfoAndSignOutLeavesNoCopy()
     {
         await using var env = await CloudEnv.StartAsync();
         var auth = await env.SignedInAsync();
         var copy = Copy(env, auth);
         await copy.BindCurrentAsync();
-        await new CopyingStorage(auth.Storage, copy).GetAsync("/v1/kds/orders");
+        var orders = await new CopyingStorage(auth.Storage, copy).GetAsync(KdsRoutes.Orders);
         var port = FreePort();
         var (lan, grants) = Lan(env, auth, port);
         await Until(() => Task.FromResult(grants.Current != null));
         var syncedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 5000;
-        await using var peer = await PeerAsync(env, auth, port, syncedAt);
+        await using var peer = await PeerAsync(env, auth, port, syncedAt, orders);
+        await Until(async () => await lan.TakeSnapshotAsync() != null);
 
-        LanSnapshot? snap = null;
-        await Until(async () => (snap = await lan.TakeSnapshotAsync()) != null);
-        Assert.Equal(("Bar terminal", true, syncedAt, "peer-1"), (snap!.BridgeName, snap.BridgeCloudReachable, snap.SyncedAtMs, snap.PeerId));
-        Assert.Equal("o-lan-1", (string)JsonNode.Parse(snap.OrdersJson)!["orders"]![0]!["id"]!);
+        // The board can't reach the backend: it takes the peer's snapshot, with the bridge banner's facts.
+        using var sync = new SyncRuntime("kds", new LinuxDataDir(env.Data), auth.Storage, auth.Sessions, "1.0.0", null, null, null, null, null, null, null, 100, null);
+        await using var socket = KdsLiveSocket.ForSession(auth.Sessions, null, Log);
+        await using (var board = Board(env, sync, socket, _ => Task.FromException<JsonObject>(new HttpRequestException("unreachable")), lan))
+        {
+            await Until(() => Task.FromResult(board.Ui.Source == KdsFeedSource.Snapshot));
+            Assert.Equal(("Bar terminal", true, syncedAt, null), (board.Ui.BridgeName, board.Ui.BridgeCloudReachable, board.Ui.LastSyncAt, board.Ui.Error));
+            Assert.NotEmpty(board.Ui.Tickets);
+        }
 
         // This terminal serves its own orders to the account's peers: fresh while it reaches the backend,
         // the replica once it doesn't; a request not signed with the account's key gets nothing.
@@ -146,7 +183,7 @@ public sealed class OfflineTests
         var port = FreePort();
         var (lan, grants) = Lan(env, auth, port);
         await Until(() => Task.FromResult(grants.Current != null));
-        await using var peer = await PeerAsync(env, auth, port, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        await using var peer = await PeerAsync(env, auth, port, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), """{"version":1,"orders":[]}""");
         await Until(async () => await lan.TakeSnapshotAsync() != null);
 
         using var http = new HttpClient();
