@@ -262,6 +262,8 @@ public sealed partial class KdsBoard : IAsyncDisposable
                     orders = read.Doc;
                     // A copy kept on this screen stands in for the backend: shown, with the age of the last live read.
                     if (read.Live) syncAt = Now();
+                    // The local copy's orders carry when they were saved: shown aged by it (the stale banner), not as an error.
+                    else if (CopyingStorage.CopySavedAtMs(orders) is { } savedAt) syncAt = savedAt;
                     else error = _deps.Texts.ErrorNetwork;
                 }
             }
@@ -269,12 +271,11 @@ public sealed partial class KdsBoard : IAsyncDisposable
             {
                 error = ErrorText(e);
             }
-            // Cut off from the backend: the local copy's save time is the orders' age, and a LAN peer's
-            // snapshot, when one answers with newer orders, stands in for them (the bridge banner).
-            if (orders != null && CopyingStorage.CopySavedAtMs(orders) is { } savedAt) syncAt = savedAt;
+            // Cut off from the backend (an error, or the local copy's orders): a LAN peer's snapshot, when one
+            // answers with newer orders, stands in for them (the bridge banner).
             var cutOff = error != null || orders?[CopyingStorage.MarkField] != null;
             if (ordersTask != null && cutOff && _deps.Lan != null
-                && await _deps.Lan.TakeSnapshotAsync(ct).ConfigureAwait(false) is { } snap && (orders == null || snap.SyncedAtMs > syncAt))
+                && await _deps.Lan.TakeSnapshotAsync(ct).ConfigureAwait(false) is { } snap && (syncAt == null || snap.SyncedAtMs > syncAt))
             {
                 (bridge, orders, syncAt, error) = (snap, JsonNode.Parse(snap.OrdersJson)!.AsObject(), snap.SyncedAtMs, null);
             }

@@ -20,7 +20,7 @@ public sealed class OfflineTests
     private static readonly ICoreLog Log = NullCoreLog.Instance;
 
     private static SessionLocalCopy Copy(CloudEnv env, AuthServices auth) =>
-        LocalCopyRuntime.Port(LocalCopyRuntime.Open(new LinuxDataDir(env.Data), null, Log), auth.Sessions, Log);
+        LocalCopyRuntime.Port(LocalCopyRuntime.Open(env.Layout.Data, null, Log), auth.Sessions, Log);
 
     private static OrdersRepository Orders(AuthServices auth, ICloudStorage storage)
     {
@@ -56,69 +56,78 @@ public sealed class OfflineTests
             null, null, null,
             async () => { if (lan != null) await lan.RevokedAsync(); });
         lan = new LanRuntime("kds", "term-1", null, new SignalsTransport(auth.Storage, "kds", "1", () => "term-1"), auth.Sessions, grants,
-            LanRuntime.ReplicaDirOf(new LinuxDataDir(env.Data)), port, null, null, "Grill terminal", 100,
+            LanRuntime.ReplicaDirOf(env.Layout.Data), port, null, null, "Grill terminal", 100,
             LanRuntime.RegistryFor(auth.Sessions), () => null, Log);
         return (lan, grants);
     }
 
-    /// <summary>Another terminal of the account: its own grant from the backend, announcing to this one's port.</summary>
-    private static async Task<LanPeerStandIn> PeerAsync(CloudEnv env, AuthServices auth, int lanPort, long syncedAtMs, string orders)
+    /// <summary>Another terminal's grant of the same account, fetched from the backend as it would.</summary>
+    private static async Task<JsonNode> PeerGrantAsync(CloudEnv env, AuthServices auth)
     {
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await auth.Sessions.CurrentIdTokenAsync());
         using var res = await http.PostAsync(env.BaseUrl + "/v1/offline-grants", new StringContent("""{"installationId":"peer-1"}""", null, "application/json"));
-        var grant = JsonNode.Parse(await res.Content.ReadAsStringAsync())!;
+        return JsonNode.Parse(await res.Content.ReadAsStringAsync())!;
+    }
+
+    /// <summary>That terminal on the LAN, announcing to this one's port.</summary>
+    private static LanPeerStandIn Peer(JsonNode grant, int lanPort, long syncedAtMs, string orders)
+    {
         var peer = new LanPeerStandIn("kds", (string)grant["accountId"]!, Convert.FromBase64String((string)grant["lanKey"]!), "peer-1",
             "Bar terminal", true, syncedAtMs, orders, FreePort(), new IPEndPoint(IPAddress.Loopback, lanPort), 50);
         peer.Start();
         return peer;
     }
 
-    /// <summary>The board as KdsHost hands it its deps, reading from <paramref name="orders"/> (no live socket).</summary>
-    private static KdsBoard Board(CloudEnv env, SyncRuntime sync, KdsLiveSocket socket, Func<CancellationToken, Task<JsonObject>> orders, LanRuntime? lan) =>
-        new(new KdsBoardDeps
+    /// <summary>The board as KdsHost builds it: every repository over the copying storage, no live socket.</summary>
+    private static KdsBoard Board(CloudEnv env, AuthServices auth, SyncRuntime sync, KdsLiveSocket socket, LanRuntime? lan)
+    {
+        var storage = new CopyingStorage(auth.Storage, Copy(env, auth));
+        var account = new KdsStationAccount(auth.Sessions, () => null, () => false);
+        return new KdsBoard(new KdsBoardDeps
         {
+            Orders = Orders(auth, storage),
+            Locations = new LocationsRepository(storage, account, auth.StaffScope),
+            Menu = new KitchenMenuRepository(storage, account),
+            Settings = new KdsSettingsRepository(storage, account),
             Sink = sync.Signals, Prefs = new KdsPrefs(Path.Combine(env.Root, "prefs.json")), Socket = socket,
-            MySub = () => Task.FromResult<string?>("owner-1"), CloudWsEnabled = () => false, Lan = lan,
-        }, new KdsBoardSources(orders, _ => Task.FromResult<IReadOnlyList<KdsLocation>>([new KdsLocation("loc-center", "Center", [])]),
-            _ => Task.FromResult(new JsonObject()), _ => Task.FromResult(new JsonObject())));
+            MySub = () => auth.Sessions.CurrentUserSubAsync(), CloudWsEnabled = () => false, Lan = lan,
+        });
+    }
+
+    /// <summary>A board online reads everything once (into the copy), then the backend stops and the app starts again.</summary>
+    private static async Task<(AuthServices Again, long SavedAfter)> ReadOnlineThenRestartDownAsync(CloudEnv env, AuthServices auth, SyncRuntime sync, KdsLiveSocket socket)
+    {
+        var before = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        await using (var online = Board(env, auth, sync, socket, null))
+            await Until(() => Task.FromResult(online.Ui is { LastSyncAt: not null, Locations.Count: > 0 }));
+        await env.DownAsync();
+        return (env.Auth().Services, before);
+    }
 
     [Fact]
     public async Task LocalCopyServesLastOrdersWhileBackendIsDownAndQueuedWritesGoOutWhenBack()
     {
         await using var env = await CloudEnv.StartAsync();
         var auth = await env.SignedInAsync();
-        var before = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        var online = await Orders(auth, new CopyingStorage(auth.Storage, Copy(env, auth))).LoadAsync();
-        Assert.Null(CopyingStorage.CopySavedAtMs(online.Doc));
-        await env.DownAsync();
+        using var sync = new SyncRuntime("kds", env.Layout.Data, auth.Storage, auth.Sessions, "1.0.0", null, null, null, null, null, null, null, 100, null);
+        await using var socket = KdsLiveSocket.ForSession(auth.Sessions, null, Log);
+        var (again, before) = await ReadOnlineThenRestartDownAsync(env, auth, sync, socket);
 
-        // The app starts again while the backend is down: the session restored binds the copy on its first read.
-        var (again, _) = env.Auth();
-        var storage = new CopyingStorage(again.Storage, Copy(env, again));
-        var orders = Orders(again, storage);
-        var offline = await orders.LoadAsync();
-        Assert.False(offline.Live);
-        Assert.InRange(CopyingStorage.CopySavedAtMs(offline.Doc)!.Value, before, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-        Assert.Equal(online.Doc["orders"]!.ToJsonString(), offline.Doc["orders"]!.ToJsonString());
-        // Nothing was kept of a document never read: its failure stands.
-        await Assert.ThrowsAsync<HttpRequestException>(() => storage.GetAsync(KdsRoutes.Menu));
-
-        // The board comes up with those orders, aged by when they were saved (the stale banner's clock).
-        using var sync = new SyncRuntime("kds", new LinuxDataDir(env.Data), again.Storage, again.Sessions, "1.0.0", null, null, null, null, null, null, null, 100, null);
-        await using (var socket = KdsLiveSocket.ForSession(again.Sessions, null, Log))
-        await using (var board = Board(env, sync, socket, async ct => (await orders.LoadAsync(ct)).Doc, null))
+        // The session restored binds the copy on the first read: the board shows the saved orders, aged by
+        // their save time (so the stale banner comes, not an error).
+        await using (var board = Board(env, again, sync, socket, null))
         {
             await Until(() => Task.FromResult(board.Ui.LastSyncAt != null));
-            Assert.Equal((CopyingStorage.CopySavedAtMs(offline.Doc), null, KdsFeedSource.Cloud), (board.Ui.LastSyncAt, board.Ui.Error, board.Ui.Source));
-            Assert.NotEmpty(board.Ui.Tickets);
+            Assert.InRange(board.Ui.LastSyncAt!.Value, before, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+            Assert.Equal((null, KdsFeedSource.Cloud, 4), (board.Ui.Error, board.Ui.Source, board.Ui.Tickets.Select(t => t.OrderId).Distinct().Count()));
         }
 
         sync.Signals.Send(SyncCommand.New(SyncKinds.ItemSet, new JsonObject { ["state"] = "ready" }, "o-201", "o-201-1"));
         Assert.False(await sync.Engine!.FlushAsync());
         await env.UpAsync();
         await Until(() => Task.FromResult(sync.Journal!.Pending().Count == 0));
-        var fresh = await orders.LoadAsync();
+        var fresh = await Orders(again, new CopyingStorage(again.Storage, Copy(env, again))).LoadAsync();
         Assert.True(fresh.Live);
         Assert.Null(CopyingStorage.CopySavedAtMs(fresh.Doc));
         Assert.Contains("\"ready\"", fresh.Doc["orders"]!.AsArray().First(o => (string)o!["id"]! == "o-201")!.ToJsonString());
@@ -129,49 +138,51 @@ public sealed class OfflineTests
     {
         await using var env = await CloudEnv.StartAsync();
         var auth = await env.SignedInAsync();
-        var copy = Copy(env, auth);
-        await copy.BindCurrentAsync();
-        var orders = await new CopyingStorage(auth.Storage, copy).GetAsync(KdsRoutes.Orders);
+        var orders = await auth.Storage.GetAsync(KdsRoutes.Orders);
+        var peerGrant = await PeerGrantAsync(env, auth);
         var port = FreePort();
         var (lan, grants) = Lan(env, auth, port);
         await Until(() => Task.FromResult(grants.Current != null));
-        var syncedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 5000;
-        await using var peer = await PeerAsync(env, auth, port, syncedAt, orders);
-        await Until(async () => await lan.TakeSnapshotAsync() != null);
 
-        // The board can't reach the backend: it takes the peer's snapshot, with the bridge banner's facts.
-        using var sync = new SyncRuntime("kds", new LinuxDataDir(env.Data), auth.Storage, auth.Sessions, "1.0.0", null, null, null, null, null, null, null, 100, null);
+        // This terminal serves its own orders to the account's peers: fresh while it reaches the backend,
+        // the replica once it doesn't; a request not signed with the account's key gets nothing.
+        var key = grants.Current!.Key();
+        using var http = new HttpClient();
+        async Task<JsonNode> Ask(byte[] k, HttpStatusCode expect = HttpStatusCode.OK)
+        {
+            using var req = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{port}{LanWire.SnapshotPath("kds")}");
+            req.Headers.Add(LanWire.AuthHeader, LanWire.Auth(k, "kds", "peer-1", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
+            using var res = await http.SendAsync(req);
+            Assert.Equal(expect, res.StatusCode);
+            return JsonNode.Parse(await res.Content.ReadAsStringAsync() is { Length: > 0 } b ? b : "{}")!;
+        }
+
+        await Ask(new byte[32], HttpStatusCode.Unauthorized);
+        var served = await Ask(key);
+        Assert.Equal(("Grill terminal", true), ((string)served["name"]!, (bool)served["cloud"]!));
+
+        using var sync = new SyncRuntime("kds", env.Layout.Data, auth.Storage, auth.Sessions, "1.0.0", null, null, null, null, null, null, null, 100, null);
         await using var socket = KdsLiveSocket.ForSession(auth.Sessions, null, Log);
-        await using (var board = Board(env, sync, socket, _ => Task.FromException<JsonObject>(new HttpRequestException("unreachable")), lan))
+        var (again, _) = await ReadOnlineThenRestartDownAsync(env, auth, sync, socket);
+        var cut = await Ask(key);
+        Assert.Equal((false, (long)served["syncedAtMs"]!), ((bool)cut["cloud"]!, (long)cut["syncedAtMs"]!));
+
+        // The board can't reach the backend: a peer's newer snapshot stands in for its copy, with the bridge banner's facts.
+        var syncedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        await using var peer = Peer(peerGrant, port, syncedAt, orders);
+        await Until(async () => await lan.TakeSnapshotAsync() != null);
+        await using (var board = Board(env, again, sync, socket, lan))
         {
             await Until(() => Task.FromResult(board.Ui.Source == KdsFeedSource.Snapshot));
             Assert.Equal(("Bar terminal", true, syncedAt, null), (board.Ui.BridgeName, board.Ui.BridgeCloudReachable, board.Ui.LastSyncAt, board.Ui.Error));
             Assert.NotEmpty(board.Ui.Tickets);
         }
 
-        // This terminal serves its own orders to the account's peers: fresh while it reaches the backend,
-        // the replica once it doesn't; a request not signed with the account's key gets nothing.
-        var key = grants.Current!.Key();
-        using var http = new HttpClient();
-        async Task<HttpResponseMessage> Ask(byte[] k)
-        {
-            using var req = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{port}{LanWire.SnapshotPath("kds")}");
-            req.Headers.Add(LanWire.AuthHeader, LanWire.Auth(k, "kds", "peer-1", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
-            return await http.SendAsync(req);
-        }
-
-        Assert.Equal(HttpStatusCode.Unauthorized, (await Ask(new byte[32])).StatusCode);
-        var served = JsonNode.Parse(await (await Ask(key)).Content.ReadAsStringAsync())!;
-        Assert.Equal(("Grill terminal", true), ((string)served["name"]!, (bool)served["cloud"]!));
-        await env.DownAsync();
-        var cut = JsonNode.Parse(await (await Ask(key)).Content.ReadAsStringAsync())!;
-        Assert.Equal((false, (long)served["syncedAtMs"]!), ((bool)cut["cloud"]!, (long)cut["syncedAtMs"]!));
-
         // Sign-out as KdsHost does it: LAN stops, the session goes, the copy (with the LAN replica) is purged.
         await lan.StopAsync(false);
-        await auth.Gateway.SignOutAsync();
-        copy.Copy.PurgeAll();
-        Assert.False(Directory.Exists(Path.Combine(env.Data, LocalCopyRuntime.DirName)));
+        await again.Gateway.SignOutAsync();
+        Copy(env, again).Copy.PurgeAll();
+        Assert.False(Directory.Exists(Path.Combine(env.Layout.Data.Root, LocalCopyRuntime.DirName)));
         Assert.Null(await lan.TakeSnapshotAsync());
     }
 
@@ -183,7 +194,7 @@ public sealed class OfflineTests
         var port = FreePort();
         var (lan, grants) = Lan(env, auth, port);
         await Until(() => Task.FromResult(grants.Current != null));
-        await using var peer = await PeerAsync(env, auth, port, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), """{"version":1,"orders":[]}""");
+        await using var peer = Peer(await PeerGrantAsync(env, auth), port, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), """{"version":1,"orders":[]}""");
         await Until(async () => await lan.TakeSnapshotAsync() != null);
 
         using var http = new HttpClient();
