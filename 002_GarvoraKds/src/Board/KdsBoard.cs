@@ -57,6 +57,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
     private long? _lastSync;
     private long _lastAttempt;
     private KdsFeedSource _source;
+    private LanSnapshot? _bridge;
     private bool _stationMode;
     private string? _mySub;
 
@@ -230,6 +231,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
         KdsLocationList? locations = null;
         string? error = null, locationsError = null;
         long? syncAt = null;
+        LanSnapshot? bridge = null;
         if (station)
         {
             try
@@ -260,12 +262,22 @@ public sealed partial class KdsBoard : IAsyncDisposable
                     orders = read.Doc;
                     // A copy kept on this screen stands in for the backend: shown, with the age of the last live read.
                     if (read.Live) syncAt = Now();
+                    // The local copy's orders carry when they were saved: shown aged by it (the stale banner), not as an error.
+                    else if (CopyingStorage.CopySavedAtMs(orders) is { } savedAt) syncAt = savedAt;
                     else error = _deps.Texts.ErrorNetwork;
                 }
             }
             catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 error = ErrorText(e);
+            }
+            // Cut off from the backend (an error, or the local copy's orders): a LAN peer's snapshot, when one
+            // answers with newer orders, stands in for them (the bridge banner).
+            var cutOff = error != null || orders?[CopyingStorage.MarkField] != null;
+            if (ordersTask != null && cutOff && _deps.Lan != null
+                && await _deps.Lan.TakeSnapshotAsync(ct).ConfigureAwait(false) is { } snap && (syncAt == null || snap.SyncedAtMs > syncAt))
+            {
+                (bridge, orders, syncAt, error) = (snap, JsonNode.Parse(snap.OrdersJson)!.AsObject(), snap.SyncedAtMs, null);
             }
             try { if (locationsTask != null) locations = await locationsTask.ConfigureAwait(false); }
             catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
@@ -299,7 +311,8 @@ public sealed partial class KdsBoard : IAsyncDisposable
             if (generation != _generation) return;
             _mySub = sub;
             _stationMode = station;
-            _source = station ? KdsFeedSource.Station : KdsFeedSource.Cloud;
+            if (station || topics.HasFlag(Topics.Orders)) _bridge = bridge;
+            _source = station ? KdsFeedSource.Station : _bridge != null ? KdsFeedSource.Snapshot : KdsFeedSource.Cloud;
             _loading = false;
             if (locations != null)
             {
@@ -478,6 +491,8 @@ public sealed partial class KdsBoard : IAsyncDisposable
             LastSyncAt = _lastSync,
             LiveFeed = !_stationMode && _deps.Socket.State == WsState.Open,
             Source = _source,
+            BridgeName = _bridge?.BridgeName,
+            BridgeCloudReachable = _bridge?.BridgeCloudReachable ?? true,
             Locations = locs,
             LocationFilter = filter,
             Stations = stations,
@@ -668,6 +683,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
             _error = null;
             _notice = StaffLocationsEmpty.None;
             _lastSync = null;
+            _bridge = null;
             _mySub = null;
             _loading = false;
         }
