@@ -1,3 +1,4 @@
+using Garvora.Core.Net;
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Nodes;

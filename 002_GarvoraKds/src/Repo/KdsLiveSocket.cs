@@ -5,16 +5,9 @@ using System.Text.Json.Nodes;
 using Garvora.Auth.Session;
 using Garvora.Core.Support;
 
-namespace Garvora.Kds.Repo;
+using Garvora.Core.Net;
 
-/// <summary>The live connection as the chip shows it.</summary>
-public enum WsState
-{
-    Closed,
-    Connecting,
-    Open,
-    AuthFailed,
-}
+namespace Garvora.Kds.Repo;
 
 /// <summary>
 /// A notice from the backend: "hello" on connecting, "changed" after a write (the topic says what:

@@ -7,7 +7,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Garvora.Kds.Repo;
+using Garvora.Core.Net;
 using Garvora.Core.Staff;
 using Garvora.Kds.Board;
 using Garvora.Kds.Data;

@@ -10,6 +10,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Garvora.Kds;
+using Garvora.Core.Net;
 using Garvora.Kds.Board;
 using Garvora.Kds.Data;
 using Garvora.Kds.Kitchen;

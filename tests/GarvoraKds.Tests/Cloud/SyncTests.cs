@@ -1,3 +1,4 @@
+using Garvora.Core.Net;
 using System.Text.Json.Nodes;
 using Garvora.Auth;
 using Garvora.Core.Support;
