@@ -505,7 +505,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
             LiveDrafts = Drafts(),
             SchemeNotice = scheme != null && _schemeSeen != null && scheme != _schemeSeen,
             Serving = _serving,
-            KitchenMsgPending = _msgPending.Values.ToHashSet(),
+            KitchenMsgPending = _msgPending.Keys.ToHashSet(),
             Settings = _settings,
             Appearance = _appearance,
             Mode = _mode,

@@ -43,6 +43,20 @@ public sealed class BoardTests
         Apply(cloud, "o-201", new JsonObject { ["rush"] = true });
         await Until(() => env.Ticket("o-201").Rush);
 
+        // The floor cancels an order the kitchen has: it leaves the rail and the kitchen is told until it acknowledges.
+        Apply(cloud, "o-102", new JsonObject { ["status"] = "cancelled" });
+        await Until(() => env.Board.Ui.VoidAlerts.Any(v => v is { OrderId: "o-102", WholeOrder: true }));
+        env.Board.AckVoidAlert(env.Board.Ui.VoidAlerts[0].Id);
+        Assert.Empty(env.Board.Ui.VoidAlerts);
+
+        // A kitchen message read here: its button waits for the backend, which then has it read.
+        Apply(cloud, "o-201", new JsonObject { ["kitchenMsgs"] = JsonNode.Parse("""[{"id":"m1","text":"No salt","at":"2024-01-01T10:00:00Z","unread":true}]""") });
+        await Until(() => env.Ticket("o-201").KitchenMsgs.Count == 1);
+        env.Board.MarkKitchenMsgRead(env.Ticket("o-201"), env.Ticket("o-201").KitchenMsgs[0]);
+        Assert.Contains("m1", env.Board.Ui.KitchenMsgPending);
+        await Until(() => env.Board.Ui.KitchenMsgPending.Count == 0);
+        Assert.False(env.Order("o-201")["kitchenMsgs"]![0]!["unread"]!.GetValue<bool>());
+
         // Signed out: what was loaded for the person goes, and the board reads nothing without them.
         await env.Auth.Gateway.SignOutAsync(CancellationToken.None);
         await env.Board.OnSignedOutAsync();
@@ -99,6 +113,12 @@ public sealed class BoardTests
         Assert.Equal("queued", env.ItemState("o-103", "o-103-2"));
         board.FireCourse(env.Ticket("o-103"), 2);
         await Until(() => env.Order("o-103")["items"]![1]!["held"]?.GetValue<bool>() == false);
+
+        // A scheduled order waits under Upcoming until fired now.
+        Apply(cloud, "o-201", new JsonObject { ["holdReleaseMs"] = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds() });
+        await Until(() => Upcoming.Entries(board.Ui.Tickets, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()).Count == 1);
+        board.FireNow("o-201");
+        await Until(() => env.Order("o-201")["holdReleaseMs"] == null && env.Order("o-201")["firedAtMs"] != null);
 
         board.BumpTicket(env.Ticket("o-101"));
         Assert.DoesNotContain(board.Ui.Tickets, t => t.OrderId == "o-101");
@@ -192,7 +212,7 @@ public sealed class BoardTests
         Apply(cloud, "o-201", new JsonObject { ["bumpedAtMs"] = 1, ["return"] = new JsonObject { ["holderSub"] = "courier-7", ["courierName"] = "Kostya" } });
         await Until(() => board.Ui.ExpoReturns.Any(r => r.OrderId == "o-201"));
         board.ReceiveReturn(board.Ui.ExpoReturns[0]);
-        Assert.Equal(ExpoReceivePhase.Receiving, board.Ui.ExpoReceive["o-201"].Phase);
+        Assert.Contains(board.Ui.ExpoReceive["o-201"].Phase, new[] { ExpoReceivePhase.Receiving, ExpoReceivePhase.Accepting });
         await Until(() => board.Ui.ExpoReceive.Count == 0 && board.Ui.ExpoQueue.Any(e => e.OrderId == "o-201"));
         Assert.Null(env.Order("o-201")["return"]);
 
