@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
 using Garvora.Core.Staff;
 using Garvora.Kds.Data;
 using Garvora.Kds.Expo;
@@ -228,6 +227,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
         JsonObject? orders = null, settings = null;
         KitchenMenu? menu = null;
         KdsLocationList? locations = null;
+        KdsAppearance? appearance = null;
         string? error = null, locationsError = null;
         long? syncAt = null;
         if (station)
@@ -244,7 +244,10 @@ public sealed partial class KdsBoard : IAsyncDisposable
                 // A restarted station shows its last feed (with the stale banner) until the backend answers.
                 if (_ordersDoc == null && _deps.StationSnapshot?.Load() is { } kept) (orders, syncAt) = (kept.Orders, kept.AtMs);
             }
+            // A station reads its account's settings only when its feed carries them.
             settings = orders?["settings"] as JsonObject;
+            try { appearance = settings?.Deserialize<KdsAppearance>(KdsSettingsRepository.Json); }
+            catch (JsonException) { }
         }
         else
         {
@@ -283,7 +286,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
                 if (settingsTask != null && await settingsTask.ConfigureAwait(false) is { } read)
                 {
                     settings = read.Doc;
-                    _appearance = read.Appearance;
+                    appearance = read.Appearance;
                 }
             }
             catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
@@ -307,7 +310,10 @@ public sealed partial class KdsBoard : IAsyncDisposable
                 _stations = locations.Stations;
                 _notice = locations.Notice;
             }
-            _error = error ?? (locations is { Locations.Count: 0 } ? _deps.Texts.StaffNoLocations : locationsError);
+            // A load of the menu or settings alone says nothing about the orders' error.
+            if (station || topics.HasFlag(Topics.Orders))
+                _error = error ?? (locations is { Locations.Count: 0 } ? _deps.Texts.StaffNoLocations : locationsError);
+            if (appearance != null) _appearance = appearance;
             if (menu != null)
             {
                 _menu = menu;
@@ -693,7 +699,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
             engine.Delivered -= OnDelivered;
             engine.Refused -= OnRefused;
         }
+        // _life stays undisposed: a load finishing now may still read its (cancelled) token.
         await _deps.Socket.DisposeAsync().ConfigureAwait(false);
-        _life.Dispose();
     }
 }
