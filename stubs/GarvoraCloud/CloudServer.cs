@@ -27,6 +27,7 @@ public static class CloudServer
         MapData(app, state);
         MapLive(app, state);
         app.MapStations(state);
+        app.MapVoice(state);
         app.MapPost("/v1/telemetry/errors", async (HttpRequest req) =>
             await JsonNode.ParseAsync(req.Body) is JsonObject report
                 ? Results.Json(state.AddError(report), statusCode: 202)

@@ -20,6 +20,7 @@
 //   POST /v1/telemetry/errors    stores one JSON error report -> 202 {id}
 //   GET  /v1/telemetry/errors    {reports:[{id, receivedAtMs, report}]}
 //   station registration, revoke, signed station feed, commands and cook PINs: see StationRoutes.cs
+//   POST /v1/voice/transcribe  * a recorded clip -> {text} through pocketsphinx when installed: see VoiceRoutes.cs
 
 using Garvora.Cloud.StandIn;
 
