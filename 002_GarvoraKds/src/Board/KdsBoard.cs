@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
 using Garvora.Core.Staff;
 using Garvora.Kds.Data;
 using Garvora.Kds.Expo;
@@ -57,6 +56,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
     private long? _lastSync;
     private long _lastAttempt;
     private KdsFeedSource _source;
+    private LanSnapshot? _bridge;
     private bool _stationMode;
     private string? _mySub;
 
@@ -228,8 +228,10 @@ public sealed partial class KdsBoard : IAsyncDisposable
         JsonObject? orders = null, settings = null;
         KitchenMenu? menu = null;
         KdsLocationList? locations = null;
+        KdsAppearance? appearance = null;
         string? error = null, locationsError = null;
         long? syncAt = null;
+        LanSnapshot? bridge = null;
         if (station)
         {
             try
@@ -244,7 +246,10 @@ public sealed partial class KdsBoard : IAsyncDisposable
                 // A restarted station shows its last feed (with the stale banner) until the backend answers.
                 if (_ordersDoc == null && _deps.StationSnapshot?.Load() is { } kept) (orders, syncAt) = (kept.Orders, kept.AtMs);
             }
+            // A station reads its account's settings only when its feed carries them.
             settings = orders?["settings"] as JsonObject;
+            try { appearance = settings?.Deserialize<KdsAppearance>(KdsSettingsRepository.Json); }
+            catch (JsonException) { }
         }
         else
         {
@@ -260,12 +265,22 @@ public sealed partial class KdsBoard : IAsyncDisposable
                     orders = read.Doc;
                     // A copy kept on this screen stands in for the backend: shown, with the age of the last live read.
                     if (read.Live) syncAt = Now();
+                    // The local copy's orders carry when they were saved: shown aged by it (the stale banner), not as an error.
+                    else if (CopyingStorage.CopySavedAtMs(orders) is { } savedAt) syncAt = savedAt;
                     else error = _deps.Texts.ErrorNetwork;
                 }
             }
             catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 error = ErrorText(e);
+            }
+            // Cut off from the backend (an error, or the local copy's orders): a LAN peer's snapshot, when one
+            // answers with newer orders, stands in for them (the bridge banner).
+            var cutOff = error != null || orders?[CopyingStorage.MarkField] != null;
+            if (ordersTask != null && cutOff && _deps.Lan != null
+                && await _deps.Lan.TakeSnapshotAsync(ct).ConfigureAwait(false) is { } snap && (syncAt == null || snap.SyncedAtMs > syncAt))
+            {
+                (bridge, orders, syncAt, error) = (snap, JsonNode.Parse(snap.OrdersJson)!.AsObject(), snap.SyncedAtMs, null);
             }
             try { if (locationsTask != null) locations = await locationsTask.ConfigureAwait(false); }
             catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
@@ -283,7 +298,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
                 if (settingsTask != null && await settingsTask.ConfigureAwait(false) is { } read)
                 {
                     settings = read.Doc;
-                    _appearance = read.Appearance;
+                    appearance = read.Appearance;
                 }
             }
             catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
@@ -299,7 +314,8 @@ public sealed partial class KdsBoard : IAsyncDisposable
             if (generation != _generation) return;
             _mySub = sub;
             _stationMode = station;
-            _source = station ? KdsFeedSource.Station : KdsFeedSource.Cloud;
+            if (station || topics.HasFlag(Topics.Orders)) _bridge = bridge;
+            _source = station ? KdsFeedSource.Station : _bridge != null ? KdsFeedSource.Snapshot : KdsFeedSource.Cloud;
             _loading = false;
             if (locations != null)
             {
@@ -307,7 +323,10 @@ public sealed partial class KdsBoard : IAsyncDisposable
                 _stations = locations.Stations;
                 _notice = locations.Notice;
             }
-            _error = error ?? (locations is { Locations.Count: 0 } ? _deps.Texts.StaffNoLocations : locationsError);
+            // A load of the menu or settings alone says nothing about the orders' error.
+            if (station || topics.HasFlag(Topics.Orders))
+                _error = error ?? (locations is { Locations.Count: 0 } ? _deps.Texts.StaffNoLocations : locationsError);
+            if (appearance != null) _appearance = appearance;
             if (menu != null)
             {
                 _menu = menu;
@@ -478,6 +497,8 @@ public sealed partial class KdsBoard : IAsyncDisposable
             LastSyncAt = _lastSync,
             LiveFeed = !_stationMode && _deps.Socket.State == WsState.Open,
             Source = _source,
+            BridgeName = _bridge?.BridgeName,
+            BridgeCloudReachable = _bridge?.BridgeCloudReachable ?? true,
             Locations = locs,
             LocationFilter = filter,
             Stations = stations,
@@ -505,7 +526,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
             LiveDrafts = Drafts(),
             SchemeNotice = scheme != null && _schemeSeen != null && scheme != _schemeSeen,
             Serving = _serving,
-            KitchenMsgPending = _msgPending.Values.ToHashSet(),
+            KitchenMsgPending = _msgPending.Keys.ToHashSet(),
             Settings = _settings,
             Appearance = _appearance,
             Mode = _mode,
@@ -668,6 +689,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
             _error = null;
             _notice = StaffLocationsEmpty.None;
             _lastSync = null;
+            _bridge = null;
             _mySub = null;
             _loading = false;
         }
@@ -693,7 +715,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
             engine.Delivered -= OnDelivered;
             engine.Refused -= OnRefused;
         }
+        // _life stays undisposed: a load finishing now may still read its (cancelled) token.
         await _deps.Socket.DisposeAsync().ConfigureAwait(false);
-        _life.Dispose();
     }
 }

@@ -1,0 +1,98 @@
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Garvora.Kds.Board;
+using Garvora.Kds.Kitchen;
+using Garvora.Kds.Repo;
+using Garvora.Kds.Tests.Board;
+using Garvora.Kds.Tests.Cloud;
+using Garvora.Kds.Ui;
+
+namespace Garvora.Kds.Tests.Ui;
+
+/// <summary>
+/// A <see cref="KdsShell"/> in a headless window over a signed-in board on the backend stand-in
+/// (its seed: o-102 rush, then o-201, o-101, o-103 oldest first).
+/// </summary>
+internal sealed class ShellHost : IAsyncDisposable
+{
+    private readonly CloudEnv _cloud;
+    private readonly BoardEnv _env;
+
+    private ShellHost(CloudEnv cloud, BoardEnv env)
+    {
+        _cloud = cloud;
+        _env = env;
+        Shell = new KdsShell(Board, () => Task.CompletedTask);
+        Window = new Window { Width = 1280, Height = 900, Content = Shell };
+        Window.Show();
+        Until(() => Find<Control>("kds-loading") == null && Cards.Count > 0);
+    }
+
+    public static async Task<ShellHost> StartAsync()
+    {
+        var cloud = await CloudEnv.StartAsync();
+        return new ShellHost(cloud, await BoardEnv.StartAsync(cloud));
+    }
+
+    public KdsBoard Board => _env.Board;
+
+    public KdsShell Shell { get; }
+
+    public Window Window { get; }
+
+    public KitchenView Kitchen => (KitchenView)Shell.Screen!;
+
+    /// <summary>The prefs file as the next start reads it.</summary>
+    public KdsPrefs SavedPrefs => new(Path.Combine(_cloud.Layout.Data.Root, "kds-prefs.json"));
+
+    public KitchenState StateOf(string orderId, string key) =>
+        Board.Ui.Tickets.Single(t => t.OrderId == orderId).Items.Single(i => i.Key == key).State;
+
+    /// <summary>Runs the dispatcher until <paramref name="done"/> holds (the board works on the pool).</summary>
+    public static void Until(Func<bool> done, int timeoutMs = 10_000)
+    {
+        var end = Environment.TickCount64 + timeoutMs;
+        while (true)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (done()) return;
+            if (Environment.TickCount64 > end) throw new TimeoutException("the shell never got there");
+            Thread.Sleep(10);
+        }
+    }
+
+    public T? Find<T>(string testId) where T : Control =>
+        Window.GetLogicalDescendants().OfType<T>().FirstOrDefault(c => AutomationProperties.GetAutomationId(c) == testId);
+
+    public void Click(string testId)
+    {
+        var button = Find<Button>(testId) ?? throw new InvalidOperationException("no button " + testId);
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    public void Key(Key key)
+    {
+        Window.KeyPress(key, RawInputModifiers.None, PhysicalKey.None, null);
+        Window.KeyRelease(key, RawInputModifiers.None, PhysicalKey.None, null);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>The order ids of the cards on the rail, in display order.</summary>
+    public IReadOnlyList<TicketCardView> Cards =>
+        Window.GetLogicalDescendants().OfType<RailPanel>().SingleOrDefault()?.Children.OfType<TicketCardView>().ToList() ?? [];
+
+    public IEnumerable<string> CardIds => Cards.Select(c => c.Ticket!.OrderId);
+
+    public async ValueTask DisposeAsync()
+    {
+        Window.Close();
+        await _env.DisposeAsync();
+        await _cloud.DisposeAsync();
+    }
+}
