@@ -21,6 +21,7 @@
 //   GET  /v1/telemetry/errors    {reports:[{id, receivedAtMs, report}]}
 //   station registration, revoke, signed station feed, commands and cook PINs: see StationRoutes.cs
 //   offline grants for the LAN (issue, check, revoke): see OfflineRoutes.cs
+//   POST /v1/voice/transcribe  * a recorded clip -> {text} through pocketsphinx when installed: see VoiceRoutes.cs
 
 using Garvora.Cloud.StandIn;
 
