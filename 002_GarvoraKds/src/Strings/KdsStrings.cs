@@ -39,6 +39,8 @@ public static class KdsStrings
     public static string SoundOff => Ru ? "Звук выключен" : "Sound off";
     public static string SignOut => Ru ? "Выйти" : "Sign out";
     public static string SignOutConfirm => Ru ? "Выйти с этого экрана?" : "Sign out of this screen?";
+    public static string SignInHint => Ru ? "Войдите, чтобы видеть заказы кухни." : "Sign in to see the kitchen's orders.";
+    public static string SignInFailed => Ru ? "Войти не удалось. Попробуйте ещё раз." : "Sign-in didn't go through. Try again.";
     public static string SignOutConfirmHint => Ru
         ? "Доска остановится, а сохранённые на экране заказы будут удалены."
         : "The board stops and the orders kept on this screen are cleared.";
