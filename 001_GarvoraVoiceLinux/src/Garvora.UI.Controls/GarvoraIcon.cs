@@ -14,9 +14,19 @@ public class GarvoraIcon : TextBlock
     /// <summary>The icon fonts tried in order; text fonts follow for glyphs they lack.</summary>
     public static FontFamily IconFont { get; set; } = new("Segoe Fluent Icons, Segoe MDL2 Assets, Symbols Nerd Font, $Default");
 
+    /// <summary>Plain symbols for the icon codes, for desktops with none of the icon fonts (most Linux ones).</summary>
+    private static readonly Dictionary<string, string> Fallback = new()
+    {
+        ["\uE7FA"] = "🎤", ["\uF72B"] = "■", ["\uEB43"] = "🔊", ["\uEB4B"] = "🔇", ["\uF69A"] = "➤", ["\uF36A"] = "✕",
+    };
+
+    private static readonly Lazy<bool> HasIconFont = new(() => FontManager.Current.SystemFonts
+        .Any(f => f.Name is "Segoe Fluent Icons" or "Segoe MDL2 Assets" or "Symbols Nerd Font"));
+
     static GarvoraIcon()
     {
-        GlyphProperty.Changed.AddClassHandler<GarvoraIcon>((icon, e) => icon.Text = e.NewValue as string);
+        GlyphProperty.Changed.AddClassHandler<GarvoraIcon>((icon, e) => icon.Text =
+            e.NewValue is string g && !HasIconFont.Value && Fallback.TryGetValue(g, out var plain) ? plain : e.NewValue as string);
     }
 
     public GarvoraIcon()

@@ -66,15 +66,9 @@ internal sealed class ShellHost : IAsyncDisposable
         }
     }
 
-    public T? Find<T>(string testId) where T : Control =>
-        Window.GetLogicalDescendants().OfType<T>().FirstOrDefault(c => AutomationProperties.GetAutomationId(c) == testId);
+    public T? Find<T>(string testId) where T : Control => Window.Find<T>(testId);
 
-    public void Click(string testId)
-    {
-        var button = Find<Button>(testId) ?? throw new InvalidOperationException("no button " + testId);
-        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
+    public void Click(string testId) => Window.Click(testId);
 
     public void Key(Key key)
     {
@@ -94,5 +88,20 @@ internal sealed class ShellHost : IAsyncDisposable
         Window.Close();
         await _env.DisposeAsync();
         await _cloud.DisposeAsync();
+    }
+}
+
+/// <summary>Finds and taps controls of a headless window by their test id.</summary>
+internal static class WindowProbe
+{
+    /// <summary>The first control of the type, or with <paramref name="testId"/> the one carrying that id.</summary>
+    public static T? Find<T>(this Window window, string? testId = null) where T : Control =>
+        window.GetLogicalDescendants().OfType<T>().FirstOrDefault(c => testId == null || AutomationProperties.GetAutomationId(c) == testId);
+
+    public static void Click(this Window window, string testId)
+    {
+        var button = window.Find<Button>(testId) ?? throw new InvalidOperationException("no button " + testId);
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
     }
 }
