@@ -146,6 +146,8 @@ public sealed class KdsWindow : Window
     {
         await _host.SignOutAsync();
         _host.HumanSignedIn = false;
+        // The board's own reload at sign-out ran while the session still stood; a station takes over now.
+        _host.Board.RetryLoad();
         ShowCurrent();
     }
 
