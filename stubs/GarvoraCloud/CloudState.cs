@@ -43,7 +43,8 @@ public sealed class CloudState
 
     public StandInTokens Tokens { get; }
 
-    public long Version { get; private set; }
+    // Starts from the start time: a restarted stand-in must not answer an old ETag with other data.
+    public long Version { get; private set; } = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
     public string Brand => _seed["brand"]?.GetValue<string>() ?? "garvora.com";
 

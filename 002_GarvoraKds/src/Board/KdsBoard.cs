@@ -344,12 +344,13 @@ public sealed partial class KdsBoard : IAsyncDisposable
             }
             if (station || topics.HasFlag(Topics.Orders)) SettleReceives(orders != null);
         }
+        // The snapshot first: the beep hands the new orders' flash to the notifier, which reads it.
+        Rebuild();
         if (beep && _soundOn && _sound.NewChime)
         {
             _lastChime = Now();
             _deps.Beep();
         }
-        Rebuild();
     }
 
     private string ErrorText(Exception e) => e switch

@@ -54,9 +54,10 @@ public sealed class CloudEnv : IAsyncDisposable
         return env;
     }
 
-    public async Task UpAsync()
+    /// <param name="seed">Another seed file to start from (the one beside the stand-in when null).</param>
+    public async Task UpAsync(string? seed = null)
     {
-        _app = CloudServer.Build(["--urls", BaseUrl]);
+        _app = CloudServer.Build(seed == null ? ["--urls", BaseUrl] : ["--urls", BaseUrl, "--seed", seed]);
         await _app.StartAsync();
     }
 
