@@ -1,8 +1,7 @@
-using System.Net;
-using System.Net.Sockets;
 using Garvora.Core.Config;
 using Garvora.Core.Support;
 using Garvora.Core.Telemetry;
+using Garvora.Kds.Tests.Cloud;
 using Garvora.Platform.Linux;
 
 namespace Garvora.Kds.Tests.Platform;
@@ -31,45 +30,25 @@ public class LogAndTelemetryTests
     [Fact]
     public async Task AnErrorIsStoredAtOnceAndSentAtTheNextStartWhenTheBackendWasDown()
     {
-        using var xdg = new TempXdg();
+        await using var cloud = await CloudEnv.StartAsync();
         var ct = TestContext.Current.CancellationToken;
-        var port = FreePort();
-        Environment.SetEnvironmentVariable("GARVORA_API_BASE", $"http://127.0.0.1:{port}/");
-        var options = LinuxTelemetry.Options(LinuxAppLayout.FromEnvironment("garvora-kds"), "1.2.3", () => Brands.Russia);
+        var options = LinuxTelemetry.Options(cloud.Layout, "1.2.3", () => Brands.Russia);
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
 
-        // Nothing listens yet: the report stays on disk.
+        // The backend is down: the report stays on disk.
+        await cloud.DownAsync();
         var down = new ErrorTelemetry(options, ErrorTelemetry.HttpSender(http), null, null, null);
         down.Capture(new InvalidOperationException("boom"), "test", true, "error", new Dictionary<string, string> { ["k"] = "v" });
         Assert.Equal(0, await down.SendPendingAsync(ct));
         Assert.Single(Directory.GetFiles(options.PendingDir, "*.json"));
 
-        using var backend = new HttpListener();
-        backend.Prefixes.Add($"http://127.0.0.1:{port}/");
-        backend.Start();
-        var received = Task.Run(async () =>
-        {
-            var context = await backend.GetContextAsync();
-            var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync(ct);
-            context.Response.StatusCode = 201;
-            context.Response.Close();
-            return (context.Request.HttpMethod, context.Request.Url!.AbsolutePath, body);
-        }, ct);
-
+        await cloud.UpAsync();
         var next = new ErrorTelemetry(options, ErrorTelemetry.HttpSender(http), null, null, null);
         Assert.Equal(1, await next.SendPendingAsync(ct));
-        var (method, path, json) = await received;
-        Assert.Equal(("POST", "/v1/telemetry/errors"), (method, path));
+        var json = cloud.Backend.Errors().ToJsonString();
         Assert.Contains("\"message\":\"boom\"", json);
         Assert.Contains("\"brand\":\"garvora.ru\"", json);
         Assert.Contains("\"fatal\":true", json);
         Assert.Empty(Directory.GetFiles(options.PendingDir));
-    }
-
-    private static int FreePort()
-    {
-        using var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        return ((IPEndPoint)probe.LocalEndpoint).Port;
     }
 }
