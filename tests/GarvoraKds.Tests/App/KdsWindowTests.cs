@@ -14,7 +14,7 @@ namespace Garvora.Kds.Tests.App;
 public class KdsWindowTests
 {
     /// <summary>J4/J5 as the program joins them: first-run mode picker, sign-in through the backend's page and the
-    /// link handed to the window, the board, then sign-out back to the sign-in view.</summary>
+    /// link handed to the window, the board (kiosk from its settings), then sign-out back to the sign-in view.</summary>
     [AvaloniaFact]
     public async Task FirstRunPicksAModeThenSignsInFromTheLinkAndOutAgain()
     {
@@ -39,6 +39,9 @@ public class KdsWindowTests
         await window.OnProtocolAsync([link]);
         Until(() => window.Find<ExpoView>() != null && host.Board.Ui.Tickets.Count > 0);
         Assert.False(window.BoardHidden);
+        // Kiosk mode from the settings panel takes the whole screen.
+        host.Board.UpdateSettings(host.Board.Ui.Settings with { KioskMode = true });
+        Until(() => window.WindowState == WindowState.FullScreen);
 
         window.Find<KdsShell>()!.ConfirmSignOut();
         window.Click("kds-signout-confirm-confirm");
