@@ -98,7 +98,12 @@ public sealed class CloudState
     public JsonObject Orders()
     {
         lock (_gate)
-            return new JsonObject { ["version"] = Version, ["orders"] = new JsonArray(_orders.Select(o => o.DeepClone()).ToArray()) };
+            return new JsonObject
+            {
+                ["version"] = Version, ["orders"] = new JsonArray(_orders.Select(o => o.DeepClone()).ToArray()),
+                // Orders still being typed at the waiters' terminals, as the seed has them.
+                ["drafts"] = _seed["drafts"]?.DeepClone(),
+            };
     }
 
     public JsonObject Menu()

@@ -49,11 +49,9 @@ public sealed class BoardTests
         env.Board.AckVoidAlert(env.Board.Ui.VoidAlerts[0].Id);
         Assert.Empty(env.Board.Ui.VoidAlerts);
 
-        // A kitchen message read here: its button waits for the backend, which then has it read.
-        Apply(cloud, "o-201", new JsonObject { ["kitchenMsgs"] = JsonNode.Parse("""[{"id":"m1","text":"No salt","at":"2024-01-01T10:00:00Z","unread":true}]""") });
-        await Until(() => env.Ticket("o-201").KitchenMsgs.Count == 1);
-        env.Board.MarkKitchenMsgRead(env.Ticket("o-201"), env.Ticket("o-201").KitchenMsgs[0]);
-        Assert.Contains("m1", env.Board.Ui.KitchenMsgPending);
+        // The seed's kitchen message read here: its button waits for the backend, which then has it read.
+        env.Board.MarkKitchenMsgRead(env.Ticket("o-201"), env.Ticket("o-201").KitchenMsgs.Single());
+        Assert.Contains("msg-1", env.Board.Ui.KitchenMsgPending);
         await Until(() => env.Board.Ui.KitchenMsgPending.Count == 0);
         Assert.False(env.Order("o-201")["kitchenMsgs"]![0]!["unread"]!.GetValue<bool>());
 
@@ -75,7 +73,7 @@ public sealed class BoardTests
         void Presets(JsonArray presets) =>
             cloud.Backend.Apply([SyncCommand.New(SyncKinds.SettingsSet, new JsonObject { ["presets"] = presets }).ToJson()]);
         Presets([new JsonObject { ["id"] = "p-cold", ["name"] = "Cold line", ["stationIds"] = new JsonArray("st-cold") }]);
-        await Until(() => board.Ui.Presets.Count == 1);
+        await Until(() => board.Ui.Presets is [{ Id: "p-cold" }]);
 
         board.LockToPreset(board.Ui.Presets[0]);
         board.ToggleStation("st-grill");
