@@ -5,6 +5,7 @@ using Garvora.Auth.Orders;
 using Garvora.Auth.UI;
 using Garvora.Core.Support;
 using Garvora.Kds.Board;
+using Garvora.Kds.Logic;
 using Garvora.Kds.Platform;
 using Garvora.Kds.Repo;
 using Garvora.Kds.Station;
@@ -203,7 +204,8 @@ public sealed class KdsHost : IAsyncDisposable
         var liveList = OrdersRepository.CreateLiveList(storage, account, new SessionOrdersListAuth(sessions), auth.Cache, auth.Http, log);
         var socket = KdsLiveSocket.ForSession(sessions, null, log);
         var prefs = new KdsPrefs(Path.Combine(data.Root, "kds-prefs.json"));
-        var sound = new KitchenSound(linux.Cache, log, null, wav => PulseSimple.Play(wav, "Garvora KDS", "new order", "event"));
+        var sound = new KitchenSound(linux.Cache, log, null,
+            wav => PulseSimple.Play(ToneWav.WithVolume(wav, boardRef?.Ui.Sound.Volume ?? 100), "Garvora KDS", "new order", "event"));
 
         var board = new KdsBoard(new KdsBoardDeps
         {

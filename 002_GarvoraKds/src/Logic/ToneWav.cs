@@ -1,3 +1,5 @@
+using System.Buffers.Binary;
+
 namespace Garvora.Kds.Logic;
 
 /// <summary>Сигнал кухни: восходящее двухтоновое «бип-бип».</summary>
@@ -51,5 +53,17 @@ public static class ToneWav
         }
         writer.Flush();
         return stream.ToArray();
+    }
+
+    /// <summary>The same 16-bit WAV with its samples scaled to <paramref name="percent"/> (the sound panel's volume).</summary>
+    public static byte[] WithVolume(byte[] wav, int percent)
+    {
+        var scaled = (byte[])wav.Clone();
+        for (var i = 44; i + 1 < scaled.Length; i += 2)
+        {
+            BinaryPrimitives.WriteInt16LittleEndian(scaled.AsSpan(i), (short)(BinaryPrimitives.ReadInt16LittleEndian(scaled.AsSpan(i)) * Math.Clamp(percent, 0, 100) / 100));
+        }
+
+        return scaled;
     }
 }

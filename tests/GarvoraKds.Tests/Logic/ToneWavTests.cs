@@ -20,4 +20,15 @@ public class ToneWavTests
         Assert.Equal(36 + dataLen, BinaryPrimitives.ReadInt32LittleEndian(wav.AsSpan(4)));
         Assert.Equal(44 + dataLen, wav.Length);
     }
+
+    [Fact]
+    public void TheVolumeScalesTheSamplesAndLeavesTheHeader()
+    {
+        var wav = ToneWav.Build();
+        var half = ToneWav.WithVolume(wav, 50);
+        Assert.Equal(wav.AsSpan(0, 44).ToArray(), half.AsSpan(0, 44).ToArray());
+        var loudest = Enumerable.Range(0, (wav.Length - 44) / 2).MaxBy(i => Math.Abs(BinaryPrimitives.ReadInt16LittleEndian(wav.AsSpan(44 + 2 * i))));
+        Assert.Equal(BinaryPrimitives.ReadInt16LittleEndian(wav.AsSpan(44 + 2 * loudest)) / 2, BinaryPrimitives.ReadInt16LittleEndian(half.AsSpan(44 + 2 * loudest)));
+        Assert.All(ToneWav.WithVolume(wav, 0).Skip(44), b => Assert.Equal(0, b));
+    }
 }
