@@ -40,6 +40,8 @@ public sealed class AuthGateway(
     public void OpenSignInPage()
     {
         var url = BeginSignIn();
+        // Logged, so the page can be opened by hand where no browser answers xdg-open.
+        log.Info("auth", "sign-in page: " + url);
         if (openBrowser != null) { openBrowser(url); return; }
         try
         {
