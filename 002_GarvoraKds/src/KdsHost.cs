@@ -103,6 +103,8 @@ public sealed class KdsHost : IAsyncDisposable
         }
 
         await Sync.OnIdentityChangedAsync();
+        // Sign-out stopped LAN; the next person's terminal shares again.
+        Lan?.Resume();
     }
 
     public static KdsHost Create(LinuxDesktopShell shell, ICoreLog log) =>

@@ -97,8 +97,15 @@ public static class VoiceRoutes
                 throw new InvalidOperationException($"{Path.GetFileName(program)} exit {p.ExitCode}: {Tail(await stderr)}");
             var lines = output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             // The newer tool prints one JSON object per utterance with its words in "t".
-            var words = legacy ? lines : lines.Select(l => (JsonNode.Parse(l) as JsonObject)?["t"]?.GetValue<string>() ?? "");
-            return string.Join(' ', words.Where(w => w.Length > 0));
+            try
+            {
+                var words = legacy ? lines : lines.Select(l => (JsonNode.Parse(l) as JsonObject)?["t"]?.GetValue<string>() ?? "");
+                return string.Join(' ', words.Where(w => w.Length > 0));
+            }
+            catch (System.Text.Json.JsonException e)
+            {
+                throw new InvalidOperationException($"{Path.GetFileName(program)} answered what isn't JSON: {e.Message}");
+            }
         }
         finally
         {

@@ -47,7 +47,11 @@ public sealed class LanPeerStandIn(
                 await Task.Delay(intervalMs, _stop.Token);
             }
             catch (Exception) when (_stop.IsCancellationRequested) { }
-            catch (SocketException) { }
+            catch (SocketException)
+            {
+                try { await Task.Delay(intervalMs, _stop.Token); }
+                catch (OperationCanceledException) { }
+            }
         }
     }
 

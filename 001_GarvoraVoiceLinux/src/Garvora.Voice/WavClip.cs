@@ -11,8 +11,8 @@ public static class WavClip
 
     public const string Mime = "audio/wav";
 
-    /// <summary>A clip shorter than this holds no word worth sending.</summary>
-    static readonly int MinSamples = Rate / 4;
+    /// <summary>A clip shorter than this (a quarter second) holds no word worth sending.</summary>
+    const int MinMs = 250;
 
     /// <summary>A clip whose loudest sample stays under this (about -50 dBFS) is silence, e.g. a muted mic.</summary>
     const int SilentPeak = 100;
@@ -48,7 +48,7 @@ public static class WavClip
     public static Encoded? Encode(byte[] pcm, int rate = Rate)
     {
         var n = pcm.Length / 2;
-        if (n < MinSamples) return null;
+        if (n < rate * MinMs / 1000) return null;
         var peak = 0;
         for (var i = 0; i < n && peak < SilentPeak; i++)
             peak = Math.Max(peak, Math.Abs((int)BinaryPrimitives.ReadInt16LittleEndian(pcm.AsSpan(i * 2))));

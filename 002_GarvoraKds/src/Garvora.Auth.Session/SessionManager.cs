@@ -107,10 +107,12 @@ public sealed class SessionManager
             }
             res.EnsureSuccessStatusCode();
             var answer = (await res.Content.ReadFromJsonAsync<JsonObject>(ct).ConfigureAwait(false))!;
+            // A sign-out while the renewal ran stands: the answer is for a session that is gone.
+            if (!ReferenceEquals(_current, s)) return _current?.IdToken;
             Set(AuthSession.FromTokenAnswer(answer, NowMs()));
             return _current?.IdToken;
         }
-        catch (HttpRequestException e)
+        catch (Exception e) when (e is HttpRequestException || (e is TaskCanceledException && !ct.IsCancellationRequested))
         {
             _log.Warn("auth", "token renewal failed: " + e.Message);
             return s?.IdToken;

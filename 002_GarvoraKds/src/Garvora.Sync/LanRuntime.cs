@@ -88,14 +88,14 @@ public sealed class LanRuntime
     private readonly LanRegistry _registry;
     private readonly Func<KdsStation?> _station;
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(5) };
-    private readonly CancellationTokenSource _cts = new();
+    private CancellationTokenSource _cts = new();
     private UdpClient? _udp;
     private HttpListener? _listener;
     private List<Task> _loops = [];
     private bool _stopped;
     private volatile bool _cloud;
 
-    /// <param name="journal">With <paramref name="transport"/>: what a bridge would relay for its peers; this terminal relays no writes (they wait in its own journal).</param>
+    /// <param name="journal">With <paramref name="transport"/>: not used; this terminal relays no writes for peers (they wait in each terminal's own journal).</param>
     /// <param name="replicaDir">Where the last snapshot this terminal served is kept (<see cref="ReplicaDirOf"/>).</param>
     /// <param name="port">The LAN port (UDP and HTTP); null: <c>GARVORA_LAN_PORT</c>, else <see cref="DefaultPort"/>.</param>
     /// <param name="bindAddress">null: <c>GARVORA_LAN_BIND</c>, else loopback.</param>
@@ -191,6 +191,19 @@ public sealed class LanRuntime
     {
         _log.Warn("lan", "offline grant revoked: LAN stopped");
         return StopAsync(true);
+    }
+
+    /// <summary>Starts again after a stop (the next person signed in); does nothing while it runs.</summary>
+    public void Resume()
+    {
+        lock (_gate)
+        {
+            if (!_stopped) return;
+            _stopped = false;
+            _cts = new CancellationTokenSource();
+        }
+
+        Start();
     }
 
     /// <summary>Stops announcing, hearing and serving; <paramref name="revoked"/> also drops the grant and the replica.</summary>

@@ -217,7 +217,7 @@ public sealed class CopyingStorage(ICloudStorage inner, SessionLocalCopy copy) :
     }
 
     /// <summary>No answer (refused, timed out) or the backend failing; a refusal such as 401 or 404 is no reason to serve old data.</summary>
-    private static bool Unreachable(Exception e, CancellationToken ct) => e switch
+    internal static bool Unreachable(Exception e, CancellationToken ct) => e switch
     {
         HttpRequestException { StatusCode: null } => true,
         HttpRequestException { StatusCode: { } s } => (int)s >= 500 && s != HttpStatusCode.NotImplemented,

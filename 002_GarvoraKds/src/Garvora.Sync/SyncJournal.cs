@@ -33,7 +33,18 @@ public sealed class SyncJournal : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         _lock = new FileStream(path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         if (!File.Exists(path)) return;
-        foreach (var line in File.ReadAllLines(path))
+        string[] lines;
+        try
+        {
+            lines = File.ReadAllLines(path);
+        }
+        catch
+        {
+            _lock.Dispose();
+            throw;
+        }
+
+        foreach (var line in lines)
         {
             // A line cut short by a crash mid-append is the only damage possible; it is dropped.
             try

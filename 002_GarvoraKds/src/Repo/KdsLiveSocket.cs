@@ -92,11 +92,13 @@ public sealed class KdsLiveSocket : IAsyncDisposable
         // Keeps the upgrade's status, so a refused token shows as AuthFailed, not as a network drop.
         ws.Options.CollectHttpResponseDetails = true;
         SetState(WsState.Connecting);
+        var opened = false;
         try
         {
             var uri = new Uri(_apiBase().TrimEnd('/').Replace("http://", "ws://").Replace("https://", "wss://") + Route);
             await ws.ConnectAsync(uri, ct).ConfigureAwait(false);
             SetState(WsState.Open);
+            opened = true;
             await ReceiveAsync(ws, ct).ConfigureAwait(false);
             SetState(WsState.Closed);
         }
@@ -104,7 +106,8 @@ public sealed class KdsLiveSocket : IAsyncDisposable
         catch (Exception e) when (e is WebSocketException or HttpRequestException or IOException)
         {
             var refused = ws.HttpStatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden;
-            if (State != WsState.Closed && !refused) _log.Info("live", "live socket down: " + e.Message);
+            // Only a drop is logged; the retries while the backend stays away would fill the log.
+            if (opened && !refused) _log.Info("live", "live socket down: " + e.Message);
             SetState(refused ? WsState.AuthFailed : WsState.Closed);
         }
     }

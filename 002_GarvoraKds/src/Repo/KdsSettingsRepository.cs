@@ -10,8 +10,8 @@ namespace Garvora.Kds.Repo;
 /// itself for what else it holds.</summary>
 public sealed record KdsAccountSettings(KdsAppearance Appearance, JsonObject Doc);
 
-/// <summary>Reads the account's KDS settings (<c>GET /v1/kds/settings</c>); the board writes them as
-/// <c>settings.set</c> commands.</summary>
+/// <summary>Reads the account's KDS settings (<c>GET /v1/kds/settings</c>), which the admin sets; this
+/// terminal's own choices stay in its prefs.</summary>
 public sealed class KdsSettingsRepository(ICloudStorage storage, KdsStationAccount account)
 {
     /// <summary>Field names in camelCase, enums by name; what the document lacks keeps its default.</summary>

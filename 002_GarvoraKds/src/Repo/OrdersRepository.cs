@@ -61,7 +61,7 @@ public sealed class OrdersRepository(ICloudStorage storage, KdsStationAccount ac
             if (storage is CopyingStorage copying) await copying.KeepAsync(KdsRoutes.Orders, doc.ToJsonString(), ct).ConfigureAwait(false);
             return new KdsOrdersRead(doc, true);
         }
-        catch (HttpRequestException e) when (e.StatusCode == null)
+        catch (Exception e) when (CopyingStorage.Unreachable(e, ct))
         {
             try
             {

@@ -32,11 +32,6 @@ public sealed class KdsStationFeed
         _cloud = new StationCloudClient(http, () => ValueTask.FromResult(baseUrl() ?? ""), () => Task.FromResult<string?>(null));
     }
 
-    /// <summary>The last frame loaded for the current binding, or null.</summary>
-    public KdsStationFrame? Last
-    {
-        get { lock (_gate) return _last; }
-    }
 
     /// <summary>
     /// Loads the orders. Throws <see cref="StationRefusedException"/> when no station is active (a revoked
