@@ -17,7 +17,8 @@ using Garvora.UI.Localization;
 
 /// <summary>
 /// The main window: the mode picker on first run, then sign-in, then <see cref="KdsShell"/> over the
-/// board with the station and cook chips; kiosk, brightness and the screen inhibitor follow it.
+/// board with the station and cook chips; kiosk mode follows the board's settings, and the screen
+/// inhibitor holds the screen awake while the board shows.
 /// </summary>
 public sealed class KdsWindow : Window
 {
@@ -139,6 +140,7 @@ public sealed class KdsWindow : Window
         }
 
         RenderChips();
+        RenderOverlay();
         _ = HoldScreenAsync();
     }
 
@@ -171,13 +173,19 @@ public sealed class KdsWindow : Window
         {
             _stationOpen = true;
             _stationError = null;
-            RenderChips();
+            RenderOverlay();
         }));
         if (_host.Board.Ui.StationMode)
         {
             _chips.Children.Add(KdsCookOverlay.Chip(c, KdsCookLabels.Of(GarvoraLanguage.Current), _host.Cooks.View, _host.Cooks.Show));
         }
+    }
 
+    /// <summary>The station screen or the cook overlay over the board; rebuilt on their own changes only, so
+    /// the board's refreshes don't take a press from under the person.</summary>
+    private void RenderOverlay()
+    {
+        var c = Palette;
         _overlay.Content = _stationOpen ? StationScreen(c)
             : _host.Cooks.Open ? new KdsCookOverlay(c, KdsCookLabels.Of(GarvoraLanguage.Current), _host.Cooks.View, _host.Cooks.Prompt, _host.Cooks)
             : null;
@@ -195,7 +203,7 @@ public sealed class KdsWindow : Window
             onClose: () =>
             {
                 _stationOpen = false;
-                RenderChips();
+                RenderOverlay();
             });
     }
 
@@ -207,7 +215,7 @@ public sealed class KdsWindow : Window
         if (loc == null || _stationBusy) return;
         _stationBusy = true;
         _stationError = null;
-        RenderChips();
+        RenderOverlay();
         try
         {
             await _host.Station.RegisterAsync(new LocationInfo(loc.Id, loc.DisplayName), _host.Sync.InstallationId, Environment.MachineName);

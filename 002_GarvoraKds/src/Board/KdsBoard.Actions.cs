@@ -25,7 +25,8 @@ public sealed partial class KdsBoard
         if (Current(ticket.OrderId) is not { } now || now.Items.FirstOrDefault(i => i.Key == item.Key) is not { Held: false } line
             || KdsBoardRules.NextState(line.State) is not { } next) return;
         var writes = new List<SyncCommand> { StateSet(now.OrderId, line.Key, next) };
-        if (next == KitchenState.Done && KdsBoardRules.AllDone(now.Items.Select(i => i.Key == line.Key ? i with { State = next } : i)))
+        // A pinned ticket stays on the board (its bump is refused too), even with every line done.
+        if (next == KitchenState.Done && !now.Pinned && KdsBoardRules.AllDone(now.Items.Select(i => i.Key == line.Key ? i with { State = next } : i)))
             writes.Add(OrderSet(now.OrderId, new JsonObject { [BumpedAt] = Now() }));
         Send(writes.ToArray());
     });

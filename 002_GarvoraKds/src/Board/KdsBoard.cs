@@ -164,6 +164,12 @@ public sealed partial class KdsBoard : IAsyncDisposable
         // Without the live socket the board polls; after an error it keeps retrying on every tick.
         var due = Now() - _lastAttempt >= PollMs && (ui.StationMode || !ui.LiveFeed);
         if (_ordersDoc == null || _error != null || due) Request(Topics.All);
+        else if (ui.LiveFeed)
+        {
+            // An open live socket vouches for what is loaded: a change would have come as a notice.
+            lock (_gate) _lastSync = Now();
+            Rebuild();
+        }
         // Expired flashes, toasts and undo leave the snapshot.
         else if (ui.Toast != null || ui.BumpUndo != null || ui.FlashIds.Count > 0) Rebuild();
     }
@@ -216,7 +222,8 @@ public sealed partial class KdsBoard : IAsyncDisposable
         {
             generation = _generation;
             epoch = _epoch;
-            _loading = true;
+            // Only the first load shows as loading; later ones refresh what is on screen.
+            _loading = _ordersDoc == null;
             _lastAttempt = Now();
         }
         Rebuild();
@@ -244,10 +251,11 @@ public sealed partial class KdsBoard : IAsyncDisposable
             catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 error = ErrorText(e);
-                // A restarted station shows its last feed (with the stale banner) until the backend answers.
+                // A restarted station shows its last feed, under the load error, until the backend answers.
                 if (_ordersDoc == null && _deps.StationSnapshot?.Load() is { } kept) (orders, syncAt) = (kept.Orders, kept.AtMs);
             }
-            // A station reads its account's settings only when its feed carries them.
+            // A station reads its account's menu and settings only when its feed carries them.
+            if (orders?["menu"] is JsonObject menuDoc) menu = KitchenMenuRepository.Parse(menuDoc);
             settings = orders?["settings"] as JsonObject;
             try { appearance = settings?.Deserialize<KdsAppearance>(KdsSettingsRepository.Json); }
             catch (JsonException) { }

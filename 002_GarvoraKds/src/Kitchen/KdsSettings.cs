@@ -12,7 +12,7 @@ public sealed record KdsSettings
 
     public bool? HideDoneOverride { get; init; }
 
-    /// <summary>This device shows the customer display instead of the kitchen board.</summary>
+    /// <summary>The window takes the whole screen, without its frame.</summary>
     public bool KioskMode { get; init; }
 
     /// <summary>Screen brightness 0.05–1, or below 0 to follow the system (no dimming).</summary>

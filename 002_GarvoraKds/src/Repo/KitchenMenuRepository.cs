@@ -32,7 +32,12 @@ public sealed class KitchenMenuRepository(ICloudStorage storage, KdsStationAccou
     {
         _ = await account.AccountIdAsync(ct).ConfigureAwait(false)
             ?? throw new HttpRequestException("no account to read the menu for", null, System.Net.HttpStatusCode.Unauthorized);
-        var doc = JsonNode.Parse(await storage.GetAsync(KdsRoutes.Menu, ct).ConfigureAwait(false)) as JsonObject ?? new JsonObject();
+        return Parse(JsonNode.Parse(await storage.GetAsync(KdsRoutes.Menu, ct).ConfigureAwait(false)) as JsonObject ?? new JsonObject());
+    }
+
+    /// <summary>A menu document as the backend sends it, to the person or in the station's feed.</summary>
+    public static KitchenMenu Parse(JsonObject doc)
+    {
         var items = (doc["items"] as JsonArray ?? []).OfType<JsonObject>()
             .Where(i => i["id"] is JsonValue).GroupBy(i => (string)i["id"]!).ToDictionary(g => g.Key, g => g.First());
         var categories = (doc["categories"] as JsonArray ?? []).OfType<JsonObject>()

@@ -176,7 +176,6 @@ public static class KdsStrings
     public static string RushBadge => Ru ? "Срочно" : "Rush";
     public static string AddOnBadge => Ru ? "Дозаказ" : "Added";
     public static string PrepAhead => Ru ? "Заготовка" : "Prep ahead";
-    public static string Allergens => Ru ? "Аллергены" : "Allergens";
     /// <summary>A line waiting for its course; without a course number just "held".</summary>
     public static string HeldCourse(int? course) => course is { } n
         ? (Ru ? $"Курс {N(n)} ждёт" : $"Course {N(n)} on hold")

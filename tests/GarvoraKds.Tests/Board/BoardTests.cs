@@ -136,6 +136,11 @@ public sealed class BoardTests
         board.BumpTicket(env.Ticket("o-102"));
         Assert.Null(env.Order("o-102")["bumpedAtMs"]);
         Assert.Contains(board.Ui.Tickets, t => t.OrderId == "o-102");
+        // Nor by tapping its last line done.
+        board.StartAll(env.Ticket("o-102"));
+        foreach (var step in new[] { 0, 1, 0, 1 }) board.AdvanceItem(env.Ticket("o-102"), env.Ticket("o-102").Items[step]);
+        await Until(() => env.ItemState("o-102", "o-102-2") == "done");
+        Assert.Null(env.Order("o-102")["bumpedAtMs"]);
     }
 
     [Fact]
@@ -235,7 +240,8 @@ public sealed class BoardTests
         Assert.True(ui.StationMode);
         Assert.Equal((KdsFeedSource.Station, false), (ui.Source, ui.StopWritable));
         Assert.Equal(["o-201"], ui.Tickets.Select(t => t.OrderId));
-
+        // The menu comes with the feed, so a station's lines know their dish (cooking time, card, allergens).
+        Assert.Equal(4, env.Ticket("o-201").Items[0].CookingTime);
         env.Board.HandOff(new ExpoEntry { OrderId = "o-201", HeaderNo = "#201" });
         Assert.Equal(env.Board.Ui.Toast, new KdsTexts().StationHandoffSignIn);
     }
