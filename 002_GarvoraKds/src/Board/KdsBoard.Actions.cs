@@ -92,12 +92,18 @@ public sealed partial class KdsBoard
     public void RecallTicket(RecallEntry entry) => Gate(() =>
     {
         if (Order(entry.OrderId) is not { } order) return;
+        lock (_gate) if (_recallViewId == entry.OrderId) _recallViewId = null;
+        Send(BackOnTheRail(order));
+    });
+
+    /// <summary>The writes that put a bumped order back on the rail, its done lines at Ready.</summary>
+    private SyncCommand[] BackOnTheRail(JsonObject order)
+    {
         var t = Ticket(order, MenuItem, _deps.Texts.DeletedItem);
         var writes = t.Items.Where(i => i.State == KitchenState.Done).Select(i => StateSet(t.OrderId, i.Key, KitchenState.Ready)).ToList();
         writes.Add(OrderSet(t.OrderId, BackToKitchen(order)));
-        lock (_gate) if (_recallViewId == entry.OrderId) _recallViewId = null;
-        Send(writes.ToArray());
-    });
+        return writes.ToArray();
+    }
 
     /// <summary>Brings one served line of a bumped order back; a line that isn't served says
     /// <paramref name="nothing"/> instead.</summary>
@@ -421,10 +427,7 @@ public sealed partial class KdsBoard
     public void ReturnToKitchen(ExpoEntry entry)
     {
         if (NeedsPerson() || Order(entry.OrderId) is not { } order) return;
-        var t = Ticket(order, MenuItem, _deps.Texts.DeletedItem);
-        var writes = t.Items.Where(i => i.State == KitchenState.Done).Select(i => StateSet(t.OrderId, i.Key, KitchenState.Ready)).ToList();
-        writes.Add(OrderSet(t.OrderId, BackToKitchen(order)));
-        Send(writes.ToArray());
+        Send(BackOnTheRail(order));
     }
 
     /// <summary>
