@@ -55,6 +55,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
     private string? _error;
     private StaffLocationsEmpty _notice;
     private long? _lastSync;
+    private string? _lastLook;
     private long _lastAttempt;
     private KdsFeedSource _source;
     private LanSnapshot? _bridge;
@@ -414,6 +415,11 @@ public sealed partial class KdsBoard : IAsyncDisposable
             if (_disposed) return;
             ui = Compute(Now());
             _ui = ui;
+            // A snapshot that differs from the last one only in its sync time raises no Changed: the views
+            // would rebuild and close an open menu. They read the sync time on their tick.
+            var look = JsonSerializer.Serialize(ui with { LastSyncAt = null });
+            if (look == _lastLook) return;
+            _lastLook = look;
         }
         Changed?.Invoke(ui);
     }

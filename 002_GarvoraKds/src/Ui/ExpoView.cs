@@ -161,6 +161,8 @@ public sealed class ExpoView : Grid
     public void Tick(long nowMs)
     {
         if (_ui is not { } ui) return;
+        // A load that brought nothing new moves only the board's sync time, with no render.
+        ui = _ui = ui with { LastSyncAt = _board.Ui.LastSyncAt };
         // The banner depends on nowMs, so it is rebuilt on every tick.
         _banner.Content = Chrome.BoardBanner(_c, ui, ui.ExpoQueue.Count > 0, nowMs) is { } banner
             ? Kit.Margin(banner, 0, 12, 0, 0)

@@ -96,6 +96,8 @@ public sealed class KdsShell : Grid
         {
             // Checked again inside the post because a tap can open a dialog before this runs.
             if (!DialogOpen && FocusedElement is ToggleButton or Button) Focus();
+            // A button that the tap's own render replaced took the focus with it: nothing holds it then.
+            else if (!DialogOpen && FocusedElement is null) Focus();
         }, DispatcherPriority.Input);
     }
 
@@ -248,11 +250,16 @@ public sealed class KdsShell : Grid
         // is that control's — the keypad stands down rather than double-dispatching.
         // Anything with a modifier stands down too.
         if (e.KeyModifiers != KeyModifiers.None) return;
+        // Keys typed into a text box (the voice card's, the stop-list search) are its text; Escape still closes.
+        if (FocusedElement is TextBox && e.Key != Key.Escape) return;
         // Shell focus, or no focus at all, lets navigation keys through to the views.
         if (!ReferenceEquals(FocusedElement, this) && FocusedElement != null && NavigationKeys.Contains(e.Key)) return;
 
         // The active view handles the key.
         var handled = _kitchen?.HandleKey(e.Key) ?? _expo?.HandleKey(e.Key) ?? false;
         if (handled) e.Handled = true;
+        // The voice card lies below the shell, off the route of a key the shell holds: Escape goes on to it.
+        else if (e.Key == Key.Escape && e.Source == this && Children[0] != _screen)
+            Children[0].RaiseEvent(new KeyEventArgs { RoutedEvent = KeyDownEvent, Key = Key.Escape });
     }
 }

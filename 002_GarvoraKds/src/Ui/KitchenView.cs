@@ -388,6 +388,8 @@ public sealed partial class KitchenView : Grid, ITicketHost
             cards.Where(c => c.IsLate && !KitchenTiming.IsHeldFuture(c.Ticket, nowMs)).Select(c => c.Ticket!.OrderId).ToList());
         if (_ui is { } ui)
         {
+            // A load that brought nothing new moves only the board's sync time, with no render.
+            ui = _ui = ui with { LastSyncAt = _board.Ui.LastSyncAt };
             // An upcoming ticket coming due re-renders the whole view.
             if (UpcomingSig(ui, nowMs) != _upcomingSig) Render(ui, _c, nowMs);
             else

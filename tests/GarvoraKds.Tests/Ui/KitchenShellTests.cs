@@ -85,6 +85,36 @@ public class KitchenShellTests
     }
 
     [AvaloniaFact]
+    public async Task AReloadThatBringsNothingNewLeavesAnOpenMenuOpen()
+    {
+        await using var h = await StartAsync();
+        h.Tap("kds-ticket-menu-o-101");
+        var menu = h.Cards.Single(c => c.Ticket!.OrderId == "o-101").OpenTicketMenu!;
+        Assert.True(menu.IsOpen);
+
+        var at = h.Board.Ui.LastSyncAt;
+        h.Board.RetryLoad();
+        Until(() => h.Board.Ui.LastSyncAt != at);
+        Until(() => !h.Board.Ui.Loading);
+        Assert.True(menu.IsOpen);
+    }
+
+    [AvaloniaFact]
+    public async Task KeysWorkAtOnceAfterATap()
+    {
+        await using var h = await StartAsync();
+        h.Tap("kds-allday-toggle");
+        Assert.Equal("allday", h.Kitchen.OpenPanel);
+        h.Key(Key.Escape);
+        Assert.Null(h.Kitchen.OpenPanel);
+
+        h.Tap("kds-item-o-101-o-101-3");
+        Until(() => h.StateOf("o-101", "o-101-3") == KitchenState.Cooking);
+        h.Key(Key.D2);
+        Assert.Equal("o-201", h.Kitchen.Selected);
+    }
+
+    [AvaloniaFact]
     public async Task TheStationSetSheetSwitchesTheSetOrJustCloses()
     {
         await using var h = await StartAsync();

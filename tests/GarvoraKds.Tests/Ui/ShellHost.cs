@@ -5,6 +5,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia;
 using Garvora.Kds.Board;
 using Garvora.Kds.Kitchen;
 using Garvora.Kds.Repo;
@@ -69,6 +70,16 @@ internal sealed class ShellHost : IAsyncDisposable
     public T? Find<T>(string testId) where T : Control => Window.Find<T>(testId);
 
     public void Click(string testId) => Window.Click(testId);
+
+    /// <summary>Taps the button with the pointer, as a person does (press, then release on its middle).</summary>
+    public void Tap(string testId)
+    {
+        var button = Find<Button>(testId) ?? throw new InvalidOperationException("no button " + testId);
+        var at = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), Window)!.Value;
+        Window.MouseDown(at, MouseButton.Left, RawInputModifiers.None);
+        Window.MouseUp(at, MouseButton.Left, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+    }
 
     public void Key(Key key)
     {
