@@ -134,6 +134,9 @@ public sealed partial class KdsBoard : IAsyncDisposable
             engine.Delivered += OnDelivered;
             engine.Refused += OnRefused;
         }
+        // The journal's writes from before a restart still wait for the backend: shown as they were. Taken
+        // after the engine's events are heard, so one delivered meanwhile has already left the journal.
+        lock (_gate) _pending.AddRange(deps.Sink.Pending().Select(c => new PendingWrite(c)));
         lock (_gate) _ui = Compute(Now());
         // The first tick loads at once; later ones keep the socket up and poll when it isn't.
         _timer = new Timer(_ => OnTimer(), null, 0, TickMs);
@@ -495,6 +498,10 @@ public sealed partial class KdsBoard : IAsyncDisposable
         var leads = stationIds.Count == 0 || lead.Count == 0 || lead.Any(stationIds.Contains);
         var leadNames = lead.Select(id => _stations.FirstOrDefault(s => s.Id == id)?.Name ?? id).ToList();
         var scheme = _settingsDoc == null ? null : Str(_settingsDoc, "schemeVersion");
+        // A receive in flight, unconfirmed or refused keeps its card: read from the loaded order, which holds
+        // the return until a load shows the backend closed it (the card then leaves and the order is at the pass).
+        var returns = orders.Where(Here).Select(o => Return(_receive.ContainsKey(Id(o)) ? Orders(_ordersDoc).First(l => Id(l) == Id(o)) : o))
+            .OfType<ExpoReturnEntry>().ToList();
 
         return new KdsUi
         {
@@ -543,10 +550,10 @@ public sealed partial class KdsBoard : IAsyncDisposable
             Sound = _sound,
             SoundOn = _soundOn,
             Toast = _toastUntil > now ? _toast : null,
-            ExpoQueue = orders.Where(o => Here(o) && AtPass(o))
+            ExpoQueue = orders.Where(o => Here(o) && AtPass(o) && returns.All(r => r.OrderId != Id(o)))
                 .Select(o => ExpoOf(o, MenuItem, _deps.Texts.DeletedItem)).OrderBy(e => e.ReadyAtMs ?? 0).ToList(),
             ExpoFilter = _expoFilter,
-            ExpoReturns = orders.Where(Here).Select(Return).OfType<ExpoReturnEntry>().ToList(),
+            ExpoReturns = returns,
             ExpoReceive = new Dictionary<string, ExpoReceiveState>(_receive),
             MySub = _mySub,
         };

@@ -30,6 +30,9 @@ public sealed class SyncSignals
         _journal.Append(command, _sessions.Current?.Sub);
         return true;
     }
+
+    /// <summary>The journaled commands not yet delivered, oldest first (none without a journal).</summary>
+    public IReadOnlyList<SyncCommand> Pending() => _journal?.Pending().Select(e => e.Command).ToList() ?? [];
 }
 
 /// <summary>

@@ -229,6 +229,25 @@ public sealed class BoardTests
     }
 
     [Fact]
+    public async Task AReceiveTheBackendHasNotConfirmedKeepsItsReturnCard()
+    {
+        await using var cloud = await CloudEnv.StartAsync();
+        await using var env = await StartAsync(cloud);
+        var board = env.Board;
+        Apply(cloud, "o-201", new JsonObject { ["bumpedAtMs"] = 1, ["return"] = new JsonObject { ["holderSub"] = "courier-7" } });
+        await Until(() => board.Ui.ExpoReturns.Any(r => r.OrderId == "o-201"));
+
+        // The backend can't be reached: the card stays with its state rather than joining the pass.
+        await cloud.DownAsync();
+        board.ReceiveReturn(board.Ui.ExpoReturns[0]);
+        Assert.Equal(ExpoReceivePhase.Receiving, board.Ui.ExpoReceive["o-201"].Phase);
+        Assert.Equal(["o-201"], board.Ui.ExpoReturns.Select(r => r.OrderId));
+        Assert.DoesNotContain(board.Ui.ExpoQueue, e => e.OrderId == "o-201");
+        await cloud.UpAsync();
+        await Until(() => board.Ui.ExpoReturns.Count == 0 && board.Ui.ExpoReceive.Count == 0);
+    }
+
+    [Fact]
     public async Task AStationBoardReadsItsFeedAndLeavesHandOffToAPerson()
     {
         await using var cloud = await CloudEnv.StartAsync();

@@ -6,6 +6,7 @@ using Garvora.Auth;
 using Garvora.Auth.Orders;
 using Garvora.Core.Support;
 using Garvora.Kds.Board;
+using Garvora.Kds.Kitchen;
 using Garvora.Kds.Repo;
 using Garvora.Kds.Tests.Cloud;
 using Garvora.LanPeer.StandIn;
@@ -131,6 +132,26 @@ public sealed class OfflineTests
         Assert.True(fresh.Live);
         Assert.Null(CopyingStorage.CopySavedAtMs(fresh.Doc));
         Assert.Contains("\"ready\"", fresh.Doc["orders"]!.AsArray().First(o => (string)o!["id"]! == "o-201")!.ToJsonString());
+    }
+
+    [Fact]
+    public async Task WritesQueuedOfflineStillShowAfterARestart()
+    {
+        await using var env = await CloudEnv.StartAsync();
+        await using (var host = KdsHost.Create(env.Layout, await env.SignedInAsync(), Log))
+        {
+            await Until(() => Task.FromResult(host.Board.Ui.Tickets.Count > 0));
+            await env.DownAsync();
+            var ticket = host.Board.Ui.Tickets.Single(t => t.OrderId == "o-102");
+            host.Board.AdvanceItem(ticket, ticket.Items[0]);
+        }
+
+        // Started again, still offline: the board reads its copy and lays the journal's write over it.
+        await using var again = KdsHost.Create(env.Layout, env.Auth().Services, Log);
+        Assert.Single(again.Sync.Journal!.Pending());
+        await Until(() => Task.FromResult(again.Board.Ui.Tickets.Count > 0));
+        Assert.Equal(KitchenState.Cooking, again.Board.Ui.Tickets.Single(t => t.OrderId == "o-102").Items[0].State);
+        Assert.Contains("o-102", again.Board.Ui.UnconfirmedOrderIds);
     }
 
     [Fact]
