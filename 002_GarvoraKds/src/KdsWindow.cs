@@ -76,8 +76,9 @@ public sealed class KdsWindow : Window
         Closed += async (_, _) => await host.DisposeAsync();
     }
 
-    /// <summary>True while nobody sees the board: no board yet, the window hidden in the tray or minimised.</summary>
-    public bool BoardHidden => _shell == null || !ReferenceEquals(_body.Content, _shell) || !IsVisible || WindowState == WindowState.Minimized;
+    /// <summary>True while nobody sees the board: no board yet, the window hidden in the tray or minimised. Taken on
+    /// the UI thread at each such change, as the notifier reads it from the board's loading thread.</summary>
+    public bool BoardHidden { get; private set; } = true;
 
     private KdsPalette Palette => KdsPalette.Of(_host.Board.Ui.Appearance);
 
@@ -241,6 +242,7 @@ public sealed class KdsWindow : Window
     /// <summary>The screen stays awake while the board is on show.</summary>
     private async Task HoldScreenAsync()
     {
+        BoardHidden = _shell == null || !ReferenceEquals(_body.Content, _shell) || !IsVisible || WindowState == WindowState.Minimized;
         try
         {
             await _host.Screen.SetAsync(!BoardHidden);

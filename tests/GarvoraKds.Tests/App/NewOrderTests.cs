@@ -1,6 +1,8 @@
 using System.Text.Json.Nodes;
+using Avalonia.Headless.XUnit;
 using Garvora.Core.Support;
 using Garvora.Kds.Platform;
+using Garvora.Kds.Repo;
 using Garvora.Kds.Tests.Cloud;
 using Garvora.Platform.Notifications;
 using static Garvora.Kds.Tests.Board.BoardEnv;
@@ -10,18 +12,20 @@ namespace Garvora.Kds.Tests.App;
 [Collection("cloud")]
 public class NewOrderTests
 {
-    /// <summary>J8/J3 through the host as the program builds it: an order that appears at the backend flashes on
-    /// the board, and while the board is hidden the notifier posts it once.</summary>
-    [Fact]
+    /// <summary>J8/J3 through the host and window as the program joins them: an order that appears at the backend
+    /// flashes on the board, and while the board is hidden (the window hidden to the tray) the notifier posts it once.</summary>
+    [AvaloniaFact]
     public async Task ANewOrderFlashesAndIsPostedOnceWhileTheBoardIsHidden()
     {
         await using var cloud = await CloudEnv.StartAsync();
         var auth = await cloud.SignedInAsync();
         await using var host = KdsHost.Create(cloud.Layout, auth, NullCoreLog.Instance);
         host.HumanSignedIn = true;
-        var hidden = false;
+        host.Board.SetMode(KdsMode.Kitchen);
         using var center = new NotificationCenter("Garvora KDS", "garvora-kds", null, "unix:path=" + Path.Combine(cloud.Root, "no-bus"));
-        host.Notifier = new NewOrderNotifier(center, () => hidden);
+        var window = new KdsWindow(host, NullCoreLog.Instance);
+        host.Notifier = new NewOrderNotifier(center, () => window.BoardHidden);
+        window.Show();
         await Until(() => host.Board.Ui.Tickets.Count > 0);
         Assert.Empty(host.Board.Ui.FlashIds);
 
@@ -35,7 +39,8 @@ public class NewOrderTests
         seed["orders"]!.AsArray().Add(order);
         var path = Path.Combine(cloud.Root, "seed-900.json");
         await File.WriteAllTextAsync(path, seed.ToJsonString());
-        hidden = true;
+        Assert.False(window.BoardHidden);
+        window.Hide();
         await cloud.DownAsync();
         await cloud.UpAsync(path);
 
