@@ -6,8 +6,8 @@ namespace Garvora.Kds;
 
 /// <summary>
 /// Entry point: one instance per user (a second start hands its arguments, such as a
-/// <c>garvora-kds://</c> sign-in link, to the running one and ends), then <see cref="KdsApp"/>
-/// under Avalonia's desktop lifetime.
+/// <c>garvora-kds://</c> sign-in link, to the running one and ends; a <c>--smoke</c> run checks itself, so
+/// it runs beside), then <see cref="KdsApp"/> under Avalonia's desktop lifetime.
 /// </summary>
 public static class Program
 {
@@ -22,7 +22,7 @@ public static class Program
     [STAThread]
     public static int Main(string[] args)
     {
-        Shell = LinuxDesktopShell.Start(Identity, args, null, out var handedOver, true, null, null);
+        Shell = LinuxDesktopShell.Start(Identity, args, null, out var handedOver, ArgValue(args, "--smoke") == null, null, null);
         if (Shell == null)
         {
             // Another instance runs: it took the arguments (or could not be reached).

@@ -1,9 +1,11 @@
+using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Garvora.Kds.Platform;
 using Garvora.Kds.Tests.Platform;
+using Garvora.Platform.Linux.Desktop;
 
 namespace Garvora.Kds.Tests.App;
 
@@ -36,5 +38,22 @@ public class SmokeTests
         var report = File.ReadAllText(Path.Combine(dir, "report.json"));
         Assert.Contains("\"target\": \"kds\"", report);
         Assert.Contains("\"title\": \"Garvora KDS\"", report);
+    }
+
+    /// <summary>J2 beside a running app: the program's smoke run is not handed over, so it writes both files or
+    /// (here without a display) fails with a non-zero code.</summary>
+    [Fact]
+    public async Task ASmokeRunBesideARunningAppWritesItsFilesOrFails()
+    {
+        using var xdg = new TempXdg();
+        using var running = LinuxDesktopShell.Start(Program.Identity, [], null, out _, true, null, null);
+        var dir = Path.Combine(xdg.Root, "smoke");
+        using var smoke = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "GarvoraKds.dll"), "--smoke", dir])
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        })!;
+        await smoke.WaitForExitAsync(new CancellationTokenSource(60_000).Token);
+        Assert.True(smoke.ExitCode != 0 || File.Exists(Path.Combine(dir, "window.png")) && File.Exists(Path.Combine(dir, "report.json")));
     }
 }
