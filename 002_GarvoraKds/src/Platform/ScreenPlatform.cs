@@ -13,9 +13,9 @@ public static class ScreenPlatform
         if (on)
         {
             w.WindowDecorations = WindowDecorations.None;
-            w.CanResize = false;
             w.Topmost = true;
-            // Full screen is set last, after the frame and resizing are already off.
+            // Resizing stays on: off, it pins the size hints to the window's size, and a window manager
+            // then keeps the full-screen window at that size. Full screen is set last, after the frame is off.
             w.WindowState = WindowState.FullScreen;
         }
         else
