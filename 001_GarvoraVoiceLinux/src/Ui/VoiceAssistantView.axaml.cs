@@ -263,6 +263,8 @@ public sealed class VoiceAssistantView : Grid
                 var row = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
                 DockPanel.SetDock(send, Dock.Right);
                 row.Children.Add(send);
+                // The box is reused across renders, so it leaves the last render's row first.
+                (_draft.Parent as Panel)?.Children.Remove(_draft);
                 row.Children.Add(_draft);
                 _body.Children.Add(row);
                 // Focus is posted so it runs after the rebuilt row is in the tree.
