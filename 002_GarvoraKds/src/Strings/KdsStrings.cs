@@ -323,4 +323,8 @@ public static class KdsStrings
     public static string VoiceLateOrdersWord => Ru ? "опаздывающие заказы" : "late orders";
     public static string VoiceEmptyBoardWord => Ru ? "открытых заказов нет" : "no open orders";
     public static string VoiceNotFoundWord => Ru ? "не найден" : "not found";
+    // The questions as asked, handed to the recogniser with the words so it hears them whole.
+    public static string[] VoiceQuestions => Ru
+        ? ["заказ номер", "какие заказы открыты", "какие заказы опаздывают"]
+        : ["order number", "what are the open orders", "which orders are late"];
 }

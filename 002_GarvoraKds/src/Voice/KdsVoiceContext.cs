@@ -1,5 +1,6 @@
 using Garvora.Kds.Board;
 using Garvora.Kds.Kitchen;
+using Garvora.Kds.Strings;
 
 namespace Garvora.Kds.Voice;
 
@@ -32,11 +33,12 @@ public sealed class KdsVoiceContext
     /// <summary>Read afresh on each call: the board changes between turns.</summary>
     public KdsVoiceBoard Board => _board();
 
-    /// <summary>The question words and "order N" for each ticket, so a clip is heard as one of them.</summary>
+    /// <summary>The question words, the questions as asked and "order N" for each ticket, so a clip is heard as one of them.</summary>
     public IReadOnlyList<string> Phrases()
     {
         var w = KdsVoiceHost.Words();
         var phrases = new List<string> { w.Order, w.OpenOrders, w.LateOrders };
+        phrases.AddRange(KdsStrings.VoiceQuestions);
         foreach (var t in Board.Tickets)
             if (KdsVoiceHandler.NumberOf(t.HeaderNo) is { } n) phrases.Add($"{w.Order} {n}");
         return phrases;

@@ -72,8 +72,10 @@ public sealed class KdsVoiceClipTests
             NullCoreLog.Instance, "Garvora KDS tests", false, () => new ClipMic(pcm)));
     }
 
-    [Fact]
-    public async Task ASpokenQuestionIsTranscribedByTheStandInAndAnswered()
+    [Theory]
+    [InlineData("order two oh one", "Order 201: 3× Borscht — Cooking.")]
+    [InlineData("which orders are late", "Late orders: 1 — 201.")]
+    public async Task ASpokenQuestionIsTranscribedByTheStandInAndAnswered(string said, string answer)
     {
         Assert.SkipUnless(LinuxSpeaker.Which("espeak-ng") != null, "espeak-ng is not installed");
         Assert.SkipUnless((LinuxSpeaker.Which("pocketsphinx_continuous") ?? LinuxSpeaker.Which("pocketsphinx")) != null,
@@ -81,12 +83,12 @@ public sealed class KdsVoiceClipTests
         GarvoraLanguage.SetOverride("en");
         await using var cloud = await CloudEnv.StartAsync();
         await using var env = await BoardEnv.StartAsync(cloud);
-        await using var host = Host(env, Spoken("order two oh one"));
+        await using var host = Host(env, Spoken(said));
         try
         {
             var state = await Turn(host);
-            Assert.Equal("order two oh one", state.Partial);
-            Assert.Equal("Order 201: 3× Borscht — Cooking.", state.Message);
+            Assert.Equal(said, state.Partial);
+            Assert.Equal(answer, state.Message);
             Assert.False(state.IsError);
         }
         finally
