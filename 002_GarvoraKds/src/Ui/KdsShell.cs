@@ -248,6 +248,8 @@ public sealed class KdsShell : Grid
         // is that control's — the keypad stands down rather than double-dispatching.
         // Anything with a modifier stands down too.
         if (e.KeyModifiers != KeyModifiers.None) return;
+        // Keys typed into a text box (the voice assistant's) are text, not shortcuts; Escape still closes a panel.
+        if (FocusedElement is TextBox && e.Key != Key.Escape) return;
         // Shell focus, or no focus at all, lets navigation keys through to the views.
         if (!ReferenceEquals(FocusedElement, this) && FocusedElement != null && NavigationKeys.Contains(e.Key)) return;
 
