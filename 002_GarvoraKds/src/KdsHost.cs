@@ -243,7 +243,7 @@ public sealed class KdsHost : IAsyncDisposable
                     var binding = station.Station?.Binding;
                     return binding == null
                         ? null
-                        : FileKdsStationSnapshot.KeyOf(binding.Brand, binding.OwnerId, binding.InstallationId);
+                        : FileKdsStationSnapshot.KeyOf(binding.Brand, binding.OwnerId, binding.InstallationId, binding.StationId);
                 },
                 null),
         });
@@ -284,12 +284,12 @@ public sealed class KdsHost : IAsyncDisposable
     public static string AppVersion() => typeof(KdsHost).Assembly.GetName().Version?.ToString(3) ?? "0";
 
     /// <summary>
-    /// The board and LAN stop before the gateway sign-out. The local copy is purged before the
+    /// LAN stops before the gateway sign-out; the board lets go after the purge, so its reload runs as the
+    /// station, not with the person's locations or copy. The local copy is purged before the
     /// identity change so sync restarts with no leftover session data.
     /// </summary>
     public async Task SignOutAsync()
     {
-        await Board.OnSignedOutAsync();
         if (Lan != null)
         {
             await Lan.StopAsync(false);
@@ -297,6 +297,7 @@ public sealed class KdsHost : IAsyncDisposable
 
         await Auth.Gateway.SignOutAsync(CancellationToken.None);
         Copy.Copy.PurgeAll();
+        await Board.OnSignedOutAsync();
         await Sync.OnIdentityChangedAsync();
     }
 

@@ -148,8 +148,6 @@ public sealed class KdsWindow : Window
     {
         await _host.SignOutAsync();
         _host.HumanSignedIn = false;
-        // The board's own reload at sign-out ran while the session still stood; a station takes over now.
-        _host.Board.RetryLoad();
         ShowCurrent();
     }
 
@@ -199,7 +197,7 @@ public sealed class KdsWindow : Window
             _host.HumanSignedIn && ui.Locations.Count > 0, _stationBusy);
         return new KdsStationScreen(c, KdsStationLabels.Of(GarvoraLanguage.Current), view,
             onPrepare: () => _ = PrepareStationAsync(),
-            onSignIn: () => _host.Auth.Gateway.OpenSignInPage(),
+            onSignIn: _host.HumanSignedIn ? null! : () => _host.Auth.Gateway.OpenSignInPage(),
             onClose: () =>
             {
                 _stationOpen = false;

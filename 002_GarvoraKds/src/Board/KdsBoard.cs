@@ -142,7 +142,8 @@ public sealed partial class KdsBoard : IAsyncDisposable
     /// <summary>The current snapshot the views draw.</summary>
     public KdsUi Ui => _ui;
 
-    public WsState SocketState => _deps.Socket.State;
+    /// <summary>The live socket's state; a station never opens one, so its feed answering counts as connected.</summary>
+    public WsState SocketState => _ui is { StationMode: true, Error: null } ? WsState.Open : _deps.Socket.State;
 
     /// <summary>A new snapshot is in <see cref="Ui"/>; raised on any thread.</summary>
     public event Action<KdsUi>? Changed;

@@ -7,7 +7,7 @@ namespace Garvora.Kds.Station;
 /// <summary>
 /// The station's last feed on disk (<c>kds-station-feed.json</c>), so a restarted station shows its
 /// orders before the backend answers, or while it can't. The file names the binding it was written for;
-/// another binding (brand, owner, terminal) reads nothing from it.
+/// another binding (brand, owner, terminal, station) reads nothing from it.
 /// </summary>
 public sealed class FileKdsStationSnapshot
 {
@@ -23,7 +23,8 @@ public sealed class FileKdsStationSnapshot
         _log = log ?? NullCoreLog.Instance;
     }
 
-    public static string KeyOf(string brand, string ownerId, string installationId) => $"{brand}|{ownerId}|{installationId}";
+    public static string KeyOf(string brand, string ownerId, string installationId, string stationId) =>
+        $"{brand}|{ownerId}|{installationId}|{stationId}";
 
     /// <summary>Keeps the frame for the current binding; with no binding nothing is written.</summary>
     public void Save(KdsStationFrame frame)

@@ -54,6 +54,7 @@ public sealed class KdsCookController
     private readonly Func<Task> _refresh;
     private readonly Func<long> _now;
     private KdsCook? _session;
+    private KdsStationBinding? _sessionAt;
     private long _lastActive;
     private KdsCook? _cook;
     private string _pin = "";
@@ -176,7 +177,7 @@ public sealed class KdsCookController
             _pin = "";
             if (signed != null)
             {
-                _session = signed;
+                (_session, _sessionAt) = (signed, _station()?.Binding);
                 _lastActive = _now();
                 Open = false;
                 ResetPrompt(null);
@@ -239,12 +240,15 @@ public sealed class KdsCookController
         Changed?.Invoke();
     }
 
-    /// <summary>The signed-in cook, once the idle minutes since the last action have not run out.</summary>
+    /// <summary>The signed-in cook, once the idle minutes since the last action have not run out and the
+    /// station they signed in at is neither revoked nor replaced.</summary>
     private KdsCook? Current()
     {
-        var idle = _station()?.CookIdleMinutes ?? KdsStation.DefaultIdleMinutes;
+        var st = _station();
+        var idle = st?.CookIdleMinutes ?? KdsStation.DefaultIdleMinutes;
         lock (_gate)
         {
+            if (st is not { Active: true } || st.Binding != _sessionAt) _session = null;
             if (_session != null && idle > 0 && _now() - _lastActive >= idle * 60L) _session = null;
             return _session;
         }

@@ -47,7 +47,8 @@ public sealed class KdsStationFeed
         lock (_gate) (generation, etag, last) = (_generation, _etag, _last);
         var answer = await _cloud.StationAsync(station, HttpMethod.Get, OrdersPath, null, _nowSeconds(),
             last == null ? null : etag, ct).ConfigureAwait(false);
-        if (answer.NotModified && last != null) return last;
+        // Unchanged (304) is still an answer: the kept orders are current as of now.
+        if (answer.NotModified && last != null) return last with { AtMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
         var frame = new KdsStationFrame(answer.Body ?? new JsonObject(), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         lock (_gate)
         {

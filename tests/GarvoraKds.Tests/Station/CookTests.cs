@@ -1,5 +1,7 @@
+using Garvora.Core.Support;
 using Garvora.Kds.Station;
 using Garvora.Kds.Tests.Cloud;
+using Garvora.Sync.Autonomy;
 
 namespace Garvora.Kds.Tests.Station;
 
@@ -70,5 +72,29 @@ public sealed class CookTests
         foreach (var d in "5678") await ctl.DigitAsync(d);
         Assert.Equal("locked", ctl.Prompt.Error?.Code);
         Assert.Null(ctl.View.Session);
+    }
+
+    [Fact]
+    public async Task ARevokedOrReplacedStationHasNoCookSignedIn()
+    {
+        await using var env = await CloudEnv.StartAsync();
+        var auth = await env.SignedInAsync();
+        await using var host = KdsHost.Create(env.Layout, auth, NullCoreLog.Instance);
+        var river = new LocationInfo("loc-river", "Garvora Riverside");
+        async Task IvanAsync()
+        {
+            await host.Station.RegisterAsync(river, "inst-1", "Hot line");
+            host.Cooks.Choose(host.Cooks.View.Cooks.Single(c => c.Name == "Ivan"));
+            foreach (var d in "1234") await host.Cooks.DigitAsync(d);
+            Assert.Equal("Ivan", host.Cooks.View.Session?.Name);
+        }
+
+        await IvanAsync();
+        await host.Station.RegisterAsync(river, "inst-1", "Hot line");
+        Assert.Null(host.Cooks.View.Session);
+        await IvanAsync();
+        await auth.Storage.PostAsync($"/v1/kds/stations/{host.Station.Station!.Binding!.StationId}/revoke", "{}");
+        await host.Station.RefreshIfDueAsync(true);
+        Assert.Null(host.Cooks.View.Session);
     }
 }

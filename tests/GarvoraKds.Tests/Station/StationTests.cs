@@ -1,10 +1,12 @@
 using System.Text.Json.Nodes;
 using Garvora.Auth;
+using Garvora.Core.Net;
 using Garvora.Core.Support;
 using Garvora.Kds.Station;
 using Garvora.Kds.Tests.Cloud;
 using Garvora.Sync;
 using Garvora.Sync.Autonomy;
+using static Garvora.Kds.Tests.Board.BoardEnv;
 
 namespace Garvora.Kds.Tests.Station;
 
@@ -44,16 +46,16 @@ public sealed class StationTests
         Assert.True(runtime.CanHoldBoard);
         var frame = await runtime.Feed.LoadAsync();
         Assert.Equal(["o-201"], frame.Orders["orders"]!.AsArray().Select(o => o!["id"]!.GetValue<string>()));
-        // Unchanged at the backend: the ETag answers 304 and the kept frame comes back.
-        Assert.Same(frame, await runtime.Feed.LoadAsync());
+        // Unchanged at the backend: the ETag answers 304 and the kept orders come back.
+        Assert.Same(frame.Orders, (await runtime.Feed.LoadAsync()).Orders);
 
         var path = Path.Combine(env.Data, "kds-station-feed.json");
         var b = runtime.Station!.Binding!;
-        var key = FileKdsStationSnapshot.KeyOf(b.Brand, b.OwnerId, b.InstallationId);
+        var key = FileKdsStationSnapshot.KeyOf(b.Brand, b.OwnerId, b.InstallationId, b.StationId);
         new FileKdsStationSnapshot(path, () => key, null).Save(frame);
         var kept = new FileKdsStationSnapshot(path, () => key, null).Load();
         Assert.True(JsonNode.DeepEquals(frame.Orders, kept?.Orders));
-        Assert.Null(new FileKdsStationSnapshot(path, () => FileKdsStationSnapshot.KeyOf(b.Brand, "owner-2", b.InstallationId), null).Load());
+        Assert.Null(new FileKdsStationSnapshot(path, () => FileKdsStationSnapshot.KeyOf(b.Brand, "owner-2", b.InstallationId, b.StationId), null).Load());
         Assert.Null(new FileKdsStationSnapshot(path, () => null, null).Load());
 
         // The board's commands as the station: signed when written, the signature checked at delivery.
@@ -117,5 +119,62 @@ public sealed class StationTests
         Assert.Equal("Station running: Garvora Riverside",
             KdsStationLines.Of(new KdsStationView(runtime.Status(), runtime.Place?.Name, null, true, false), labels).Single().Text);
         await runtime.Feed.LoadAsync();
+    }
+
+    /// <summary>The host as the program builds it, its person signed in, this terminal prepared as the Riverside station.</summary>
+    private static async Task<KdsHost> HostAsync(CloudEnv env)
+    {
+        var host = KdsHost.Create(env.Layout, await env.SignedInAsync(), NullCoreLog.Instance);
+        host.HumanSignedIn = true;
+        await Until(() => host.Board.Ui.Locations.Count > 0 && host.Board.Ui.Tickets.Count > 0);
+        await host.Station.RegisterAsync(new LocationInfo("loc-river", "Garvora Riverside"), host.Sync.InstallationId, "Hot line");
+        return host;
+    }
+
+    [Fact]
+    public async Task AQuietStationFeedShowsCurrentAndConnected()
+    {
+        await using var env = await CloudEnv.StartAsync();
+        await using var host = await HostAsync(env);
+        await host.SignOutAsync();
+        await Until(() => host.Board.Ui is { StationMode: true, LastSyncAt: not null });
+        var first = host.Board.Ui.LastSyncAt;
+        await Task.Delay(20);
+        // Nothing changed at the backend (304), yet the feed answered: current as of that answer.
+        host.Board.RetryLoad();
+        await Until(() => host.Board.Ui.LastSyncAt > first);
+        Assert.Equal(WsState.Open, host.Board.SocketState);
+    }
+
+    [Fact]
+    public async Task AfterSignOutTheStationShowsItsOwnLocationNotThePersonsFilter()
+    {
+        await using var env = await CloudEnv.StartAsync();
+        await using var host = await HostAsync(env);
+        host.Board.SetLocationFilter("loc-center");
+        await host.SignOutAsync();
+        await Until(() => host.Board.Ui is { StationMode: true, Tickets.Count: > 0 });
+        Assert.Equal(["o-201"], host.Board.Ui.Tickets.Select(t => t.OrderId));
+    }
+
+    [Fact]
+    public async Task AStationRestartedOfflineShowsNoCopyKeptForAnotherStation()
+    {
+        await using var env = await CloudEnv.StartAsync();
+        // A Center station ran with nobody signed in and kept its feed.
+        var auth = await env.SignedInAsync();
+        await using (var center = KdsStationRuntime.Create(auth, NullCoreLog.Instance))
+            await center.RegisterAsync(new LocationInfo("loc-center", "Garvora Center"), "inst-1", "Hot line");
+        await auth.Gateway.SignOutAsync(CancellationToken.None);
+        await using (var host = KdsHost.Create(env.Layout, env.Auth().Services, NullCoreLog.Instance))
+            await Until(() => host.Board.Ui is { StationMode: true, Tickets.Count: > 0 });
+
+        // Prepared again for Riverside, then restarted with the backend out of reach.
+        (auth, var river) = await RegisteredAsync(env);
+        await using (river) await auth.Gateway.SignOutAsync(CancellationToken.None);
+        await env.DownAsync();
+        await using var restarted = KdsHost.Create(env.Layout, env.Auth().Services, NullCoreLog.Instance);
+        await Until(() => restarted.Board.Ui is { StationMode: true, Error: not null });
+        Assert.Empty(restarted.Board.Ui.Tickets);
     }
 }
