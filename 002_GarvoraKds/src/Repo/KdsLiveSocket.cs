@@ -73,11 +73,11 @@ public sealed class KdsLiveSocket : IAsyncDisposable
 
     private async Task LoopAsync(CancellationToken ct)
     {
-        while (!ct.IsCancellationRequested)
+        for (var retry = false; !ct.IsCancellationRequested; retry = true)
         {
             var token = await SafeToken(ct).ConfigureAwait(false);
             if (token != null && _apiBase().Length > 0)
-                await ConnectOnceAsync(token, ct).ConfigureAwait(false);
+                await ConnectOnceAsync(token, retry, ct).ConfigureAwait(false);
             else
                 SetState(WsState.Closed);
             try { await Task.Delay(_retryMs, ct).ConfigureAwait(false); }
@@ -85,13 +85,14 @@ public sealed class KdsLiveSocket : IAsyncDisposable
         }
     }
 
-    private async Task ConnectOnceAsync(string token, CancellationToken ct)
+    private async Task ConnectOnceAsync(string token, bool retry, CancellationToken ct)
     {
         using var ws = new ClientWebSocket();
         ws.Options.SetRequestHeader("Authorization", "Bearer " + token);
         // Keeps the upgrade's status, so a refused token shows as AuthFailed, not as a network drop.
         ws.Options.CollectHttpResponseDetails = true;
-        SetState(WsState.Connecting);
+        // Only a run's first try shows Connecting: retries while the backend stays away keep showing it away.
+        if (!retry) SetState(WsState.Connecting);
         var opened = false;
         try
         {

@@ -81,6 +81,8 @@ public sealed class KdsShell : Grid
         // that leaves a button holding it (Post: the press must finish first
         // or its Button.Focus() would steal focus back right away).
         AddHandler(PointerReleasedEvent, (_, _) => ReclaimFocus(), RoutingStrategies.Tunnel, handledEventsToo: true);
+        // A closing menu hands the focus back to the button that opened it: taken back likewise.
+        AddHandler(GotFocusEvent, (_, e) => { if (e.OldFocusedElement is MenuItem) ReclaimFocus(); }, handledEventsToo: true);
     }
 
     /// <summary>
@@ -261,5 +263,7 @@ public sealed class KdsShell : Grid
         // The voice card lies below the shell, off the route of a key the shell holds: Escape goes on to it.
         else if (e.Key == Key.Escape && e.Source == this && Children[0] != _screen)
             Children[0].RaiseEvent(new KeyEventArgs { RoutedEvent = KeyDownEvent, Key = Key.Escape });
+        // Escape can close the panel or card whose box held the keys: they come back to the shell.
+        if (e.Key == Key.Escape) ReclaimFocus();
     }
 }

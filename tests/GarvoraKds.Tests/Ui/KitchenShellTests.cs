@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Garvora.Core.Net;
 using Garvora.Kds.Board;
 using Garvora.Kds.Kitchen;
 using Garvora.Kds.Repo;
@@ -67,7 +68,7 @@ public class KitchenShellTests
     }
 
     [AvaloniaFact]
-    public async Task LettersTypedIntoTheStopListSearchAreNotShortcuts()
+    public async Task LettersTypedIntoTheStopListSearchAreNotShortcutsAndEscapeHandsTheKeysBack()
     {
         await using var h = await StartAsync();
         h.Board.SetLocationFilter("loc-center");
@@ -82,6 +83,8 @@ public class KitchenShellTests
         Assert.Null(h.Kitchen.Selected);
         h.Key(Key.Escape);
         Assert.Null(h.Kitchen.OpenPanel);
+        h.Key(Key.D2);
+        Assert.Equal("o-101", h.Kitchen.Selected);
     }
 
     [AvaloniaFact]
@@ -112,6 +115,37 @@ public class KitchenShellTests
         Until(() => h.StateOf("o-101", "o-101-3") == KitchenState.Cooking);
         h.Key(Key.D2);
         Assert.Equal("o-201", h.Kitchen.Selected);
+    }
+
+    [AvaloniaFact]
+    public async Task KeysWorkAtOnceAfterAMenuPickOrItsEscape()
+    {
+        await using var h = await StartAsync();
+        h.Tap("kds-ticket-menu-o-101");
+        h.Tap(h.Cards.Single(c => c.Ticket!.OrderId == "o-101").OpenTicketMenu!.Items.OfType<MenuItem>().ElementAt(1));
+        Until(() => h.Board.Ui.Tickets.Single(t => t.OrderId == "o-101").Pinned);
+        h.Key(Key.D1);
+        h.Key(Key.Right);
+        Assert.Equal("o-201", h.Kitchen.Selected);
+
+        h.Tap("kds-location-select");
+        h.Key(Key.Escape);
+        h.Key(Key.Right);
+        Assert.Equal("o-101", h.Kitchen.Selected);
+    }
+
+    [AvaloniaFact]
+    public async Task OfflineAnOpenMenuStaysOpenWhileTheSocketRetries()
+    {
+        await using var h = await StartAsync();
+        await h.Cloud.DownAsync();
+        Until(() => h.Board.SocketState == WsState.Closed && h.Board.Ui.Error == null);
+        h.Tap("kds-ticket-menu-o-101");
+        var menu = h.Cards.Single(c => c.Ticket!.OrderId == "o-101").OpenTicketMenu!;
+        // The socket retries every 100 ms here.
+        var end = Environment.TickCount64 + 1500;
+        Until(() => !menu.IsOpen || Environment.TickCount64 > end);
+        Assert.True(menu.IsOpen);
     }
 
     [AvaloniaFact]

@@ -42,6 +42,8 @@ internal sealed class ShellHost : IAsyncDisposable
 
     public KdsBoard Board => _env.Board;
 
+    public CloudEnv Cloud => _cloud;
+
     public KdsShell Shell { get; }
 
     public Window Window { get; }
@@ -72,9 +74,10 @@ internal sealed class ShellHost : IAsyncDisposable
     public void Click(string testId) => Window.Click(testId);
 
     /// <summary>Taps the button with the pointer, as a person does (press, then release on its middle).</summary>
-    public void Tap(string testId)
+    public void Tap(string testId) => Tap(Find<Button>(testId) ?? throw new InvalidOperationException("no button " + testId));
+
+    public void Tap(Control button)
     {
-        var button = Find<Button>(testId) ?? throw new InvalidOperationException("no button " + testId);
         var at = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), Window)!.Value;
         Window.MouseDown(at, MouseButton.Left, RawInputModifiers.None);
         Window.MouseUp(at, MouseButton.Left, RawInputModifiers.None);
