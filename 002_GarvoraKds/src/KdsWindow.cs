@@ -58,6 +58,9 @@ public sealed class KdsWindow : Window
         host.Station.Changed += () => Dispatcher.UIThread.Post(ShowCurrent);
         host.Cooks.Changed += () => Dispatcher.UIThread.Post(ShowCurrent);
         host.Board.Changed += _ => Dispatcher.UIThread.Post(RenderChips);
+        // Nothing else happens when a cook's idle minutes run out: asked each second, so the chip shows it.
+        var idle = DispatcherTimer.Run(() => { host.Cooks.CheckIdle(); return true; }, TimeSpan.FromSeconds(1));
+        Closed += (_, _) => idle.Dispose();
 
         Opened += async (_, _) =>
         {

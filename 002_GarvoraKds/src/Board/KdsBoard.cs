@@ -352,7 +352,8 @@ public sealed partial class KdsBoard : IAsyncDisposable
                 // Writes the backend had applied before this load began are in it now.
                 _pending.RemoveAll(p => p.DeliveredEpoch is { } at && at <= epoch);
                 _ordersDoc = orders;
-                if (syncAt != null) _lastSync = syncAt;
+                // The age counts from the last confirmation: the socket may have vouched for the data after the copy was saved.
+                if (syncAt > (_lastSync ?? 0)) _lastSync = syncAt;
                 beep = TakeArrivals(Now());
             }
             if (station || topics.HasFlag(Topics.Orders)) SettleReceives(orders != null);

@@ -14,6 +14,9 @@ public sealed class LinuxAutostart
         _icon = icon;
     }
 
+    /// <summary>Raised after <see cref="Enable"/>, on the caller's thread (the tray's own switch sets its box itself).</summary>
+    public event Action? Changed;
+
     public string FilePath => Path.Combine(Xdg.ConfigHome, "autostart", _identity.AppId + ".desktop");
 
     /// <summary>
@@ -52,6 +55,7 @@ public sealed class LinuxAutostart
         }
 
         DesktopEntry.Write(FilePath, DesktopEntry.Build(keys));
+        Changed?.Invoke();
     }
 
     public void Disable() => File.Delete(FilePath);

@@ -240,6 +240,14 @@ public sealed class KdsCookController
         Changed?.Invoke();
     }
 
+    /// <summary>Signs out a cook whose idle minutes have run out, and says so (the window's clock asks).</summary>
+    public void CheckIdle()
+    {
+        bool signedIn;
+        lock (_gate) signedIn = _session != null;
+        if (signedIn && Current() == null) Changed?.Invoke();
+    }
+
     /// <summary>The signed-in cook, once the idle minutes since the last action have not run out and the
     /// station they signed in at is neither revoked nor replaced.</summary>
     private KdsCook? Current()

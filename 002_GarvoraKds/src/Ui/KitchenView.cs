@@ -74,7 +74,7 @@ public sealed partial class KitchenView : Grid, ITicketHost
 
     private KdsUi? _ui;
     private KdsPalette _c = KdsPalette.Of(KdsAppearance.Default);
-    private (PanelKind? Panel, KdsSettings Settings, KdsAppearance Appearance, KdsMode? Mode)? _panelSig;
+    private (PanelKind? Panel, KdsSettings Settings, KdsAppearance Appearance, KdsMode? Mode, KdsSoundPrefs Sound)? _panelSig;
 
     public KitchenView(KdsShell shell, KdsBoard board)
     {
@@ -553,7 +553,8 @@ public sealed partial class KitchenView : Grid, ITicketHost
         // Rebuild the settings panel ONLY when its inputs change — never on the 1 Hz tick, which
         // would re-create the settings page's TextBoxes under the cook mid-typing and throw away
         // its scroll position.
-        var sig = (_panel, ui.Settings, ui.Appearance, ui.Mode);
+        // The sound choices too, so a chip tapped shows as chosen; not the volume, whose slider the rebuild would drop mid-use.
+        var sig = (_panel, ui.Settings, ui.Appearance, ui.Mode, ui.Sound with { Volume = 0 });
         if (_panel == PanelKind.Settings && _panelSig == sig && _overlay.Children.Count > 0)
         {
             return;

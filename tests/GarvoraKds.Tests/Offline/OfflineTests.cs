@@ -8,6 +8,7 @@ using Garvora.Core.Support;
 using Garvora.Kds.Board;
 using Garvora.Kds.Kitchen;
 using Garvora.Kds.Repo;
+using Garvora.Kds.Tests.Board;
 using Garvora.Kds.Tests.Cloud;
 using Garvora.LanPeer.StandIn;
 using Garvora.Platform.Linux;
@@ -132,6 +133,23 @@ public sealed class OfflineTests
         Assert.True(fresh.Live);
         Assert.Null(CopyingStorage.CopySavedAtMs(fresh.Doc));
         Assert.Contains("\"ready\"", fresh.Doc["orders"]!.AsArray().First(o => (string)o!["id"]! == "o-201")!.ToJsonString());
+    }
+
+    [Fact]
+    public async Task AfterADropTheStaleAgeCountsFromTheLastConfirmation()
+    {
+        await using var env = await CloudEnv.StartAsync();
+        await using var host = KdsHost.Create(env.Layout, await env.SignedInAsync(), Log);
+        await Until(() => Task.FromResult(host.Board.Ui.LastSyncAt != null));
+        var loaded = host.Board.Ui.LastSyncAt;
+        // The open socket vouches for the loaded orders at the board's next tick, after the copy was saved.
+        await BoardEnv.Until(() => host.Board.Ui is { LiveFeed: true } ui && ui.LastSyncAt > loaded + 2000);
+        var confirmed = host.Board.Ui.LastSyncAt;
+        await env.DownAsync();
+        host.Board.RetryLoad();
+        var end = Environment.TickCount64 + 1500;
+        await Until(() => Task.FromResult(host.Board.Ui.LastSyncAt != confirmed || Environment.TickCount64 > end));
+        Assert.Equal(confirmed, host.Board.Ui.LastSyncAt);
     }
 
     [Fact]

@@ -1,4 +1,12 @@
+using System.Reflection;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Garvora.Core.Support;
+using Garvora.Kds.Repo;
+using Garvora.UI.Localization;
+using static Garvora.Kds.Tests.Board.BoardEnv;
 using Garvora.Kds.Station;
 using Garvora.Kds.Tests.Cloud;
 using Garvora.Sync.Autonomy;
@@ -96,5 +104,28 @@ public sealed class CookTests
         await auth.Storage.PostAsync($"/v1/kds/stations/{host.Station.Station!.Binding!.StationId}/revoke", "{}");
         await host.Station.RefreshIfDueAsync(true);
         Assert.Null(host.Cooks.View.Session);
+    }
+
+    [AvaloniaFact]
+    public async Task OnAQuietBoardTheCookChipShowsTheIdleSignOut()
+    {
+        await using var env = await CloudEnv.StartAsync();
+        await using var host = await StationTests.HostAsync(env);
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        typeof(KdsCookController).GetField("_now", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(host.Cooks, () => now);
+        host.Board.SetMode(KdsMode.Kitchen);
+        await host.SignOutAsync();
+        var window = new KdsWindow(host, NullCoreLog.Instance);
+        window.Show();
+        await Until(() => host.Board.Ui is { StationMode: true, Tickets.Count: > 0 });
+        host.Cooks.Choose(host.Cooks.View.Cooks.Single(c => c.Name == "Ivan"));
+        foreach (var d in "1234") await host.Cooks.DigitAsync(d);
+        string? Chip() => window.GetLogicalDescendants().OfType<Button>()
+            .SingleOrDefault(b => AutomationProperties.GetAutomationId(b) == "kds-cook-chip")?.GetLogicalDescendants().OfType<TextBlock>().Single().Text;
+        await Until(() => Chip()?.Contains("Ivan") == true);
+
+        now += KdsStation.DefaultIdleMinutes * 60;
+        await Until(() => Chip() == KdsCookLabels.Of(GarvoraLanguage.Current).ChipNone);
+        window.Close();
     }
 }

@@ -122,7 +122,7 @@ public sealed class StationTests
     }
 
     /// <summary>The host as the program builds it, its person signed in, this terminal prepared as the Riverside station.</summary>
-    private static async Task<KdsHost> HostAsync(CloudEnv env)
+    internal static async Task<KdsHost> HostAsync(CloudEnv env)
     {
         var host = KdsHost.Create(env.Layout, await env.SignedInAsync(), NullCoreLog.Instance);
         host.HumanSignedIn = true;

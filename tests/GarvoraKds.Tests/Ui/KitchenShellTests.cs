@@ -1,10 +1,12 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Media;
 using Garvora.Core.Net;
 using Garvora.Kds.Board;
 using Garvora.Kds.Kitchen;
 using Garvora.Kds.Repo;
+using Garvora.Kds.Ui;
 using static Garvora.Kds.Tests.Ui.ShellHost;
 
 namespace Garvora.Kds.Tests.Ui;
@@ -146,6 +148,21 @@ public class KitchenShellTests
         var end = Environment.TickCount64 + 1500;
         Until(() => !menu.IsOpen || Environment.TickCount64 > end);
         Assert.True(menu.IsOpen);
+    }
+
+    [AvaloniaFact]
+    public async Task TheRepeatChipTappedShowsAsChosenAtOnceWhileTheVolumeSliderStays()
+    {
+        await using var h = await StartAsync();
+        h.Click("kds-settings-toggle");
+        var slider = h.Find<Slider>("kds-sound-volume")!;
+        slider.Value = 40;
+        Until(() => h.Board.Ui.Sound.Volume == 40);
+        Assert.Same(slider, h.Find<Slider>("kds-sound-volume"));
+
+        h.Click("kds-sound-ring-continuous");
+        var sky = KdsPalette.Of(h.Board.Ui.Appearance).Sky;
+        Until(() => h.Find<Button>("kds-sound-ring-continuous")!.BorderBrush is ISolidColorBrush { Color: var b } && b == sky);
     }
 
     [AvaloniaFact]
