@@ -126,6 +126,5 @@ public sealed class CookTests
 
         now += KdsStation.DefaultIdleMinutes * 60;
         await Until(() => Chip() == KdsCookLabels.Of(GarvoraLanguage.Current).ChipNone);
-        window.Close();
     }
 }
