@@ -3,6 +3,7 @@ namespace Garvora.Kds;
 using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Threading;
 using Garvora.Core.Support;
@@ -32,6 +33,8 @@ public sealed class KdsWindow : Window
         Margin = new Thickness(12),
         HorizontalAlignment = HorizontalAlignment.Left,
         VerticalAlignment = VerticalAlignment.Bottom,
+        // Out of the Tab order, so a Tab out of a text box stays on the board and its keys keep working.
+        [KeyboardNavigation.TabNavigationProperty] = KeyboardNavigationMode.None,
     };
     private readonly ContentControl _overlay = new();
     private KdsShell? _shell;
@@ -40,6 +43,8 @@ public sealed class KdsWindow : Window
     private bool _stationBusy;
     private string? _stationError;
     private string? _signInError;
+    private bool _opened;
+    private readonly SemaphoreSlim _screenGate = new(1, 1);
 
     public KdsWindow(KdsHost host, ICoreLog log)
     {
@@ -64,6 +69,9 @@ public sealed class KdsWindow : Window
 
         Opened += async (_, _) =>
         {
+            // Raised again on every show after a hide to the tray: the first-open work runs once.
+            if (_opened) return;
+            _opened = true;
             host.EnsureAutostart?.Invoke();
             host.Station.Start();
             ShowCurrent();
@@ -244,6 +252,8 @@ public sealed class KdsWindow : Window
     private async Task HoldScreenAsync()
     {
         BoardHidden = _shell == null || !ReferenceEquals(_body.Content, _shell) || !IsVisible || WindowState == WindowState.Minimized;
+        // One call at a time, each with the latest state: two inhibits in flight would both take a cookie.
+        await _screenGate.WaitAsync();
         try
         {
             await _host.Screen.SetAsync(!BoardHidden);
@@ -251,6 +261,10 @@ public sealed class KdsWindow : Window
         catch (Exception e)
         {
             _log.Warn("screen", e.Message);
+        }
+        finally
+        {
+            _screenGate.Release();
         }
     }
 

@@ -49,7 +49,7 @@ public sealed class ExpoView : Grid
 
     // What the open settings panel was last built from — settings, look,
     // mode — so it is only rebuilt when one of them changes.
-    private (KdsSettings Settings, KdsAppearance Look, KdsMode? Mode)? _settingsSig;
+    private (KdsSettings Settings, KdsAppearance Look, KdsMode? Mode, KdsSoundPrefs Sound)? _settingsSig;
 
     private readonly List<Action<long>> _tickers = [];
 
@@ -239,7 +239,7 @@ public sealed class ExpoView : Grid
         _queue.MinColumnWidth = 340;
 
         // Drop a selection whose order left the board (dispatched, recalled…).
-        if (_selected is not null && visible.All(e => e.OrderId != _selected)) _selected = null;
+        if (_selected is not null && ui.ExpoQueue.All(e => e.OrderId != _selected)) _selected = null;
 
         // This string is the change key for settings and appearance together. Any change to either
         // one rebuilds every card.
@@ -304,7 +304,7 @@ public sealed class ExpoView : Grid
     {
         // The panel must rebuild on any settings change too — not just
         // visibility — or it goes stale.
-        var sig = (ui.Settings, ui.Appearance, ui.Mode);
+        var sig = (ui.Settings, ui.Appearance, ui.Mode, ui.Sound with { Volume = 0 });
         // Skips the rebuild only while the panel is open, its inputs are unchanged and it is still
         // built. Closing clears the children, so reopening always rebuilds even when the signature
         // matches.

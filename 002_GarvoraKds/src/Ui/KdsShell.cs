@@ -178,6 +178,8 @@ public sealed class KdsShell : Grid
             : ui.Mode == KdsMode.Expo ? Chrome.Toast(ui.Toast, p.SurfaceAlt, p.TextPrimary)
               // Kitchen: the shift's one loud moment keeps red/white so it reads from across the room.
               : Chrome.Toast(ui.Toast, p.Red, Colors.White);
+        // A menu that this render closed hands the focus to its button, which the render removed: nothing holds it then.
+        ReclaimFocus();
     }
 
     private void Tick()

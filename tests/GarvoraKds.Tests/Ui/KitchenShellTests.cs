@@ -137,6 +137,18 @@ public class KitchenShellTests
     }
 
     [AvaloniaFact]
+    public async Task KeysWorkAtOnceAfterAMenuThatABoardChangeClosed()
+    {
+        await using var h = await StartAsync();
+        h.Tap("kds-ticket-menu-o-101");
+        var menu = h.Cards.Single(c => c.Ticket!.OrderId == "o-101").OpenTicketMenu!;
+        h.Click("kds-item-o-102-o-102-1");
+        Until(() => !menu.IsOpen);
+        h.Key(Key.D2);
+        Assert.Equal("o-201", h.Kitchen.Selected);
+    }
+
+    [AvaloniaFact]
     public async Task OfflineAnOpenMenuStaysOpenWhileTheSocketRetries()
     {
         await using var h = await StartAsync();
@@ -150,10 +162,14 @@ public class KitchenShellTests
         Assert.True(menu.IsOpen);
     }
 
-    [AvaloniaFact]
-    public async Task TheRepeatChipTappedShowsAsChosenAtOnceWhileTheVolumeSliderStays()
+    [AvaloniaTheory]
+    [InlineData(KdsMode.Kitchen)]
+    [InlineData(KdsMode.Expo)]
+    public async Task TheRepeatChipTappedShowsAsChosenAtOnceWhileTheVolumeSliderStays(KdsMode mode)
     {
         await using var h = await StartAsync();
+        h.Board.SetMode(mode);
+        Until(() => h.Shell.Screen is ExpoView == (mode == KdsMode.Expo));
         h.Click("kds-settings-toggle");
         var slider = h.Find<Slider>("kds-sound-volume")!;
         slider.Value = 40;
@@ -188,11 +204,7 @@ public class KitchenShellTests
     [AvaloniaFact]
     public async Task ExpoHandsOffAnOrderAndSendsOneBackAfterItsConfirm()
     {
-        await using var h = await StartAsync();
-        h.Board.BumpTicket(h.Board.Ui.Tickets.Single(t => t.OrderId == "o-101"));
-        h.Board.BumpTicket(h.Board.Ui.Tickets.Single(t => t.OrderId == "o-201"));
-        h.Board.SetMode(KdsMode.Expo);
-        Until(() => h.Find<Control>("expo-card-o-101") != null && h.Find<Control>("expo-card-o-201") != null);
+        await using var h = await ExpoAsync("o-101", "o-201");
 
         h.Click("expo-handoff-o-101");
         Until(() => h.Find<Control>("expo-card-o-101") == null);
@@ -203,5 +215,27 @@ public class KitchenShellTests
         h.Click("expo-return-confirm-confirm");
         Until(() => h.Find<Control>("expo-card-o-201") == null);
         Assert.Contains(h.Board.Ui.Tickets, t => t.OrderId == "o-201");
+    }
+
+    [AvaloniaFact]
+    public async Task ExpoKeepsASelectionThatAFilterHidAWhile()
+    {
+        await using var h = await ExpoAsync("o-101", "o-201");
+        h.Key(Key.Home);
+        h.Tap("expo-filter-delivery");
+        Until(() => h.Find<Control>("expo-card-o-101") == null);
+        h.Tap("expo-filter-all");
+        h.Key(Key.Enter);
+        Until(() => h.Find<Control>("expo-card-o-101") == null && h.Find<Control>("expo-card-o-201") != null);
+    }
+
+    /// <summary>The shell in Expo, with these orders bumped to the pass.</summary>
+    private static async Task<ShellHost> ExpoAsync(params string[] bumped)
+    {
+        var h = await StartAsync();
+        foreach (var id in bumped) h.Board.BumpTicket(h.Board.Ui.Tickets.Single(t => t.OrderId == id));
+        h.Board.SetMode(KdsMode.Expo);
+        Until(() => bumped.All(id => h.Find<Control>("expo-card-" + id) != null));
+        return h;
     }
 }
