@@ -93,8 +93,7 @@ public class KitchenShellTests
     public async Task AReloadThatBringsNothingNewLeavesAnOpenMenuOpen()
     {
         await using var h = await StartAsync();
-        h.Tap("kds-ticket-menu-o-101");
-        var menu = h.Cards.Single(c => c.Ticket!.OrderId == "o-101").OpenTicketMenu!;
+        var menu = h.OpenTicketMenu("o-101");
         Assert.True(menu.IsOpen);
 
         var at = h.Board.Ui.LastSyncAt;
@@ -123,8 +122,7 @@ public class KitchenShellTests
     public async Task KeysWorkAtOnceAfterAMenuPickOrItsEscape()
     {
         await using var h = await StartAsync();
-        h.Tap("kds-ticket-menu-o-101");
-        h.Tap(h.Cards.Single(c => c.Ticket!.OrderId == "o-101").OpenTicketMenu!.Items.OfType<MenuItem>().ElementAt(1));
+        h.Tap(h.OpenTicketMenu("o-101").Items.OfType<MenuItem>().ElementAt(1));
         Until(() => h.Board.Ui.Tickets.Single(t => t.OrderId == "o-101").Pinned);
         h.Key(Key.D1);
         h.Key(Key.Right);
@@ -140,8 +138,7 @@ public class KitchenShellTests
     public async Task KeysWorkAtOnceAfterAMenuThatABoardChangeClosed()
     {
         await using var h = await StartAsync();
-        h.Tap("kds-ticket-menu-o-101");
-        var menu = h.Cards.Single(c => c.Ticket!.OrderId == "o-101").OpenTicketMenu!;
+        var menu = h.OpenTicketMenu("o-101");
         h.Click("kds-item-o-102-o-102-1");
         Until(() => !menu.IsOpen);
         h.Key(Key.D2);
@@ -154,8 +151,7 @@ public class KitchenShellTests
         await using var h = await StartAsync();
         await h.Cloud.DownAsync();
         Until(() => h.Board.SocketState == WsState.Closed && h.Board.Ui.Error == null);
-        h.Tap("kds-ticket-menu-o-101");
-        var menu = h.Cards.Single(c => c.Ticket!.OrderId == "o-101").OpenTicketMenu!;
+        var menu = h.OpenTicketMenu("o-101");
         // The socket retries every 100 ms here.
         var end = Environment.TickCount64 + 1500;
         Until(() => !menu.IsOpen || Environment.TickCount64 > end);

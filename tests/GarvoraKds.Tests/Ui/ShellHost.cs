@@ -84,6 +84,13 @@ internal sealed class ShellHost : IAsyncDisposable
         Dispatcher.UIThread.RunJobs();
     }
 
+    /// <summary>Taps a card's ⋯ button and answers the menu it opened.</summary>
+    public MenuFlyout OpenTicketMenu(string orderId)
+    {
+        Tap("kds-ticket-menu-" + orderId);
+        return Cards.Single(c => c.Ticket!.OrderId == orderId).OpenTicketMenu!;
+    }
+
     public void Key(Key key)
     {
         Window.KeyPress(key, RawInputModifiers.None, PhysicalKey.None, null);
