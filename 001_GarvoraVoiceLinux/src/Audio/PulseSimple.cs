@@ -61,6 +61,13 @@ public static class PulseSimple
     static extern void pa_simple_free(IntPtr s);
 
     /// <summary>
+    /// libpulse reads PULSE_PROP_* from the native environment, which Environment's setter does
+    /// not reach.
+    /// </summary>
+    [DllImport("libc.so.6", CallingConvention = CallingConvention.Cdecl)]
+    static extern int setenv(string name, string value, int overwrite);
+
+    /// <summary>
     /// The field order matches pa_sample_spec: format, rate, channels.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
@@ -118,7 +125,10 @@ public static class PulseSimple
     {
         const string key = "PULSE_PROP_media.role";
         if (Environment.GetEnvironmentVariable(key) is null)
+        {
             Environment.SetEnvironmentVariable(key, role);
+            setenv(key, role, 0);
+        }
     }
 
     /// Открыть запись: чанки берутся блокирующим Read().

@@ -64,7 +64,7 @@ public sealed class LinuxSpeaker : IVoiceSpeaker
                 RedirectStandardError = true,
             };
             foreach (var a in Args(text, locale, volume)) info.ArgumentList.Add(a);
-            var p = Process.Start(info);
+            using var p = Process.Start(info);
             if (p is null) return;
             _speaking = p;
             await p.WaitForExitAsync();

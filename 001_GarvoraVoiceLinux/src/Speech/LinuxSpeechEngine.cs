@@ -41,6 +41,10 @@ public sealed class LinuxSpeechEngine : IVoiceSpeechEngine
     /// When true, no outcome is pending, and StopAsync does nothing.
     /// </summary>
     bool _finished = true;
+    /// <summary>
+    /// The generation whose finish is under way; a second finish for it reports nothing.
+    /// </summary>
+    int _finishing;
 
     public LinuxSpeechEngine(
         ICoreLog? log = null,
@@ -136,6 +140,7 @@ public sealed class LinuxSpeechEngine : IVoiceSpeechEngine
     async Task FinishAsync(int gen)
     {
         if (gen != _generation || _finished) return;
+        if (Interlocked.Exchange(ref _finishing, gen) == gen) return;
         var c = Interlocked.Exchange(ref _capture, null);
         var pcm = Array.Empty<byte>();
         if (c is not null)

@@ -114,7 +114,7 @@ public sealed class VoiceHotkeys : MediaButtonArbiter.IHolder, IDisposable
         var code = Format(e.Key, e.KeyModifiers) ?? e.Key.ToString();
         // Only the last segment is compared. With _pttKey "Ctrl+Shift+M", a release read as "M" or
         // "Shift+M" still matches.
-        if (!code.EndsWith(_pttKey.Split('+')[^1], StringComparison.Ordinal)) return;
+        if (code.Split('+')[^1] != _pttKey.Split('+')[^1]) return;
 
         var held = _held.Elapsed;
         // The first matching release disarms push-to-talk, however long the key was held.

@@ -109,6 +109,7 @@ public sealed class KitchenSound
                 if (_playing is { HasExited: false } playing) playing.Kill();
             }
             catch (InvalidOperationException) { /* уже вышел */ }
+            _playing?.Dispose();
             var psi = new ProcessStartInfo(player)
             {
                 UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true

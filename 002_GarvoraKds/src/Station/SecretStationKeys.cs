@@ -21,16 +21,16 @@ public sealed class SecretStationKeys : IStationKeyStore
         // A missing or empty secret means no key, not an error.
         if (string.IsNullOrEmpty(base64)) return null;
         // Bad base64 or a blob that does not import as PKCS#8 is also reported as no key.
+        var ec = ECDsa.Create();
         try
         {
-            var ec = ECDsa.Create();
             ec.ImportPkcs8PrivateKey(Convert.FromBase64String(base64), out _);
             // Only 256-bit keys pass, the same size Create writes. Any other size is disposed and
             // treated as absent.
             if (ec.KeySize != 256) { ec.Dispose(); return null; }
             return new SoftwareStationKey(ec);
         }
-        catch (Exception e) when (e is CryptographicException or FormatException) { return null; }
+        catch (Exception e) when (e is CryptographicException or FormatException) { ec.Dispose(); return null; }
     }
 
     public IStationKey Create(string name)

@@ -342,6 +342,8 @@ public sealed partial class KitchenView : Grid, ITicketHost
         _upcomingSig = UpcomingSig(ui, nowMs);
         _toolbar.Content = Toolbar(ui);
         RenderBanner(ui, nowMs);
+        // A board without the rail leaves no cards on it for the tick's alarms and the keys.
+        _rail.Children.Clear();
         // Tickets already on screen take priority: the spinner shows only when there is nothing to
         // show yet, and the error view only when the board is empty and not loading.
         if (ui.Loading && ui.Tickets.Count == 0)

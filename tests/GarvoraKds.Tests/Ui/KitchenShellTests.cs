@@ -67,6 +67,15 @@ public class KitchenShellTests
         Assert.NotNull(h.Find<Control>("kds-recall-o-101"));
         h.Key(Key.Escape);
         Assert.Null(h.Kitchen.OpenPanel);
+
+        // Once the last card is bumped, no card stays behind for the repeat chime.
+        h.Board.SetSoundPrefs(h.Board.Ui.Sound with { RingMode = KitchenRingMode.Continuous });
+        h.Key(Key.Enter);
+        h.Key(Key.Enter);
+        Until(() => h.Find<Control>("kds-empty") != null);
+        var beeps = h.Beeps;
+        h.Kitchen.Tick(h.Shell.NowMs + KdsBoard.ChimeRepeatMs);
+        Assert.Equal(beeps, h.Beeps);
     }
 
     [AvaloniaFact]

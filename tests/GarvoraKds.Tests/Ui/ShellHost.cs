@@ -44,6 +44,8 @@ internal sealed class ShellHost : IAsyncDisposable
 
     public CloudEnv Cloud => _cloud;
 
+    public int Beeps => _env.Beeps;
+
     public KdsShell Shell { get; }
 
     public Window Window { get; }

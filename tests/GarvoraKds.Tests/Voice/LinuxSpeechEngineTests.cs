@@ -59,7 +59,8 @@ public class LinuxSpeechEngineTests
 
         await engine.StartAsync("en", true, heard);
         await heard.Chunks(4);
-        await engine.StopAsync();
+        // A second stop while the first still closes the mic loses nothing.
+        await Task.WhenAll(engine.StopAsync(), engine.StopAsync());
         var events = await heard.UntilEnd();
 
         Assert.Equal("listening", events[0]);
