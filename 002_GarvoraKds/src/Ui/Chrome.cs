@@ -21,7 +21,7 @@ namespace Garvora.Kds.Ui;
 
 /// <summary>Shared frame — connection dot, location dropdown, the kitchen-header pill chip,
 /// loading / error / empty views, brief toast.</summary>
-public static partial class Chrome
+public static class Chrome
 {
     /// <summary>Kitchen-header connection pill — dot + label, one chip, every kitchen surface.</summary>
     public static Control ConnectionChip(KdsPalette c, WsState state)

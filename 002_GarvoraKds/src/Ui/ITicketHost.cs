@@ -7,7 +7,7 @@ namespace Garvora.Kds.Ui;
 /// These are the callbacks a card surface uses to hand ticket actions to its host. Members with
 /// bodies are defaults, so a host must implement only the rest.
 /// </summary>
-public partial interface ITicketHost
+public interface ITicketHost
 {
     void ItemTap(Ticket ticket, TicketItem item);
     /// <summary>Open the serving-view overlay for <paramref name="item"/> (ticket detail + rail cells).</summary>

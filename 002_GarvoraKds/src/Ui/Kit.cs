@@ -21,7 +21,7 @@ namespace Garvora.Kds.Ui;
 /// Small factories for the KDS surface: brushes from a <see cref="Color"/>, flat
 /// controls with the correct testid/automation name, and layout gaps.
 /// </summary>
-public static partial class Kit
+public static class Kit
 {
     /// <summary>
     /// Used as the minimum width and height for nav-rail toolbar buttons; Flat's own defaults are

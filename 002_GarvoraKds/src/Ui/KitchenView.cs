@@ -22,7 +22,7 @@ namespace Garvora.Kds.Ui;
 /// <see cref="KdsBoard"/> actions; confirms ask through
 /// <see cref="KdsShell.Confirm"/>.
 /// </summary>
-public sealed partial class KitchenView : Grid, ITicketHost
+public sealed class KitchenView : Grid, ITicketHost
 {
     // Persistent slots: each change swaps in a fresh child rather than
     // mutating one in place.

@@ -11,7 +11,7 @@ namespace Garvora.Kds.Ui;
 // First-run chooser with two large cards: "I'm the kitchen" and "I'm the expo".
 /// <summary>The first-run mode picker: a fresh install is not automatically the kitchen.
 /// Two click-targets, at least 48 tall, each with a description.</summary>
-public sealed partial class ModePickerView : UiaGrid
+public sealed class ModePickerView : UiaGrid
 {
     public ModePickerView(KdsPalette c, Action<KdsMode> onPick)
     {

@@ -19,7 +19,7 @@ namespace Garvora.Kds.Ui;
 /// The KDS side panels: station focus, the board settings, the recall strip,
 /// the upcoming rail, and the 86 stop list.
 /// </summary>
-public static partial class Panels
+public static class Panels
 {
     /// <summary>
     /// Caps the panel at 356 high and scrolls past that, so a long station, recall or settings list

@@ -16,7 +16,7 @@ namespace Garvora.Kds.Ui;
 /// different-height cards coexist, and the only blank space is the
 /// unavoidable bottom of a row that has a short card next to a tall one.
 /// </summary>
-public sealed partial class RailPanel : Panel
+public sealed class RailPanel : Panel
 {
     public int Columns { get; set; }
     public double MinColumnWidth { get; set; } = 300;
