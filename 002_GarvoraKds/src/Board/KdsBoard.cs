@@ -502,9 +502,9 @@ public sealed partial class KdsBoard : IAsyncDisposable
 
         var stopLocation = StopLocation(filter);
         var stopRows = stopLocation == null ? [] : StopRows(stopLocation);
-        var lead = StrList(_settingsDoc?["leadStations"]);
-        var leads = stationIds.Count == 0 || lead.Count == 0 || lead.Any(stationIds.Contains);
-        var leadNames = lead.Select(id => _stations.FirstOrDefault(s => s.Id == id)?.Name ?? id).ToList();
+        var leadIds = StrList(_settingsDoc?["leadStations"]);
+        var isLead = stationIds.Count == 0 || leadIds.Count == 0 || leadIds.Any(stationIds.Contains);
+        var leadNames = leadIds.Select(id => _stations.FirstOrDefault(s => s.Id == id)?.Name ?? id).ToList();
         var scheme = _settingsDoc == null ? null : Str(_settingsDoc, "schemeVersion");
         // A receive in flight, unconfirmed or refused keeps its card: read from the loaded order, which holds
         // the return until a load shows the backend closed it (the card then leaves and the order is at the pass).
@@ -537,7 +537,7 @@ public sealed partial class KdsBoard : IAsyncDisposable
             ActiveSetName = active?.Name,
             SetSwitch = sets.Count > 0 ? new KdsSetSwitch(sets, active?.Id, sets.Where(Shut).Select(s => s.Name).ToList(), false) : null,
             ActionContext = new KdsActionContext(false,
-                leads ? KdsTicketActions.All.ToHashSet() : new HashSet<KdsTicketAction>(), leads, leadNames),
+                isLead ? KdsTicketActions.All.ToHashSet() : new HashSet<KdsTicketAction>(), isLead, leadNames),
             AllDay = KdsBoardRules.AllDay(tickets, now),
             Recall = recall,
             RecallView = recallView,

@@ -167,10 +167,10 @@ public static class KdsOrderDocs
     }
 
     /// <summary>
-    /// The order waiting at the pass as the expo card shows it. <paramref name="composition"/> names
+    /// The order waiting at the pass as the expo card shows it. <paramref name="namedLines"/> names
     /// that many lines; the rest are counted.
     /// </summary>
-    public static ExpoEntry ExpoOf(JsonObject o, Func<string, JsonObject?> menuItem, string deletedItem, int composition = 5)
+    public static ExpoEntry ExpoOf(JsonObject o, Func<string, JsonObject?> menuItem, string deletedItem, int namedLines = 5)
     {
         var t = Ticket(o, menuItem, deletedItem);
         var lines = t.Items.Where(i => i.State != KitchenState.Cancelled)
@@ -197,8 +197,8 @@ public static class KdsOrderDocs
             CourierPhone = courier == null ? null : Str(courier, "phone"),
             CourierEtaMs = courier == null ? null : Long(courier, "etaMs"),
             CourierArrived = courier != null && Bool(courier, "arrived"),
-            Composition = lines.Take(composition).ToList(),
-            ExtraItems = Math.Max(0, lines.Count - composition),
+            Composition = lines.Take(namedLines).ToList(),
+            ExtraItems = Math.Max(0, lines.Count - namedLines),
             DetailLoaded = true,
         };
     }

@@ -70,7 +70,7 @@ public static class KitchenLogic
 
     /// <summary>The header timer: time since <paramref name="anchorMs"/> as a clock, or whole minutes
     /// with <paramref name="minutesSuffix"/>.</summary>
-    public static string FormatElapsedKdsMs(long nowMs, long anchorMs, KdsTimerFormat format, string minutesSuffix) =>
+    public static string FormatElapsed(long nowMs, long anchorMs, KdsTimerFormat format, string minutesSuffix) =>
         format == KdsTimerFormat.Minutes
             ? (Math.Max(0, nowMs - anchorMs) / 60_000).ToString(CultureInfo.InvariantCulture) + " " + minutesSuffix
             : FormatDuration(nowMs - anchorMs);

@@ -495,7 +495,7 @@ public sealed class KitchenView : Grid, ITicketHost
         // The rail's children are re-added in sorted order, so the child order always matches the
         // display sort that HandleKey walks.
         _rail.Children.Clear();
-        var hotkeyNo = 0;
+        var boardIndex = 0;
         foreach (var ticket in shown)
         {
             if (!_cards.TryGetValue(ticket.OrderId, out var view))
@@ -508,7 +508,7 @@ public sealed class KitchenView : Grid, ITicketHost
                 ui.UnconfirmedOrderIds.Contains(ticket.OrderId), nowMs);
             // Selection is reapplied on every bind because cards are reused across renders.
             view.Selected = ticket.OrderId == _selected;
-            view.HotkeyNo = TicketCardView.HotkeyNoFor(hotkeyNo++, _keyboardSeen);
+            view.HotkeyNo = TicketCardView.HotkeyNoFor(boardIndex++, _keyboardSeen);
             _rail.Children.Add(view);
         }
         _rail.InvalidateMeasure();

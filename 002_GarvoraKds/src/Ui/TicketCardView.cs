@@ -37,7 +37,7 @@ public sealed partial class TicketCardView : UiaBorder
     private bool _selected;
     private Border? _header;
     private TextBlock? _timer;
-    private TextBlock? _headerNo;
+    private TextBlock? _headerPrimary;
 
     private int _hotkeyNo;
     private Border? _hotkeyBox;
@@ -207,8 +207,8 @@ public sealed partial class TicketCardView : UiaBorder
         headerLine1.Children.Add(rightChips);
 
         var headerLine2 = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
-        _headerNo = TestIdExtensions.TestId(Kit.Text(PrimaryText(hv.Primary), _c.TextPrimary, _c.Sp(18), FontWeight.ExtraBold, wrap: true), "kds-ticket-id-" + ticket.OrderId);
-        _headerTexts.Add(_headerNo);
+        _headerPrimary = TestIdExtensions.TestId(Kit.Text(PrimaryText(hv.Primary), _c.TextPrimary, _c.Sp(18), FontWeight.ExtraBold, wrap: true), "kds-ticket-id-" + ticket.OrderId);
+        _headerTexts.Add(_headerPrimary);
         _hotkeyText = Kit.Text("", _c.TextPrimary, _c.Sp(12), FontWeight.Bold);
         _headerTexts.Add(_hotkeyText);
         _hotkeyBox = TestIdExtensions.TestId(Kit.Box(_hotkeyText, Color.FromArgb(0x4D, 0, 0, 0), 4, padding: new Thickness(6, 1, 6, 1)), "kds-ticket-hotkey-" + ticket.OrderId);
@@ -216,7 +216,7 @@ public sealed partial class TicketCardView : UiaBorder
         _hotkeyBox.VerticalAlignment = VerticalAlignment.Center;
         ApplyHotkey(); // fresh cards bind after other cards' nav state exists — paint the tag now
         headerLine2.Children.Add(_hotkeyBox);
-        headerLine2.Children.Add(_headerNo);
+        headerLine2.Children.Add(_headerPrimary);
         if (hv.Secondary is { Kind: KdsHeaderSecondaryKind.OrderNo } sec)
         {
             var orderNo = TestIdExtensions.TestId(Kit.Text(sec.Text ?? "", _c.TextPrimary, _c.Sp(12), FontWeight.SemiBold), "kds-ticket-no-" + ticket.OrderId);
@@ -725,7 +725,7 @@ public sealed partial class TicketCardView : UiaBorder
         var t = _ticket;
         if (t is null) return;
         if (_timer is not null)
-            _timer.Text = KitchenLogic.FormatElapsedKdsMs(nowMs, t.AgeAnchorMs, _ap.TimerFormat,
+            _timer.Text = KitchenLogic.FormatElapsed(nowMs, t.AgeAnchorMs, _ap.TimerFormat,
                 Strings.KdsStrings.MinutesSuffix);
         if (_eta is not null && _etaBox is not null)
         {
@@ -770,7 +770,7 @@ public sealed partial class TicketCardView : UiaBorder
         var ring = level switch { Urgency.Warn => c.Warn, Urgency.Late => c.Late, _ => c.Fresh };
         // With a card tint the surface moves 12% of the way toward the urgency colour. Other tints
         // leave the surface plain.
-        var stage = _ap.UrgencyTint == KdsUrgencyTint.Card ? KdsPalette.Lerp(c.Surface, ring, 0.12) : c.Surface;
+        var cardSurface = _ap.UrgencyTint == KdsUrgencyTint.Card ? KdsPalette.Lerp(c.Surface, ring, 0.12) : c.Surface;
         // Stroke precedence is selected (sky), then flashing (accent), then rush (late), then the
         // ring colour under a border tint, else the plain border.
         var stroke = _selected ? c.Sky : _flashing ? c.Accent : t.Rush ? c.Late
@@ -778,12 +778,12 @@ public sealed partial class TicketCardView : UiaBorder
         // Selected and rush cards get a 3px border, flashing or border-tinted cards 2px, others
         // 1px. A flashing rush card is therefore drawn in accent at 3px.
         var thick = (_selected || t.Rush) ? 3 : _flashing || _ap.UrgencyTint == KdsUrgencyTint.Border ? 2 : 1;
-        Background = Kit.Brush(stage);
+        Background = Kit.Brush(cardSurface);
         BorderBrush = Kit.Brush(stroke);
         BorderThickness = new Thickness(thick);
         // A header tint fills the header with the full urgency colour and uses white text.
         // Otherwise the header is 22% of the way from the card surface toward that colour.
-        var headerFill = _ap.UrgencyTint == KdsUrgencyTint.Header ? ring : KdsPalette.Lerp(stage, ring, 0.22);
+        var headerFill = _ap.UrgencyTint == KdsUrgencyTint.Header ? ring : KdsPalette.Lerp(cardSurface, ring, 0.22);
         var headerText = _ap.UrgencyTint == KdsUrgencyTint.Header ? Colors.White : c.TextPrimary;
         _header.Background = Kit.Brush(headerFill);
         foreach (var tb in _headerTexts) tb.Foreground = Kit.Brush(headerText);

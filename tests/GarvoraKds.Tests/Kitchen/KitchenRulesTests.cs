@@ -49,10 +49,10 @@ public class KitchenRulesTests
     [Fact]
     public void ElapsedAndEtaTexts()
     {
-        Assert.Equal("0:00", KitchenLogic.FormatElapsedKdsMs(Now, Now + 5000, KdsTimerFormat.Clock, "min"));
-        Assert.Equal("9:05", KitchenLogic.FormatElapsedKdsMs(Now, Now - 545_000, KdsTimerFormat.Clock, "min"));
+        Assert.Equal("0:00", KitchenLogic.FormatElapsed(Now, Now + 5000, KdsTimerFormat.Clock, "min"));
+        Assert.Equal("9:05", KitchenLogic.FormatElapsed(Now, Now - 545_000, KdsTimerFormat.Clock, "min"));
         Assert.Equal("1:02:03", KitchenLogic.FormatDuration(3_723_999));
-        Assert.Equal("9 min", KitchenLogic.FormatElapsedKdsMs(Now, Now - 599_999, KdsTimerFormat.Minutes, "min"));
+        Assert.Equal("9 min", KitchenLogic.FormatElapsed(Now, Now - 599_999, KdsTimerFormat.Minutes, "min"));
         // The countdown rounds up, so the last seconds still say a minute; an hour on reads h:mm.
         Assert.Equal(["1 min", "1 min", "2 min", "0 min", "1:05"],
             new[] { 1_000L, 60_000, 60_001, 0, -65 * Min }.Select(d => KdsGuestAllergy.FormatEta(d, "min")));
