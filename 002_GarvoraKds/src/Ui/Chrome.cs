@@ -14,7 +14,7 @@ using Garvora.Kds.Data;
 using Garvora.Kds.Kitchen;
 using Garvora.Kds.Strings;
 using Garvora.UI.Controls;
-using FaLo = Avalonia.Layout;
+using AvaloniaLayout = Avalonia.Layout;
 using Spinner = Garvora.UI.Controls.Spinner;
 
 namespace Garvora.Kds.Ui;
@@ -35,7 +35,7 @@ public static class Chrome
             WsState.AuthFailed => (KdsStrings.AuthFailed, c.Red),
             _ => (KdsStrings.Disconnected, c.Warn),
         };
-        var dot = new Ellipse { Width = 7, Height = 7, Fill = Kit.Brush(fg), VerticalAlignment = FaLo.VerticalAlignment.Center };
+        var dot = new Ellipse { Width = 7, Height = 7, Fill = Kit.Brush(fg), VerticalAlignment = AvaloniaLayout.VerticalAlignment.Center };
         var row = Kit.Row(dot, Kit.Gap(6), Kit.Text(label, fg, 12, FontWeight.Medium));
         // The chip fill is the status colour at 18% alpha, so dot, label and background share one
         // hue.
@@ -349,8 +349,8 @@ public static class Chrome
                 current ? KdsPalette.Alpha(c.Sky, 0.20) : c.SurfaceAlt, current ? c.Sky : c.Border, 12,
                 testId, () => { if (current) onDismiss(); else onPick(setId); },
                 minHeight: 48, minWidth: 48);
-            b.HorizontalContentAlignment = FaLo.HorizontalAlignment.Left;
-            b.HorizontalAlignment = FaLo.HorizontalAlignment.Stretch;
+            b.HorizontalContentAlignment = AvaloniaLayout.HorizontalAlignment.Left;
+            b.HorizontalAlignment = AvaloniaLayout.HorizontalAlignment.Stretch;
             b.Margin = new Thickness(0, 8, 0, 0);
             // Every option is disabled while a switch is in progress; Cancel stays enabled so the
             // sheet can still be closed.
@@ -377,15 +377,15 @@ public static class Chrome
         var cancel = Kit.Flat(Kit.Text(KdsStrings.Cancel, c.TextPrimary, 16, FontWeight.Bold), c.SurfaceAlt, null, 12,
             "kds-station-set-cancel", onDismiss);
         cancel.IsCancel = true;
-        cancel.HorizontalAlignment = FaLo.HorizontalAlignment.Stretch;
+        cancel.HorizontalAlignment = AvaloniaLayout.HorizontalAlignment.Stretch;
         cancel.Margin = new Thickness(0, 16, 0, 0);
         card.Children.Add(cancel);
         var sheet = Kit.Box(card, c.Surface, 16, c.Border, 1, new Thickness(20));
         sheet.TestId("kds-station-set-sheet");
         sheet.MinWidth = 340;
         sheet.MaxWidth = 480;
-        sheet.HorizontalAlignment = FaLo.HorizontalAlignment.Center;
-        sheet.VerticalAlignment = FaLo.VerticalAlignment.Center;
+        sheet.HorizontalAlignment = AvaloniaLayout.HorizontalAlignment.Center;
+        sheet.VerticalAlignment = AvaloniaLayout.VerticalAlignment.Center;
         sheet.PointerPressed += (_, e) => e.Handled = true;   // don't dismiss on the sheet
 
         var scrim = new Grid { Background = Kit.Brush(Color.FromArgb(0x99, 0, 0, 0)) };
@@ -401,8 +401,8 @@ public static class Chrome
     public static Control Toast(string msg, Color bg, Color fg, double bottom = 24)
     {
         var bubble = Kit.Box(Kit.Text(msg, fg, 14, wrap: true), bg, 10, null, 1, new Thickness(16, 10));
-        bubble.HorizontalAlignment = FaLo.HorizontalAlignment.Center;
-        bubble.VerticalAlignment = FaLo.VerticalAlignment.Bottom;
+        bubble.HorizontalAlignment = AvaloniaLayout.HorizontalAlignment.Center;
+        bubble.VerticalAlignment = AvaloniaLayout.VerticalAlignment.Bottom;
         bubble.Margin = new Thickness(24, 0, 24, bottom);
         bubble.MaxWidth = 640;
         // The toast never takes pointer input, so it does not block taps on the board beneath.
