@@ -45,9 +45,9 @@ public sealed class KdsCookOverlay : UiaGrid
                     var inner = new StackPanel();
                     inner.Children.Add(Kit.Text(k.Name, who ? c.Bg : (k.HasPin ? c.TextPrimary : c.TextFaint), 18, FontWeight.SemiBold, false));
                     if (!k.HasPin) inner.Children.Add(Kit.Text(labels.NeedPin, c.TextFaint, 12, null, false));
-                    var ck = k;
+                    var pickedCook = k;
                     var tile = Kit.Margin(Kit.Flat(inner, who ? c.Accent : c.SurfaceAlt, c.Border, 12, "kds-cook-tile",
-                        () => ctl.Choose(ck), new Thickness(16, 14), 140, 48), 0, 0, 10, 10);
+                        () => ctl.Choose(pickedCook), new Thickness(16, 14), 140, 48), 0, 0, 10, 10);
                     // Cooks without a PIN stay listed but cannot be chosen. The hint added below
                     // the list explains why.
                     tile.IsEnabled = k.HasPin;
@@ -103,10 +103,10 @@ public sealed class KdsCookOverlay : UiaGrid
                     var r = new StackPanel { Orientation = Orientation.Horizontal };
                     foreach (var k in row)
                     {
-                        var dd = k;
+                        var pinDigit = k;
                         // Every key, including cancel and erase, is disabled while the prompt is
                         // busy.
-                        r.Children.Add(PinKey(c, k.ToString(), $"kds-cook-pin-{k}", !prompt.Busy, () => _ = ctl.DigitAsync(dd)));
+                        r.Children.Add(PinKey(c, k.ToString(), $"kds-cook-pin-{k}", !prompt.Busy, () => _ = ctl.DigitAsync(pinDigit)));
                     }
                     pad.Children.Add(r);
                 }

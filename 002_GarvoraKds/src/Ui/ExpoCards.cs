@@ -168,7 +168,7 @@ public static class ExpoCards
                     "expo-return-confirm", onReturnConfirmed));
             ret.Width = 64;
             ret.Margin = new Thickness(0, 0, 8, 0);
-            AutomationA11y(ret, ReturnToKitchen);
+            SetA11yName(ret, ReturnToKitchen);
             row.Children.Add(ret);
         }
         var done = Action(c, HandOffLabel(e.Handoff), c.Accent, Colors.White,
@@ -187,23 +187,23 @@ public static class ExpoCards
             tickers.Add(now =>
             {
                 long? at = e.ReadyAtMs is { } r2 ? Math.Max(now - r2, 0) : null;
-                bool l2 = at is { } b && b >= lateMs, w2 = !l2 && at is { } w && w >= warnMs;
+                bool lateNow = at is { } b && b >= lateMs, warnNow = !lateNow && at is { } w && w >= warnMs;
                 ageLabel.Text = at is { } aa ? ReadyAgo + " " + KitchenLogic.FormatDuration(aa) : "—";
-                ageLabel.Foreground = Kit.Brush(l2 ? c.Late : w2 ? c.Warn : c.TextFaint);
-                ageLabel.FontWeight = (l2 || w2) ? FontWeight.Bold : FontWeight.Normal;
+                ageLabel.Foreground = Kit.Brush(lateNow ? c.Late : warnNow ? c.Warn : c.TextFaint);
+                ageLabel.FontWeight = (lateNow || warnNow) ? FontWeight.Bold : FontWeight.Normal;
                 // A selected card keeps its Sky border at width 3 from build time, so only the age
                 // label is refreshed.
                 if (selected) return;
                 // Mirrors the build-time order above, recomputed with the fresh age. The flashing
                 // value stays as it was when the card was built.
-                card.BorderBrush = Kit.Brush(e.CourierArrived ? c.Fresh : l2 ? c.Late : w2 ? c.Warn : flashing ? c.Accent : c.Border);
-                card.BorderThickness = new Thickness(e.CourierArrived || l2 || w2 || flashing ? 2 : 1);
+                card.BorderBrush = Kit.Brush(e.CourierArrived ? c.Fresh : lateNow ? c.Late : warnNow ? c.Warn : flashing ? c.Accent : c.Border);
+                card.BorderThickness = new Thickness(e.CourierArrived || lateNow || warnNow || flashing ? 2 : 1);
             });
         }
         return card;
     }
 
-    private static void AutomationA11y(Button b, string name) => b.A11yName(name);
+    private static void SetA11yName(Button b, string name) => b.A11yName(name);
 
     private static Control CourierBlock(KdsPalette c, ExpoEntry e, long nowMs,
         List<Action<long>>? tickers)

@@ -443,13 +443,13 @@ public static class Panels
         var row = new WrapPanel();
         // The right and bottom margins keep items apart both across and between wrapped lines of
         // the WrapPanel.
-        Control El(Control el) { el.Margin = new Thickness(0, 0, 20, 8); row.Children.Add(el); return el; }
+        Control AddToRow(Control el) { el.Margin = new Thickness(0, 0, 20, 8); row.Children.Add(el); return el; }
         // Warn is limited to 1–120 minutes and late to 1–240. The callbacks read board.Ui.Settings
         // at click time, not the captured s, so other settings changed since this render are not
         // overwritten.
-        El(InheritStepper(c, KdsStrings.WarnAfter, s.WarnMinOverride, a.WarnMin, "kds-warn", 1, 120,
+        AddToRow(InheritStepper(c, KdsStrings.WarnAfter, s.WarnMinOverride, a.WarnMin, "kds-warn", 1, 120,
             v => board.UpdateSettings(board.Ui.Settings with { WarnMinOverride = v })));
-        El(InheritStepper(c, KdsStrings.LateAfter, s.LateMinOverride, a.LateMin, "kds-late", 1, 240,
+        AddToRow(InheritStepper(c, KdsStrings.LateAfter, s.LateMinOverride, a.LateMin, "kds-late", 1, 240,
             v => board.UpdateSettings(board.Ui.Settings with { LateMinOverride = v })));
 
         // The box shows the effective value. Any click stores an explicit override, and only the
@@ -458,14 +458,14 @@ public static class Panels
             Content = Kit.Text(KdsStrings.HideDoneItems, c.TextPrimary, 13),
             VerticalAlignment = VerticalAlignment.Center, MinHeight = 48 }
             .TestId("kds-hidedone-toggle");
-        AutomationNameOf(hide, KdsStrings.HideDoneItems);
+        SetAutomationName(hide, KdsStrings.HideDoneItems);
         // An indeterminate IsChecked is written as false.
         // Click fires only on user input, so setting IsChecked above stores nothing. Any click
         // stores an explicit override, even one equal to the account value.
         hide.Click += (_, _) => board.UpdateSettings(board.Ui.Settings with { HideDoneOverride = hide.IsChecked == true });
         // The chip is selected while no override exists; tapping it clears the override so the
         // account value applies again.
-        El(Kit.Row(
+        AddToRow(Kit.Row(
             hide,
             Kit.Gap(8, 8),
             Kit.Chip(c, KdsStrings.FromAccount, s.HideDoneOverride == null, "kds-hidedone-inherit",
@@ -482,9 +482,9 @@ public static class Panels
                 Kit.Text(KdsStrings.KioskModeHint, c.TextFaint, 11, italic: true)),
             VerticalAlignment = VerticalAlignment.Center, MaxWidth = 360, MinHeight = 48 }
             .TestId("kds-kiosk-toggle");
-        AutomationNameOf(kiosk, KdsStrings.KioskMode);
+        SetAutomationName(kiosk, KdsStrings.KioskMode);
         kiosk.Click += (_, _) => board.UpdateSettings(board.Ui.Settings with { KioskMode = kiosk.IsChecked == true });
-        El(kiosk);
+        AddToRow(kiosk);
 
         wrap.Children.Add(row);
         wrap.Children.Add(BrightnessRow(c, s, board));
@@ -495,7 +495,7 @@ public static class Panels
     /// <summary>
     /// Sets the accessible name that screen readers announce for the control.
     /// </summary>
-    private static void AutomationNameOf(Control c, string name) =>
+    private static void SetAutomationName(Control c, string name) =>
         AutomationProperties.SetName(c, name);
 
     /* === display brightness: 0.05–1.0, or -1 to follow the system === */
@@ -519,7 +519,7 @@ public static class Panels
             MinWidth = 220,
             VerticalAlignment = VerticalAlignment.Center,
         }.TestId("kds-brightness-slider");
-        AutomationNameOf(slider, KdsStrings.Brightness);
+        SetAutomationName(slider, KdsStrings.Brightness);
         // A drag streams values, which would mean one full settings
         // write per frame. Coalesce: the label shows every value; the
         // board gets the final value on DragCompleted.
@@ -603,16 +603,16 @@ public static class Panels
             minW: 48, minH: 48, automationName: label + " " + l);
         // The number is formatted with the invariant culture so it shows no culture-specific
         // formatting.
-        var val = Kit.Text(value.ToString(System.Globalization.CultureInfo.InvariantCulture),
+        var valueText = Kit.Text(value.ToString(System.Globalization.CultureInfo.InvariantCulture),
             c.TextPrimary, 15, FontWeight.Bold).TestId(testId + "-value");
-        val.MinWidth = 28;
-        val.TextAlignment = Avalonia.Media.TextAlignment.Center;
-        val.Margin = new Thickness(6, 0, 6, 0);
+        valueText.MinWidth = 28;
+        valueText.TextAlignment = Avalonia.Media.TextAlignment.Center;
+        valueText.Margin = new Thickness(6, 0, 6, 0);
         return Kit.Row(
             Kit.Text(label, c.TextMuted, 13),
             Kit.Gap(8, 8),
             Btn("–", () => onChange(Math.Max(value - 1, min))),
-            val,
+            valueText,
             Btn("+", () => onChange(Math.Min(value + 1, max))),
             Kit.Gap(4, 8),
             Kit.Text(KdsStrings.MinutesSuffix, c.TextFaint, 12),
