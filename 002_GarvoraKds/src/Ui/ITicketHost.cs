@@ -20,26 +20,26 @@ public interface ITicketHost
     void Confirm(string title, string message, string confirmLabel, Color confirmColor,
         string? testId, Action onConfirm);
 
-    /// <summary>The <b>multi-station</b> action context (PHX-402 → 404). Null =
+    /// <summary>The <b>multi-station</b> action context. Null =
     /// the caller falls back to the single-station checks and renders every
     /// control.</summary>
     KdsActionContext? Actions => null;
 
-    /// <summary>The station's explicit ticket action (PHX-221), reaching every
+    /// <summary>The station's explicit ticket action, reaching every
     /// card surface. Default no-op for hosts predating it.</summary>
     void TicketAction(Ticket ticket, KdsTicketAction action) { }
 
-    /// <summary>Fires a <b>held</b> course (PHX-223): the kitchen deliberately
+    /// <summary>Fires a <b>held</b> course: the kitchen deliberately
     /// overrides the hold and releases the course now. Default no-op for hosts
     /// predating the workflow.</summary>
     void FireCourse(Ticket ticket, int course) { }
 
-    /// <summary>A bump/fire hit the server's block (PHX-407). <c>block</c> is
+    /// <summary>A bump/fire hit the server's block. <c>block</c> is
     /// the server payload; the host explains which stations hold the ticket
     /// back. Default no-op for hosts predating the report.</summary>
     void ExplainBlocked(KdsActionBlock block) { }
 
-    /// <summary>A <b>pinned</b> whole-ticket bump (PHX-409) was blocked; the
+    /// <summary>A <b>pinned</b> whole-ticket bump was blocked; the
     /// host offers the recovery. Default no-op for hosts predating it.</summary>
     void PinnedBumpBlocked(Ticket ticket) { }
 

@@ -9,7 +9,7 @@ namespace Garvora.Kds.Ui;
 // Two-layer grid (cards fill a band, bands stack) using the SAME column
 // rule as <see cref="RailMath"/>. Plain StackPanel+WrapPanel probes the
 // bands with unbounded width, so column resolution collapsed to 1 and
-// the rail lay out as one tall column (PHX-384).
+// the rail lay out as one tall column.
 /// <summary>
 /// Fixed-column grid with UNIFORM cell width and per-row-height
 /// cells: each row is exactly as tall as that row's tallest cell, so

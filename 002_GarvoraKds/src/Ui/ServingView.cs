@@ -12,7 +12,7 @@ using System.Diagnostics;
 namespace Garvora.Kds.Ui;
 
 /// <summary>
-/// PHX-397 serving view — the <i>read-only</i> companion to the authoring modal.
+/// Serving view — the <i>read-only</i> companion to the authoring modal.
 /// Renders the <see cref="KitchenCard"/> composed in the kitchen app; NOTHING
 /// here is editable.
 /// </summary>
@@ -137,7 +137,7 @@ public static class ServingView
         // the source.
         scrim.PointerPressed += (_, e) => { if (e.Source == scrim) onClose(); };
         scrim.KeyDown += (_, e) => { if (e.Key == Key.Escape) { e.Handled = true; onClose(); } };
-        // Focus moves INTO the dialog on open (PHX-629), so Escape reaches it
+        // Focus moves INTO the dialog on open, so Escape reaches it
         // and the Close is reachable from the keyboard.
         scrim.Loaded += (_, _) => close.Focus();
         return scrim;
@@ -194,7 +194,7 @@ public static class ServingView
         gross.TextAlignment = TextAlignment.Right;
         grosses.Children.Add(gross);
         // The ticket's own numbers — set only when more than one portion is
-        // ordered (PHX-412); absent, the card's per-portion grosses stand.
+        // ordered; absent, the card's per-portion grosses stand.
         if (portions is { } n)
         {
             // For example, gross 120 with 3 portions shows the portions label for 3, then ": 360"
