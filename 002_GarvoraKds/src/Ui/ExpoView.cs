@@ -7,7 +7,6 @@ using Garvora.Kds.Board;
 using Garvora.Kds.Data;
 using Garvora.Kds.Expo;
 using Garvora.Kds.Kitchen;
-using Garvora.Kds.Precision;
 using Garvora.Kds.Repo;
 using Garvora.Kds.Strings;
 using Garvora.UI.Controls;
