@@ -83,7 +83,7 @@ public sealed class KdsCookOverlay : UiaGrid
                 var dots = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
                 // There are four dots for the four-digit PIN. Digits = 2 fills two and leaves two
                 // empty, and any count from 4 up fills all four.
-                for (var i = 0; i < 4; i++)
+                for (var i = 0; i < KdsCookController.PinLength; i++)
                     dots.Children.Add(new Border
                     {
                         Width = 18, Height = 18, CornerRadius = new CornerRadius(9), Margin = new Thickness(7),

@@ -117,7 +117,7 @@ public static class Kit
         a11y = accessibilityName ?? automationName ?? name ?? a11y;
         // These two values are captured once. LostFocus restores exactly them, so a border brush
         // or thickness set on the button later is overwritten on blur.
-        var borderBrush = border is { } b ? Brush(b) : (IBrush)Brushes.Transparent;
+        var borderBrush = border is { } b ? Brush(b) : Brushes.Transparent;
         var thickness = new Thickness(border is null ? 0 : borderWidth);
         var btn = new Button
         {

@@ -53,7 +53,7 @@ public sealed class ModePickerView : UiaGrid
             Kit.Text(icon + "  " + title, c.TextPrimary, 22, FontWeight.Bold),
             Kit.Margin(Kit.Text(desc, c.TextMuted, 14, wrap: true), 0, 6, 0, 0));
         Button b = Kit.Flat(body, c.Surface, c.Border, radius: 14, testId: testId, onClick: onClick,
-            padding: new Thickness(20), minHeight: 48, name: title);
+            padding: new Thickness(20), minHeight: Kit.MinTouch, name: title);
         // Left-aligned content keeps icon, title and description starting at the card's left edge.
         b.HorizontalContentAlignment = HorizontalAlignment.Left;
         // Width and MaxWidth both hold 520, so the two cards line up in the centered stack.
