@@ -306,7 +306,7 @@ public sealed class VoiceSession : IAsyncDisposable
     /// <summary>The engine's callbacks for one turn; those of an older turn change nothing.</summary>
     sealed class Listener(VoiceSession session, int turn, CancellationToken cancel) : IVoiceSpeechListener
     {
-        bool _outcome;
+        bool _hadOutcome;
 
         public Task OnListeningAsync()
         {
@@ -322,13 +322,13 @@ public sealed class VoiceSession : IAsyncDisposable
 
         public Task OnAudioAsync(string base64, string mime)
         {
-            _outcome = true;
+            _hadOutcome = true;
             return session.TranscribeAsync(turn, base64, mime, cancel);
         }
 
         public Task OnErrorAsync(string reason)
         {
-            _outcome = true;
+            _hadOutcome = true;
             session.Fail(turn, reason);
             return Task.CompletedTask;
         }
@@ -336,7 +336,7 @@ public sealed class VoiceSession : IAsyncDisposable
         public Task OnEndAsync()
         {
             // An end with no clip and no error leaves nothing to wait for.
-            if (!_outcome)
+            if (!_hadOutcome)
                 session.Update(turn, s => s.Phase is VoicePhase.Listening or VoicePhase.Processing
                     ? VoiceUiState.Idle with { SpeakerEnabled = s.SpeakerEnabled }
                     : s);

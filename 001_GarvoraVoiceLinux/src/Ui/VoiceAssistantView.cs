@@ -305,11 +305,11 @@ public sealed class VoiceAssistantView : Grid
         }
 
         // Several locations match: ask which one is meant.
-        if (cmd.LocationCandidates is { Count: > 0 } seats)
+        if (cmd.LocationCandidates is { Count: > 0 } locationCandidates)
         {
             _body.Children.Add(Text(VoiceStrings.ChooseLocation, "Garvora.Text.Section"));
-            foreach (var seat in seats)
-                _body.Children.Add(Choice(seat.LocationName, () => _session.PickLocationAsync(seat.LocationId)));
+            foreach (var locationCandidate in locationCandidates)
+                _body.Children.Add(Choice(locationCandidate.LocationName, () => _session.PickLocationAsync(locationCandidate.LocationId)));
             _body.Children.Add(Button(VoiceStrings.Cancel, primary: false, () => _session.CancelAsync()));
             return;
         }
