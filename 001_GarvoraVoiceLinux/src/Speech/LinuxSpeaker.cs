@@ -41,7 +41,7 @@ public sealed class LinuxSpeaker : IVoiceSpeaker
         var a = new List<string> { "-w", "-l", DictationLocale.Language(locale) };
         // Volume is clamped to 0..1 and mapped to -100..0. For example, 0.5 gives -50, and 1 gives
         // 0, which leaves out -i.
-        var gain = (int)Math.Round((double)((Math.Clamp(volume, 0f, 1f) - 1f) * 100f));
+        var gain = (int)Math.Round((Math.Clamp(volume, 0f, 1f) - 1f) * 100f);
         if (gain != 0) a.AddRange(["-i", gain.ToString(CultureInfo.InvariantCulture)]);
         if (IsQuestion(text)) a.AddRange(["-p", "30"]);
         // "--" stops text that starts with "-" from being read as an option.

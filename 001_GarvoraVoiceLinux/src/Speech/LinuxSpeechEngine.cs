@@ -81,7 +81,7 @@ public sealed class LinuxSpeechEngine : IVoiceSpeechEngine
             // Отказ в доступе — нужно разрешение; всё прочее — микрофон недоступен.
             var code = ex is PulseException p ? p.Code : 0;
             // Code 1 is PulseSimple.ErrAccess.
-            var noAccess = code is 1 || ex is UnauthorizedAccessException;
+            var noAccess = code is PulseSimple.ErrAccess || ex is UnauthorizedAccessException;
             var reason = noAccess ? "need_permission" : "mic_unavailable";
             _log.Info("voice", "микрофон: " + ex.Message + " → " + reason);
             Deliver(gen, l => l.OnErrorAsync(reason));
